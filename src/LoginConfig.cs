@@ -1,0 +1,10 @@
+/*
+ * Holds the sign-in service's project address and publishable key as read-only settings.
+ */
+namespace CyteVan;
+
+internal static class LoginConfig
+{
+    internal static readonly string ProjectUrl = "https://YOUR_PROJECT_REF.supabase.co";
+    internal static readonly string PublishableKey = "YOUR_SUPABASE_PUBLISHABLE_KEY";
+}
