@@ -84,6 +84,7 @@ created_at_unix_ms INTEGER NOT NULL DEFAULT (unixepoch() * 1000));
         try
         {
             db.WriteBlob("image/png", imageHash, png);
+            bool existed = db.Query("SELECT 1 FROM local_textures WHERE key=?", key).Count > 0;
             // A new row goes after the highest position, or at 0 in an empty table; an existing
             // key keeps its position.
             db.Run("""
@@ -92,9 +93,8 @@ VALUES (?,?,?,?,?,?,?,?,?,COALESCE((SELECT MAX(position)+1 FROM local_textures),
 ON CONFLICT(key) DO UPDATE SET image_hash=excluded.image_hash,name=excluded.name,maker=excluded.maker,brand=excluded.brand,
 model=excluded.model,width=excluded.width,height=excluded.height,rotation=excluded.rotation
 """, [key, .. metadata]);
-            bool created = db.Query("SELECT changes()")[0][0] == "1";
             db.Run("RELEASE SAVEPOINT food_studio_local_texture");
-            return created;
+            return existed;
         }
         catch { db.Run("ROLLBACK TO SAVEPOINT food_studio_local_texture"); throw; }
     }

@@ -1,0 +1,67 @@
+using CyteVan;
+using Xunit;
+
+namespace CyteVan.Tests;
+
+public sealed class StoreTests : IDisposable
+{
+    readonly string root = Path.Combine(Path.GetTempPath(), "cytevan-tests-" + Guid.NewGuid().ToString("N"));
+
+    public void Dispose()
+    {
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        if (Directory.Exists(root)) Directory.Delete(root, true);
+    }
+
+    static readonly byte[] Png = [137, 80, 78, 71, 13, 10, 26, 10, 1, 2, 3];
+
+    [Fact]
+    public void Favorites_KeepNewestFirstOncePerIdAndSurviveCorruptFiles()
+    {
+        Assert.True(FavoritesStore.Add(root, "Casa", "a"));
+        Assert.True(FavoritesStore.Add(root, "Casa", "b"));
+        Assert.False(FavoritesStore.Add(root, "Casa", "a"));
+        Assert.Equal(["b", "a"], FavoritesStore.Load(root, "Casa"));
+        Assert.Empty(FavoritesStore.Load(root, "Other"));
+        Assert.True(FavoritesStore.Remove(root, "Casa", "b"));
+        Assert.False(FavoritesStore.Remove(root, "Casa", "b"));
+        Assert.Equal(["a"], FavoritesStore.Load(root, "Casa"));
+        string file = Directory.GetFiles(Path.Combine(root, "favorites", "gallery")).Single();
+        File.WriteAllText(file, "{ not json");
+        Assert.Empty(FavoritesStore.Load(root, "Casa"));
+    }
+
+    [Fact]
+    public void LocalTextures_SaveReportsExistingListAndLoadBackFromSqlite()
+    {
+        var library = new LocalTextureLibrary(root);
+        var oak = new LocalTexture("Oak", "Maker", "Maker", "", 600, 300, 90);
+        Assert.False(library.Save(oak, Png));
+        Assert.True(library.Save(oak with { Width = 600.0001 }, Png));
+        Assert.False(library.Save(oak with { Name = "Oak 2" }, Png));
+        var listed = library.List();
+        Assert.Equal(["Oak", "Oak 2"], listed.Select(t => t.Name));
+        Assert.Equal("Maker · 600 × 300 mm · 90°", listed[0].Details);
+        Assert.Equal(Png, library.Load(listed[0]));
+    }
+
+    [Fact]
+    public void LocalTextures_RejectBadDetailsAndNonPngWithoutSaving()
+    {
+        var library = new LocalTextureLibrary(root);
+        Assert.Throws<ArgumentException>(() => library.Save(new LocalTexture("Tile", "", "", "", 100, 100, 45), Png));
+        Assert.Throws<ArgumentException>(() => library.Save(new LocalTexture(" ", "", "", "", 100, 100, 0), Png));
+        Assert.Throws<ArgumentException>(() => library.Save(new LocalTexture("Tile", "", "", "", double.NaN, 100, 0), Png));
+        Assert.Throws<IOException>(() => library.Save(new LocalTexture("Tile", "", "", "", 100, 100, 0), [1, 2, 3]));
+        Assert.Empty(library.List());
+    }
+
+    [Fact]
+    public void CropFrame_GrowsOnlyTheShortSideAroundTheCentre()
+    {
+        Assert.Equal((0, -50, 200, 150), CropFrameMath.Expand(0, 0, 200, 100, 1));
+        Assert.Equal((-50, 0, 150, 100), CropFrameMath.Expand(0, 0, 100, 100, 2));
+        Assert.Throws<ArgumentException>(() => CropFrameMath.Expand(0, 0, 0, 100, 1));
+        Assert.Throws<ArgumentException>(() => CropFrameMath.Expand(0, 0, 100, 100, 0));
+    }
+}
