@@ -26,6 +26,10 @@ namespace Autodesk.Revit.ApplicationServices
         public void WriteJournalComment(string comment, bool timeStamp) => JournalComments.Add(comment);
         public IList<Asset> GetAssets(AssetType type) => Library.Where(a => a.AssetType == type).ToList();
     }
+    public class ControlledApplication(Application application)
+    {
+        public event EventHandler<DocumentChangedEventArgs> DocumentChanged { add => application.DocumentChanged += value; remove => application.DocumentChanged -= value; }
+    }
 }
 
 namespace Autodesk.Revit.DB

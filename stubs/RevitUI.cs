@@ -25,6 +25,7 @@ namespace Autodesk.Revit.UI
     public enum ExternalEventRequest { Accepted, Pending, Denied }
     public class ElementSet { }
     public interface IExternalCommand { Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements); }
+    public interface IExternalApplication { Result OnStartup(UIControlledApplication application); Result OnShutdown(UIControlledApplication application); }
     public interface IExternalEventHandler { void Execute(UIApplication app); string GetName(); }
     public class ExternalCommandData { public UIApplication Application { get; set; } }
     public static class TaskDialog { public static void Show(string title, string mainInstruction) { } }
@@ -44,6 +45,13 @@ namespace Autodesk.Revit.UI
         public nint MainWindowHandle { get; set; }
         public event EventHandler<IdlingEventArgs> Idling;
         public void RaiseIdling() => Idling?.Invoke(this, new IdlingEventArgs());
+    }
+
+    // What Revit hands an application at start-up; its events are the running UIApplication's.
+    public class UIControlledApplication(UIApplication application)
+    {
+        public ApplicationServices.ControlledApplication ControlledApplication { get; } = new(application.Application);
+        public event EventHandler<IdlingEventArgs> Idling { add => application.Idling += value; remove => application.Idling -= value; }
     }
 
     // Raise only queues the event; the host (a test) runs what is queued with RunPending.
