@@ -38,7 +38,7 @@ namespace CyteVan
             var pens = new List<SketchPen>
             {
                 new SketchPen { Id = Texts.FactoryPen1Id(), Name = Texts.FactoryPen1Name(), Hint = Texts.FactoryPen1Hint(), Color = Texts.FactoryPen1Color(), Meaning = Texts.FactoryPen1Meaning() },
-                new SketchPen { Id = Texts.FactoryPen2Id(), Name = Texts.FactoryPen2Name(), Hint = Texts.FactoryPen2Hint(), Color = Texts.FactoryPen2Color(), Meaning = Texts.FactoryPen2Id() },
+                new SketchPen { Id = Texts.FactoryPen2Id(), Name = Texts.FactoryPen2Name(), Hint = Texts.FactoryPen2Hint(), Color = Texts.FactoryPen2Color(), Meaning = Texts.FactoryPen2Meaning() },
                 new SketchPen { Id = Texts.FactoryPen3Id(), Name = Texts.FactoryPen3Name(), Hint = Texts.FactoryPen3Hint(), Color = Texts.FactoryPen3Color(), Meaning = Texts.FactoryPen3Meaning() },
                 new SketchPen { Id = Texts.FactoryPen4Id(), Name = Texts.FactoryPen4Name(), Hint = Texts.FactoryPen4Hint(), Color = Texts.FactoryPen4Color(), Meaning = Texts.FactoryPen4Meaning() },
                 new SketchPen { Id = Texts.FactoryPen5Id(), Name = Texts.FactoryPen5Name(), Hint = Texts.FactoryPen5Hint(), Color = Texts.FactoryPen5Color(), Meaning = Texts.FactoryPen5Meaning() },
