@@ -441,7 +441,7 @@ internal sealed class MaterialMapWindow : Window
     private int[] RgbAt(int x, int y)
     {
         int o = (y * work.Width + x) * 4;
-        return new[] { work.Bgra[o + 2], work.Bgra[o + 1], work.Bgra[o] };
+        return new int[] { work.Bgra[o + 2], work.Bgra[o + 1], work.Bgra[o] };
     }
 
     /// <summary>
