@@ -136,6 +136,11 @@ sealed class SketchWindow : Window
     static readonly string[] CarState = { "parked", "angled parked", "subtle motion blur", "a generic silhouette" };
 
     /// <summary>
+    /// Folder of the unfinished sketch (strokes, tags, notes and references), one per root.
+    /// </summary>
+    static string SketchDraftFolder(string root) => Path.Combine(root, "_SketchAgent", "draft");
+
+    /// <summary>
     /// When a non-empty pen list is passed, that list object is used directly, so adding, deleting
     /// or reordering pens here changes the caller's list too.
     /// </summary>
@@ -144,7 +149,7 @@ sealed class SketchWindow : Window
         this.root = root;
         stateFolder = SketchDraftFolder(root);
         // An empty palette passed in is replaced by the starter palette.
-        this.pens = pens.Count > 0 ? pens : SketchPalette.Starter();
+        this.pens = pens.Count > 0 ? pens : SketchPen.Factory();
         this.photo = photo;
         // Example: a 4000×3000 photo gives workScale = min(1, 1600/4000) = 0.4, a 1600×1200
         // working surface and unit = 2.5. A 1200×800 photo keeps scale 1 and unit 1.
