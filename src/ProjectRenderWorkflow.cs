@@ -12,7 +12,7 @@ using System.Text.Json;
 
 namespace CyteVan;
 
-public sealed record ProjectRenderWorkflow(string Mode = Concluded, bool LockMaterials = true)
+public sealed record ProjectRenderWorkflow(string Mode = ProjectRenderWorkflow.Concluded, bool LockMaterials = true)
 {
     /// <summary>
     /// The four accepted mode values, checked by Load and Validate and iterated by
