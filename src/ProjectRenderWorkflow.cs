@@ -21,6 +21,27 @@ public sealed record ProjectRenderWorkflow(string Mode = ProjectRenderWorkflow.C
     public static readonly string[] Modes = [Concluded,NewAngle,Model,ExpandFrame];
     public static readonly string NewAnglePrompt = "Use esta referência (renderizada com a câmera atual) como base e crie uma nova vista mantendo a mesma geometria, os mesmos materiais e o mesmo ambiente no ângulo do novo screenshot enviado.";
     internal static readonly string ApprovedAngleInstructions = "Actúa como artista senior 3D Vray que crea vistos a partir de screenshots do sketchup Pro. Usa as imágenes de Referência Aprovada (alta calidade, HD 8K, hiperdetallado) como referencia de calidade el material de passo 4 como referencia de materiales.Manten todos os accesorios o modelos que hay en la image Screenshot.  Ajusta proporções visuais (técnica de perspectiva), le invites espacios (con objetos modelos que puedan objeto a ser equivalente a lo que esta siendo utilizado en espacio presentado) que faltan por laterales como iluminacion con exposicion (Técnica de perspectiva fotográfica) para lograr efecto óptico de espacio más grande, sin alterar a su objeto original (centro de la imagen).Mantén iluminación profesional de Office Outdoor  natural matutina. Cambio de Camara REALMENT. mantén etapa de render Solicitada, evita modelos con diseños futuristas (mesas metalicas con diseños asimetricos futuristas, sillas blancas de plastico sofisticadas sillas curvas que parecen platos, centros sociales y auditorios  , salas de conferencia, espacios sociales,​Auditorios tecnológicos,Estudio de grados, vestibulos universitarios,) debe evitar la renderización circular, artefactos o texturas no reales. Evita artefactos, bordes escalonados Revisa de orden, líneas o arte no real de sus respectivos objetos, objetivo de render con información real demandado en su screenshot original y texto de usuario.";
+    /// <summary>Opens a camera-only request: the approved render sets the look, the capture the camera.</summary>
+    internal const string ExactCameraStyle = "Render the new capture with exactly the look of the Approved Reference: same materials, light, colour grading and level of detail. Only the camera changes.";
+    /// <summary>Added to the camera-only system instruction after the approved-angle text.</summary>
+    internal const string CameraOnlyGeometryInstruction = "Take geometry, proportions, openings and camera position from the new capture alone; never copy the framing of the Approved Reference.";
+    /// <summary>Scene prompts of a non-faithful close-up, interior and exterior.</summary>
+    internal const string ExactCloseUpPrompt = "Com base na primeira referência, crie um close-up interior fotorrealista do trecho selecionado, no estilo pedido.";
+    internal const string ExactExteriorCloseUpPrompt = "Com base na primeira referência, crie um close-up exterior fotorrealista do trecho selecionado, no estilo pedido.";
+    /// <summary>Keeps a faithful close-up on the selected crop's geometry.</summary>
+    internal const string ExactCloseUpGeometryContract = "The close-up shows only the selected crop: keep its geometry, joints, proportions, materials and light direction exactly, adding real detail without inventing objects.";
+    /// <summary>Label of the detail crop in a faithful close-up.</summary>
+    internal const string ExactCloseUpDetailInstruction = "Recorte selecionado, a refinar sem alterar a geometria:";
+    /// <summary>The first value of each specification row: the model decides.</summary>
+    internal const string FreeChoice = "Free choice";
+    /// <summary>Room group of photos that no room lists.</summary>
+    internal const string UnsortedRoom = "Unsorted";
+    /// <summary>Labels of the project settings keys, one per line in the settings summary.</summary>
+    internal const string BaseIdeaLabel = "Base idea";
+    internal const string FirstReferenceLabel = "First reference";
+    internal const string PreviousLabel = "Previous render";
+    internal const string LogoLabel = "Logo";
+    internal const string ReferenceLabel = "Reference";
     public static ProjectRenderWorkflow Load(string folder)
     {
         string path=Path.Combine(folder,"workflow.json");
