@@ -35,7 +35,7 @@ public sealed record RenderFormat(
         : Width + "x" + Height + " · " + AspectRatio;
 }
 
-public static class RenderFormats
+public static partial class RenderFormats
 {
     /// <summary>
     /// Unknown ids fall back to All[0], the ratio-less "view" entry, so that entry must stay first.
