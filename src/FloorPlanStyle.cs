@@ -43,4 +43,8 @@ internal static class FloorPlanStyle
     /// </summary>
     internal static readonly string EditRules =
         "Palavras-chave: Vetorial Studio, v0.89.20. EDIÇÃO LOCAL DE ULTRA ALTA FIDELIDADE REVISADA: preserve a chapa tecnica e editar a imagem base 5.PNG. Materiais: cinza-escuro termico OpenSlab/ConcreteSlab #30343A, camel GroundFloor #94784A, nogueira WoodDoor #71553B, vidro externo escurecido com moldura preta = GlassDoor/terrace #A9BCB8, divisórias terraço = GlassPanel com moldura preta/montantes finos, Roof=#598276, ExtWall=#FFAB69, IntWall=#7C96A0. Retalhar somente paredes/portas/janelas/vidros/lajes visiveis, restaurar arestas de confluência contínua, manter claro etiqueta/revisão/minimapa. Sem ferro, cores frias ou cena 3D.";
+    /// <summary>Finishes drawn when the user names none.</summary>
+    internal static readonly string DefaultFinishes = "light oak wood floor in living and bedrooms, grey porcelain tile in kitchen, bathrooms and service areas, white walls.";
+    /// <summary>Opens a texture request; the user's description follows directly.</summary>
+    internal static readonly string TextureRules = "Create a seamless, tileable, top-down texture image of one architectural material, evenly lit, with no perspective, shadows, objects or text. Material: ";
 }

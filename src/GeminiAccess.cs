@@ -18,7 +18,7 @@ using System.Threading.Tasks;
 namespace CyteVan;
 
 /// <summary>Gemini access rules shared by check and rendering.</summary>
-internal static class GeminiAccess
+internal static partial class GeminiAccess
 {
     private const string Models = "https://generativelanguage.googleapis.com/v1beta/models/";
     /// <summary>
