@@ -33,7 +33,7 @@ namespace CyteVan
             if (description.Length is > 400 or 0) throw new ArgumentException(
                 "Use uma descrição curta da vista.");
             using HttpRequestMessage request = GeminiAccess.Request(
-                HttpMethod.Post, "", key);
+                HttpMethod.Post, GeminiAccess.Images, key);
             // The bytes sent are those ForRequest returns for the image, labelled as
             // application/pdf below.
             byte[] source = MaterialReferenceImages.ForRequest(image);
@@ -74,7 +74,7 @@ namespace CyteVan
             request.Content = new StringContent(JsonSerializer.Serialize(payload),
                 Encoding.UTF8, "application/json");
             using HttpResponseMessage response = await Client.SendAsync(request, token);
-            await GeminiAccess.EnsureSuccessAsync(response, "", token);
+            await GeminiAccess.EnsureSuccessAsync(response, GeminiAccess.Images, token);
             using JsonDocument reply = JsonDocument.Parse(await response.Content.ReadAsStringAsync(token));
             // Only the first candidate is read; a missing or empty candidates array throws.
             if (!reply.RootElement.TryGetProperty("candidates", out JsonElement candidates) || candidates.GetArrayLength() == 0
