@@ -89,9 +89,9 @@ internal static class PostEditor
 
     internal static void WritePage(Stream output, byte[] image, LogoSnapshot logo, string project, string view, string? imageKind = null, PostHost? host = null)
     {
-        // Only .jpg is labelled image/jpeg; every other extension the helper reports is sent as
+        // Only .jpeg is labelled image/jpeg; every other extension the helper reports is sent as
         // image/png.
-        string mime = GeminiSessionStore.ImageExtension(image) == ".jpg" ? "image/jpeg" : "image/png";
+        string mime = GeminiSessionStore.ImageExtension(image) == ".jpeg" ? "image/jpeg" : "image/png";
         logo.Validate();
         using Stream source = typeof(PostEditor).Assembly
             .GetManifestResourceStream(imageKind == null ? "PostEditor.html" : "CloseUpEditor.html")
