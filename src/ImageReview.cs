@@ -181,10 +181,9 @@ internal static class ImageReview
         string verdict = Str(root, "verdict") ?? "";
 
         var items = new List<ReviewItem>();
-        // Only the first six issues are kept, in reply order, before ranking, so a severe seventh
-        // finding is lost.
+        // Every issue is read; the six worst are kept after ranking below.
         if (root.TryGetProperty("issues", out var its) && its.ValueKind == JsonValueKind.Array)
-            foreach (var it in its.EnumerateArray().Take(6))
+            foreach (var it in its.EnumerateArray())
             {
                 int[] box = null;
                 // A box survives only with exactly four integer entries, and values above 1000 are
@@ -205,7 +204,7 @@ internal static class ImageReview
             }
 
         // Worst first, then number them in that order.
-        var ranked = items.OrderBy(x => Rank(x.Severity))
+        var ranked = items.OrderBy(x => Rank(x.Severity)).Take(6)
                           .Select((x, i) => x with { Number = i + 1 }).ToList();
 
         // The thresholds use the unrounded score, so 6.0 gives the middle text and 5.99 gives the
