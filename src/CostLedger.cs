@@ -7,6 +7,7 @@
 namespace CyteVan;
 
 using System.IO;
+using System.Net.Http;
 using System.Text.Json;
 
 /// <summary>
@@ -67,4 +68,44 @@ internal static class CostLedger
     /// </summary>
     private static long Count(string name, ref JsonElement usage)
         => usage.TryGetProperty(name, out var v) && v.TryGetInt64(out var n) ? n : 0;
+
+    /// <summary>
+    /// Reads the usage counters of a successful reply and appends one line (time, feature, model,
+    /// tokens and the cost at the model's rates per million tokens) to this month's ledger file.
+    /// A reply without usageMetadata records nothing.
+    /// </summary>
+    internal static async Task RecordAsync(HttpResponseMessage response, string model, CancellationToken token)
+    {
+        string body = await response.Content.ReadAsStringAsync(token);
+        JsonElement usage;
+        try
+        {
+            using var doc = JsonDocument.Parse(body);
+            if (doc.RootElement.ValueKind != JsonValueKind.Object || !doc.RootElement.TryGetProperty("usageMetadata", out usage)) return;
+            usage = usage.Clone();
+        }
+        catch (JsonException) { return; }
+        long input = Count("promptTokenCount", ref usage);
+        long output = Count("candidatesTokenCount", ref usage) + Count("thoughtsTokenCount", ref usage);
+        long image = 0;
+        if (usage.TryGetProperty("candidatesTokensDetails", out var details) && details.ValueKind == JsonValueKind.Array)
+            foreach (var element in details.EnumerateArray())
+            {
+                var detail = element;
+                if (detail.TryGetProperty("modality", out var modality) && modality.GetString() == "IMAGE")
+                    image += Count("tokenCount", ref detail);
+            }
+        var rate = Price(model);
+        double cost = (input * rate.Input + (output - image) * rate.Output + image * rate.Image) / 1_000_000;
+        string line = JsonSerializer.Serialize(new
+        {
+            utc = DateTime.UtcNow.ToString("O"), feature = Feature ?? DefaultFeature(model), model,
+            inputTokens = input, outputTokens = output, imageTokens = image, usd = cost
+        });
+        lock (Gate)
+        {
+            Directory.CreateDirectory(Folder);
+            File.AppendAllText(Path.Combine(Folder, DateTime.UtcNow.ToString("yyyy-MM") + ".jsonl"), line + Environment.NewLine);
+        }
+    }
 }

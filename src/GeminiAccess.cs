@@ -20,7 +20,8 @@ namespace CyteVan;
 /// <summary>Gemini access rules shared by check and rendering.</summary>
 internal static partial class GeminiAccess
 {
-    private const string Models = "https://generativelanguage.googleapis.com/v1beta/models/";
+    // The models address; the setting CYTEVAN_GEMINI_URL replaces it (the tests point it at a stand-in).
+    private static readonly string Models = Environment.GetEnvironmentVariable("CYTEVAN_GEMINI_URL") ?? "https://generativelanguage.googleapis.com/v1beta/models/";
     /// <summary>
     /// Redirects are not followed, so a 3xx reply reaches EnsureSuccessAsync as a failure instead
     /// of being chased to another location.

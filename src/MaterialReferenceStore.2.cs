@@ -248,7 +248,7 @@ public static class MaterialReferenceStore
                 throw new IOException(akx.bhk.Lq());
             result.Add(new PreparedMaterialReference(snapshot.Reference, bytes));
         }
-        MaterialReferencePayload.Validate(result);
+        MaterialReferencePayload.Validate(result, 0);
         return result;
     }
 }
