@@ -1,0 +1,87 @@
+using CyteVan;
+using CyteVan.StandIns;
+using Xunit;
+
+namespace CyteVan.Tests;
+
+// GeminiAccess reads CYTEVAN_GEMINI_URL once, so every Gemini test shares one stand-in server.
+static class Gemini
+{
+    internal static readonly GeminiServer Server = Start();
+
+    static GeminiServer Start()
+    {
+        var server = new GeminiServer();
+        Environment.SetEnvironmentVariable("CYTEVAN_GEMINI_URL", server.BaseUrl + "v1beta/models/");
+        return server;
+    }
+
+    internal static string LastBody(string model) => Server.Requests.Last(r => r.Path == model + ":generateContent").Body;
+}
+
+[Collection("Process settings")]
+public sealed class GeminiTests : IDisposable
+{
+    readonly string root = Path.Combine(Path.GetTempPath(), "cytevan-tests-" + Guid.NewGuid().ToString("N"));
+    static readonly byte[] Png = [137, 80, 78, 71, 13, 10, 26, 10, 1, 2, 3, 4, 5, 6, 7, 8, 9];
+
+    public void Dispose() { if (Directory.Exists(root)) Directory.Delete(root, true); }
+
+    [Fact]
+    public async Task PromptAnalysis_SendsDirectionsAndCapture_AndReadsTheSuggestion()
+    {
+        _ = Gemini.Server;
+        var reports = new List<string>();
+        var suggestion = await ((GeminiPromptClient)GeminiPromptClient.CreateDefault(() => GeminiAnalysisDepth.Fast))
+            .AnalyzeWithProgressAsync("key-1", Png, "Warm evening light", CancellationToken.None, null, null, null,
+                new SyncProgress(reports.Add));
+        Assert.StartsWith("prompt: ", suggestion.Prompt);
+        Assert.Contains("Warm evening light", suggestion.Prompt);
+        Assert.Contains("analysis: ", suggestion.Analysis);
+        Assert.Contains("promptTokenCount", suggestion.UsageJson);
+        Assert.Equal([LocalizationText.UploadingImageText()], reports);
+        string body = Gemini.LastBody(GeminiPromptClient.AnalysisModel);
+        Assert.Contains(Convert.ToBase64String(Png), body);
+        Assert.Contains("\"thinkingLevel\":\"low\"", body);
+        await Assert.ThrowsAsync<ArgumentException>(() => GeminiPromptClient.CreateDefault().AnalyzeAsync(" ", Png, "x", CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task AdjustmentChat_TurnReturnsACheckedReply()
+    {
+        _ = Gemini.Server;
+        var reply = await GeminiAdjustmentChat.Ask("key-1", Png, "", "Make the floor darker", "{}", [new ChatPhoto(1, Png)], CancellationToken.None);
+        Assert.Contains("Make the floor darker", reply.Message);
+        Assert.Equal([1], reply.References);
+        // A reply naming a photo the user never gave is refused.
+        await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            GeminiAdjustmentChat.Ask("key-1", Png, "", "Again", "{}", [], CancellationToken.None));
+    }
+
+    [Fact]
+    public void SessionStore_CreateImportAndReadLatest_GuardTheirFiles()
+    {
+        var session = GeminiSessionStore.Create(root, Png, "Render it", "Casa", "3D");
+        Assert.Equal(session, GeminiSessionStore.ReadLatest(root));
+        byte[] jpeg = [0xFF, 0xD8, 0xFF, 0xE0, 0, 16, 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12, 0xFF, 0xD9];
+        var updated = GeminiSessionStore.Import(root, session, jpeg);
+        Assert.Equal("result.jpeg", updated.ResultFile);
+        Assert.True(File.Exists(GeminiSessionStore.ResultPath(root, updated)));
+        Assert.Equal(updated, GeminiSessionStore.ReadLatest(root));
+        // Only a PNG starts a session; a blank prompt or a bad id is refused.
+        Assert.Throws<IOException>(() => GeminiSessionStore.Create(root, jpeg, "p", "Casa", "3D"));
+        Assert.Throws<ArgumentException>(() => GeminiSessionStore.Create(root, Png, " ", "Casa", "3D"));
+        Assert.Throws<IOException>(() => GeminiSessionStore.Folder(root, "../x"));
+        // A changed source fails the read, and a closed session is no longer the latest.
+        string folder = GeminiSessionStore.Folder(root, session.Id);
+        File.WriteAllBytes(Path.Combine(folder, "source.png"), [.. Png, 0]);
+        Assert.Throws<IOException>(() => GeminiSessionStore.ReadLatest(root));
+        File.WriteAllText(Path.Combine(folder, "closed"), "");
+        Assert.Null(GeminiSessionStore.ReadLatest(root));
+    }
+
+    sealed class SyncProgress(Action<string> report) : IProgress<string>
+    {
+        public void Report(string value) => report(value);
+    }
+}
