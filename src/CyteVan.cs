@@ -246,6 +246,9 @@ namespace CyteVan
             PropertyNameCaseInsensitive = true,
             WriteIndented = true
         };
+        /// <summary>The file in a project folder naming its active reference.</summary>
+        internal const string CurrentReferenceFile = "current-reference.json";
+
         public static string DefaultRoot => Path.Combine(Environment.GetFolderPath(
             Environment.SpecialFolder.MyDocuments), Constants.Company,
             RenderDefaults.StorageName);
