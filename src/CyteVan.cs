@@ -248,6 +248,10 @@ namespace CyteVan
         };
         /// <summary>The file in a project folder naming its active reference.</summary>
         internal const string CurrentReferenceFile = "current-reference.json";
+        /// <summary>The result with the logo burned in, beside the plain result of a session.</summary>
+        internal const string FidelityVariantFile = "result-with-logo.png";
+        /// <summary>The session's logo folder.</summary>
+        internal const string LogoFolderName = LogoSnapshot.DefaultFolderName;
 
         public static string DefaultRoot => Path.Combine(Environment.GetFolderPath(
             Environment.SpecialFolder.MyDocuments), Constants.Company,

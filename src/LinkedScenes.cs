@@ -102,7 +102,7 @@ sealed class LinkedScenesStore(string root, string project)
 
     // Sobrescreve a configuração guardada (JSON versionado, ADR-031) e o passo
     // amarrado à cena, na mesma transação — adicionar registra, refazer atualiza.
-    internal (LinkedScene, bool) Add(LinkedCapture capture, LinkedConfiguration initial)
+    internal (LinkedScene Scene, bool Created) Add(LinkedCapture capture, LinkedConfiguration initial)
     {
         // Validation happens before hashing or opening, so a blank view or an image of another
         // type writes nothing.

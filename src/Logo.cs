@@ -29,6 +29,8 @@ public sealed record LogoSettings(bool Enabled=false,string?File=null,string?Sha
 }
 public sealed record LogoSnapshot(LogoSettings Settings,byte[]? Image){
  public static LogoSnapshot Empty=>new(new(false,null,null,akx.bhk.Nv()),null);
+ /// <summary>The folder inside a session folder that holds the logo the result was saved with.</summary>
+ public const string DefaultFolderName="logo";
  /// <summary>
  /// Without a file there must be no image. With a file, the bytes must be present, at most 5 MiB,
  /// of the type whose extension FromPng appends, and hash to the stored value.

@@ -191,7 +191,7 @@ public sealed class RenderHistoryCard
             throw new IOException("Render excluído.");
         var session = RenderHistoryStore.ReadSession(root, entry.Id);
         var folder = GeminiSessionStore.Folder(root, session.Id);
-        var logoPath = Path.Combine(folder, "result-with-logo.png");
+        var logoPath = Path.Combine(folder, GeminiSessionStore.FidelityVariantFile);
         var path = GeminiSessionStore.ResultPath(root, session);
         // Any failure while reading the logo settings keeps the plain result image.
         try

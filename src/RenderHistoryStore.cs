@@ -297,6 +297,31 @@ public static partial class RenderHistoryStore
         });
     }
 
+    /// <summary>
+    /// One cleanup pass: every tombstoned session folder is put on the blocklist, loses its row and
+    /// any artifact file Delete could not remove. Folders whose names are not session ids are left
+    /// alone; a file still locked waits for the next pass.
+    /// </summary>
+    private static void Purge(string root)
+    {
+        if (!Directory.Exists(root)) return;
+        using var db = Open(root);
+        foreach (var full in Directory.EnumerateDirectories(root))
+        {
+            var id = Path.GetFileName(full);
+            if (!Regex.IsMatch(id, Constants.SessionIdPattern) || !IsDeleted(root, id)) continue;
+            db.Run("INSERT OR IGNORE INTO deleted_sessions(id) VALUES(@id)", id);
+            db.Run("DELETE FROM sessions WHERE id = @id", id);
+            foreach (var name in new[] { "result.png", "metadata.json", "source.json" })
+            {
+                var path = Path.Combine(full, name);
+                if (File.Exists(path) && (File.GetAttributes(path) & FileAttributes.ReparsePoint) == 0)
+                    try { File.Delete(path); }
+                    catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+            }
+        }
+    }
+
     public static GeminiSession ReadSession(string root, string id)
     {
         var full = GeminiSessionStore.Folder(root, id);
