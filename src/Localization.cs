@@ -1,0 +1,29 @@
+/*
+ * Keyed texts of the feedback window. Get looks a key up in Localization.json, which ships inside
+ * the assembly as an embedded resource.
+ */
+using System.Collections.Generic;
+using System.Reflection;
+using System.Text.Json;
+
+namespace CyteVan
+{
+    internal static class Localization
+    {
+        private static Dictionary<string, string>? keyed;
+
+        /// <summary>
+        /// Returns the text stored under key in the embedded Localization.json, read once on first
+        /// use.
+        /// </summary>
+        internal static string Get(string key)
+        {
+            if (keyed is null)
+            {
+                using Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("CyteVan.Localization.json")!;
+                keyed = JsonSerializer.Deserialize<Dictionary<string, string>>(stream)!;
+            }
+            return keyed[key];
+        }
+    }
+}
