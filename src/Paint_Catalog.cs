@@ -101,7 +101,7 @@ public sealed class PaintCatalogClient(HttpClient client)
     }
 
     public const string OfficialSource = "https://www.promptscoral.com/";
-    public const string DataUrl = "https://www.promptscoral.com/js/autoCo.js?v=3";
+    public static readonly string DataUrl = Environment.GetEnvironmentVariable("CYTEVAN_PAINT_URL") ?? "https://www.promptscoral.com/js/autoCo.js?v=3";
 
     /// <summary>
     /// Redirects are not followed, so a 3xx answer fails the success-status check in LoadAsync and
@@ -193,7 +193,7 @@ public sealed class PaintCatalogClient(HttpClient client)
                 var popup = Regex.Unescape(match.Groups[1].Value);
                 if (!popup.StartsWith("#popLegado|", StringComparison.Ordinal)) continue;
                 var fields = new Dictionary<string, string>(StringComparer.Ordinal);
-                foreach (var part in popup[8..].Split('&'))
+                foreach (var part in popup[11..].Split('&'))
                 {
                     var pair = part.Split('=', 2);
                     // Fields are query-string pairs: + becomes a space and percent escapes are
