@@ -1,0 +1,33 @@
+using CyteVan;
+using Xunit;
+
+namespace CyteVan.Tests;
+
+public class SpecificationTests
+{
+    static readonly string Nl = Environment.NewLine;
+
+    // Specifications: the form's values replace the managed note lines, the user's own lines stay, and each scene reads its side.
+    [Fact]
+    public void SceneNotes_MergeReplacesManagedLinesAndEachSceneKeepsItsSide()
+    {
+        string notes = SceneSpecificationNotes.Merge("Minha nota" + Nl + "Interno | Piso: Liso" + Nl + "Sky: Noite", new Dictionary<string, string>
+        {
+            [SceneSpecificationNotes.Key(SpecArea.Interior, "Piso")] = "Madeira\r\n clara ",
+            [SceneSpecificationNotes.Key(SpecArea.Exterior, "Sky")] = "Nublado",
+            [SceneSpecificationNotes.Key(SpecArea.Exterior, "Horizon")] = "Na garagem",
+            [SceneSpecificationNotes.Key(SpecArea.Interior, "Iluminação")] = " ",
+        });
+        Assert.Equal(["Minha nota", "Interno | Piso: Madeira clara", "Externo | Sky: Nublado", "Externo | Horizon: Na garagem"], SceneSpecificationNotes.Lines(notes));
+
+        string[] lines = SceneSpecificationNotes.Lines(notes + Nl + "Cor do carro: Verde");
+        Assert.Equal("Verde", SceneSpecificationNotes.Value(lines, SpecArea.Interior, "Cor do carro"));
+        Assert.Equal("", SceneSpecificationNotes.Value(lines, SpecArea.Interior, "Sky"));
+        Assert.Equal("Padrão", SceneSpecificationNotes.ChoiceValue(["Interno | Piso: Mármore"], SpecArea.Interior, "Piso", "Padrão", ["Liso", "Madeira"]));
+
+        Assert.Equal(["Minha nota", "Interno | Piso: Madeira clara", SceneGenerator.GarageCarLine], SceneSpecificationNotes.Lines(SceneSpecificationNotes.ForScene(notes, "Interior")));
+        var exterior = SceneSpecificationNotes.Lines(SceneSpecificationNotes.ForScene(notes, "Exterior"));
+        Assert.Equal(["Minha nota", "Externo | Sky: Nublado"], exterior.Take(2));
+        Assert.StartsWith("ECTE", exterior[2]);
+    }
+}
