@@ -300,3 +300,9 @@ public sealed class RenderHistoryCard
         return result;
     }
 }
+
+public static class RenderHistory
+{
+    /// <summary>The start of the view name a post frame is saved under in the history.</summary>
+    public const string GaldetraSourcePrefix = "Frame";
+}
