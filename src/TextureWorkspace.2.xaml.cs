@@ -525,6 +525,6 @@ public partial class TextureWorkspace : UserControl
 
     internal static double ParseNumber(string value) => double.Parse(value.Replace(',', '.'), CultureInfo.InvariantCulture);
 
-    private sealed partial record CatalogItem(string Category, string Maker, string Brand, string Collection, string Model, string Name,
-        string Finish, string Surface, string ImageUrl, string ThumbnailUrl, string PageUrl, double Width, double Height);
+    private sealed partial record CatalogItem(string Category, string Manufacturer, string Name, string Code, string Page, string Image,
+        string Thumb, string Format, string Finish, string Style, string Line, double WidthCm, double HeightCm);
 }

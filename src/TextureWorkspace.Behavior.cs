@@ -177,7 +177,7 @@ public partial class TextureWorkspace
             // Counts are case-insensitive, and a null field value is counted under the empty
             // string.
             var counts = items
-                .GroupBy(field.Value, StringComparer.OrdinalIgnoreCase)
+                .GroupBy(field.Field, StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(g => g.Key ?? "", g => g.Count(), StringComparer.OrdinalIgnoreCase);
             List<string> all = values.Skip(1).ToList();
             bool expanded = expandedFilters.Contains(field.Label);

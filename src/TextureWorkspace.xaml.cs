@@ -10,7 +10,7 @@
  */
 namespace CyteVan
 {
-  public partial class TextureWorkspace: System.Windows.Controls.UserControl, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
+  public partial class TextureWorkspace: System.Windows.Controls.UserControl
   {
     /// <summary>
     /// Fetches pages from 1 up to the page count reported by the first response, storing products
@@ -174,7 +174,7 @@ namespace CyteVan
       System.Threading.CancellationToken token = thumbJobs.Token;
       // With 40 cards shown, a BatchSize of 24 and 50 results, end is 50, so this call adds the
       // last 10 cards.
-      int end = System.Math.Min(this.displayedCards + this.BatchSize, this.cardResults.Length);
+      int end = System.Math.Min(this.displayedCards + BatchSize, this.cardResults.Length);
       while (this.displayedCards < end)
       {
         // The post-increment advances displayedCards as each card is built, so a later call
