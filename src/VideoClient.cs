@@ -27,7 +27,10 @@ static internal class VideoClient
 {
    internal const string Model = "gemini-omni-1.1-flash";
 
-   const string Api = "https://generativelanguage.googleapis.com/v1beta/";
+   // The API address: the models address of the setting CYTEVAN_GEMINI_URL (as GeminiAccess reads
+   // it) without its last "models/" segment.
+   static readonly string Api = System.Text.RegularExpressions.Regex.Replace(
+      Environment.GetEnvironmentVariable("CYTEVAN_GEMINI_URL") ?? "https://generativelanguage.googleapis.com/v1beta/models/", "models/$", "");
 
    /// <summary>
    /// Shared by every request here. Redirects are not followed, so each request, with its key
@@ -292,7 +295,7 @@ static internal class VideoClient
       {
          // Uses a shared request helper and the assessment model, not the video model; the low
          // temperature keeps the rewrite close to the brief.
-         using var message = GeminiAccess.Request(HttpMethod.Post, "models/" + ImageClient.AssessmentModel + ":generateContent", key);
+         using var message = GeminiAccess.Request(HttpMethod.Post, GeminiAccess.Images, key);
          var body = new
          {
             systemInstruction = new { parts = new[] { new { text = PromptRules } } },
@@ -304,7 +307,7 @@ static internal class VideoClient
          };
          message.Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
          using var response = await Client.SendAsync(message, token).ConfigureAwait(false);
-         await GeminiAccess.EnsureSuccessAsync(response, "models/" + ImageClient.AssessmentModel + ":generateContent", token).ConfigureAwait(false);
+         await GeminiAccess.EnsureSuccessAsync(response, GeminiAccess.Images, token).ConfigureAwait(false);
          using var doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync(token).ConfigureAwait(false));
          var root = doc.RootElement;
          if (root.TryGetProperty("candidates", out var candidates) && candidates.GetArrayLength() > 0
@@ -376,7 +379,7 @@ static internal class VideoClient
          },
          required = new[] { "analysis", "suggestions" }
       };
-      using var message = GeminiAccess.Request(HttpMethod.Post, "models/" + ImageClient.AssessmentModel + ":generateContent", key);
+      using var message = GeminiAccess.Request(HttpMethod.Post, GeminiAccess.Images, key);
       // A JSON response type with the schema makes the text parts a JSON document, and temperature
       // 1.0 favours varied ideas.
       var body = new
@@ -390,7 +393,7 @@ static internal class VideoClient
       };
       message.Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
       using var response = await Client.SendAsync(message, token).ConfigureAwait(false);
-      await GeminiAccess.EnsureSuccessAsync(response, "models/" + ImageClient.AssessmentModel + ":generateContent", token).ConfigureAwait(false);
+      await GeminiAccess.EnsureSuccessAsync(response, GeminiAccess.Images, token).ConfigureAwait(false);
       using var doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync(token).ConfigureAwait(false));
       if (!doc.RootElement.TryGetProperty("candidates", out var candidates) || candidates.GetArrayLength() == 0
          || !candidates[0].TryGetProperty("content", out var answer) || !answer.TryGetProperty("parts", out var parts))
