@@ -250,4 +250,7 @@ public sealed record PaintCatalogCard(PaintCatalogColor Color)
     /// </summary>
     public System.Windows.Media.Brush Swatch { get; } = new System.Windows.Media.SolidColorBrush(
         System.Windows.Media.Color.FromRgb((byte)Color.Red, (byte)Color.Green, (byte)Color.Blue));
+    public string Name => Color.Name;
+    public string CodeLine => Color.Codes;
+    public string ValueLine => Color.Values;
 }
