@@ -54,7 +54,7 @@ public sealed class ProfessionalLogoWindow : Window
     public ProfessionalLogoWindow(LogoSnapshot current, byte[] photo)
     {
         // Dropped files go to LoadLogoFile, which uses only the first one.
-        FileDrop.Hook(this, files => LoadLogoFile(files[0]), null, ".png");
+        FileDrop.Hook(this, files => LoadLogoFile(files[0]), null, new[] { ".png" });
         snapshot = current; SelectedSnapshot = current; preview = PreviewBytes(photo);
         Title = "Marca d'água profissional"; Width = 1040; Height = 700; MinWidth = 850; MinHeight = 570;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
