@@ -237,7 +237,7 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
     }
 
     private sealed record ApprovedAngle(string SessionId, string ReferenceId);
-    private sealed record AnglePhoto(byte[] Clean, byte[] Display, LogoSnapshot Logo, string Prompt, string SessionId, string Warning = "");
+    private sealed partial record AnglePhoto(byte[] Clean, byte[] Display, LogoSnapshot Logo, string Prompt, string SessionId, string Warning = "");
     /// <summary>
     /// Each known settings key maps to its own label and any other key becomes the generic
     /// reference label, one per line: idea and "x" give the base idea label, a newline, then the
