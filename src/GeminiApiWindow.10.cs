@@ -21,6 +21,11 @@ namespace CyteVan
     {
         private sealed partial class awm
         {
+            internal string[] notes;
+            internal GeminiApiWindow dlo;
+            internal string scene;
+            internal List<string> lines = new();
+
             /// <summary>
             /// Uses non-blank custom notes for one choice, the standard rules for that choice when
             /// there are no notes or for a second choice, and a fixed text for any other value.
