@@ -16,6 +16,9 @@ static class Gemini
         return server;
     }
 
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Point() => _ = Server;
+
     internal static string LastBody(string model) => Server.Requests.Last(r => r.Path == model + ":generateContent").Body;
 }
 
