@@ -61,6 +61,17 @@ public sealed class GeminiTests : IDisposable
             GeminiAdjustmentChat.Ask("key-1", Png, "", "Again", "{}", [], CancellationToken.None));
     }
 
+    // Video: the photos and the prompt go to the interactions route, and the finished clip comes back with its interaction id.
+    [Fact]
+    public async Task Video_RequestSendsPhotosAndPrompt_AndReturnsTheClip()
+    {
+        byte[] photo = [0xFF, 0xD8, 0xFF, 0xE0, 1, 2, 3];
+        var result = await VideoClient.GenerateAsync("key-1", [photo], "Orbit", "16:9", "720p", null, CancellationToken.None);
+        Assert.Equal([.. photo, .. "Orbit"u8.ToArray()], result.Video);
+        Assert.Matches("^[0-9a-f]{32}$", result.InteractionId);
+        await Assert.ThrowsAsync<ArgumentException>(() => VideoClient.GenerateAsync("key-1", [photo], "Orbit", "4:5", "720p", null, CancellationToken.None));
+    }
+
     [Fact]
     public void SessionStore_CreateImportAndReadLatest_GuardTheirFiles()
     {

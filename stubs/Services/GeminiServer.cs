@@ -1,6 +1,8 @@
 // Stand-in of the Gemini HTTP API on 127.0.0.1. It answers from each request: model metadata names the asked model,
 // generateContent returns text made from the prompt's text parts, JSON filled in from the request's responseSchema,
-// and, when images are asked for, the request's last image back. Requests are kept for the tests to read.
+// and, when images are asked for, the request's last image back. The interactions route (video) answers a finished
+// interaction whose clip is the request's input images and prompt joined; GET interactions/{id} reads it back.
+// Requests are kept for the tests to read.
 using System.Collections.Concurrent;
 using System.Text;
 using System.Text.Json;
@@ -16,6 +18,22 @@ public sealed class GeminiServer : IDisposable
     {
         string path = Uri.UnescapeDataString(context.Request.Url.AbsolutePath);
         int at = path.IndexOf("/models/", StringComparison.Ordinal);
+        int interaction = path.IndexOf("/interactions", StringComparison.Ordinal);
+        if (interaction >= 0 && !string.IsNullOrEmpty(context.Request.Headers["x-goog-api-key"]))
+        {
+            string id = path[(interaction + "/interactions".Length)..].Trim('/');
+            if (context.Request.HttpMethod == "POST")
+            {
+                string body = Encoding.UTF8.GetString(await LocalServer.Body(context));
+                Requests.Enqueue(("interactions", body));
+                var stored = Interaction(JsonNode.Parse(body));
+                Interactions[stored["id"].GetValue<string>()] = stored.ToJsonString();
+                await Json(context, 200, stored);
+            }
+            else if (Interactions.TryGetValue(id, out var found)) await Json(context, 200, JsonNode.Parse(found));
+            else await Json(context, 404, new JsonObject { ["error"] = new JsonObject { ["message"] = "No interaction " + id } });
+            return;
+        }
         if (at < 0 || string.IsNullOrEmpty(context.Request.Headers["x-goog-api-key"]))
         {
             await Json(context, 404, new JsonObject { ["error"] = new JsonObject { ["message"] = "Not found: " + path } });
@@ -34,6 +52,25 @@ public sealed class GeminiServer : IDisposable
 
     public string BaseUrl => server.BaseUrl;
     public ConcurrentQueue<(string Path, string Body)> Requests { get; } = new();
+    readonly ConcurrentDictionary<string, string> Interactions = new();
+
+    // A finished interaction: the clip's bytes are the input images followed by the prompt text, in request order.
+    static JsonObject Interaction(JsonNode request)
+    {
+        var clip = new MemoryStream();
+        JsonNode input = request["input"];
+        foreach (JsonNode part in input is JsonArray parts ? parts : new JsonArray(new JsonObject { ["type"] = "text", ["text"] = input.GetValue<string>() }))
+        {
+            byte[] bytes = part["type"].GetValue<string>() == "image" ? Convert.FromBase64String(part["data"].GetValue<string>()) : Encoding.UTF8.GetBytes(part["text"].GetValue<string>());
+            clip.Write(bytes);
+        }
+        return new JsonObject
+        {
+            ["id"] = Guid.NewGuid().ToString("N"),
+            ["status"] = "completed",
+            ["outputs"] = new JsonArray(new JsonObject { ["type"] = "model_output", ["content"] = new JsonArray(new JsonObject { ["type"] = "video", ["mime_type"] = "video/mp4", ["data"] = Convert.ToBase64String(clip.ToArray()) }) })
+        };
+    }
 
     static JsonObject Answer(JsonNode request)
     {
