@@ -406,7 +406,7 @@ internal sealed class VideoStudioWindow : System.Windows.Window
         SaveFileDialog dialog = new()
         {
             Title = CyteVanRes.WebVideoBlkMenuSaveV,
-            FileName = name + CyteVanRes.WebVideoDashV + meta.Format.Replace(':', 'x') + CyteVanRes.WebVideoDotV + extension,
+            FileName = name + CyteVanRes.WebVideoDashV + meta.Format.Replace(':', 'x') + extension,
             AddExtension = true,
             Filter = extension == CyteVanRes.WebVideoGifV ? CyteVanRes.WebVideoBlkAnimatedGifV
                 : CyteVanRes.WebVideoBlkVideoV,
