@@ -72,6 +72,16 @@ public sealed class GeminiTests : IDisposable
         await Assert.ThrowsAsync<ArgumentException>(() => VideoClient.GenerateAsync("key-1", [photo], "Orbit", "4:5", "720p", null, CancellationToken.None));
     }
 
+    // Post editor: a board request asks for the schema's designs and the reply is read back as JSON.
+    [Fact]
+    public async Task PostBoard_AsksForDesignsAndReadsTheReply()
+    {
+        var reply = await PostAi.AskAsync("key-1", new PostAiRequest("board", "Lançamento", "", "", "Casa", "Sala", 3, []), CancellationToken.None);
+        Assert.Equal("single", reply.GetProperty("format").GetString());
+        Assert.Contains("Lançamento", reply.GetProperty("caption").GetString());
+        Assert.Contains("swipe post of 3 slides", Gemini.LastBody(GeminiAccess.TextModel));
+    }
+
     [Fact]
     public void SessionStore_CreateImportAndReadLatest_GuardTheirFiles()
     {

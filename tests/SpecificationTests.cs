@@ -31,3 +31,26 @@ public class SpecificationTests
         Assert.StartsWith("ECTE", exterior[2]);
     }
 }
+
+public sealed class PresetTests : IDisposable
+{
+    readonly string root = Path.Combine(Path.GetTempPath(), "cytevan-presets-" + Guid.NewGuid().ToString("N"));
+
+    public void Dispose() { if (Directory.Exists(root)) Directory.Delete(root, true); }
+
+    // Presets: saved in full and loaded back; a corrupt file reads as none; note lines sort into the parts a preset covers.
+    [Fact]
+    public void Presets_SaveLoadAndSortNoteLinesIntoParts()
+    {
+        SettingsPresetStore.Save(root, [new SettingsPreset { Name = "Noite", Included = [SettingsKeys.Lights], Lines = ["Externo | Sky: Noite"] }]);
+        var preset = Assert.Single(SettingsPresetStore.Load(root));
+        Assert.Equal(("Noite", true), (preset.Name, preset.Has(SettingsKeys.Lights)));
+        Assert.Equal(SettingsKeys.Lights, SettingsPresetStore.LineCategory(preset.Lines[0]));
+        Assert.Equal(SettingsKeys.Specs, SettingsPresetStore.LineCategory("Interno | Piso: Liso"));
+        Assert.Equal(SettingsKeys.Atmosphere, SettingsPresetStore.LineCategory("Externo | Horizon: Fachada"));
+        Assert.Null(SettingsPresetStore.LineCategory("Piso: Liso"));
+
+        File.WriteAllText(Directory.GetFiles(root, "settings-presets.json", SearchOption.AllDirectories)[0], "{");
+        Assert.Empty(SettingsPresetStore.Load(root));
+    }
+}
