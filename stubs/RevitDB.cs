@@ -121,6 +121,36 @@ namespace Autodesk.Revit.DB
         public Architecture.Room GetRoomAtPoint(XYZ point) => null;
         public void Paint(ElementId elementId, Face face, ElementId materialId) => painted[(elementId, face)] = materialId;
         public ElementId GetPaintedMaterial(ElementId elementId, Face face) => painted.TryGetValue((elementId, face), out var id) ? id : ElementId.InvalidElementId;
+        internal ICollection<ElementId> PaintedMaterials(ElementId elementId) => painted.Where(p => p.Key.Item1 == elementId).Select(p => p.Value).Distinct().ToList();
+        // Set by a test to draw a view as PNG bytes; with none set nothing can be drawn.
+        public Func<View, byte[]> Renderer { get; set; }
+        // Writes one PNG per exported view, named after the given path and the view.
+        public void ExportImage(ImageExportOptions options)
+        {
+            var views = options.ExportRange == ExportRange.VisibleRegionOfCurrentView ? new List<View> { ActiveView } : options.GetViewsAndSheets().Select(id => (View)GetElement(id)).ToList();
+            foreach (var view in views)
+                System.IO.File.WriteAllBytes($"{options.FilePath} - {view.Id}.png", Renderer?.Invoke(view) ?? throw new NotSupportedException("Nothing draws here."));
+        }
+    }
+
+    public enum ExportRange { VisibleRegionOfCurrentView, SetOfViews }
+    public enum ZoomFitType { FitToPage, Zoom }
+    public enum FitDirectionType { Horizontal, Vertical }
+    public enum ImageResolution { DPI_72, DPI_150, DPI_300, DPI_600 }
+    public enum ImageFileType { BMP, JPEGLossless, PNG, TIFF }
+    public class ImageExportOptions
+    {
+        List<ElementId> views = new();
+        public ExportRange ExportRange { get; set; }
+        public string FilePath { get; set; } = "";
+        public ZoomFitType ZoomType { get; set; }
+        public FitDirectionType FitDirection { get; set; }
+        public int PixelSize { get; set; }
+        public ImageResolution ImageResolution { get; set; }
+        public ImageFileType HLRandWFViewsFileType { get; set; }
+        public ImageFileType ShadowViewsFileType { get; set; }
+        public void SetViewsAndSheets(IList<ElementId> viewIds) => views = viewIds.ToList();
+        public IList<ElementId> GetViewsAndSheets() => views.ToList();
     }
 
     public class Settings { public Categories Categories { get; } = new(); }
@@ -154,6 +184,8 @@ namespace Autodesk.Revit.DB
         public Parameter get_Parameter(BuiltInParameter parameter) => parameters.GetValueOrDefault(parameter);
         public void SetParameter(BuiltInParameter parameter, object value) => parameters[parameter] = new Parameter(value);
         public GeometryObject GetGeometryObjectFromReference(Reference reference) => reference.ElementId == Id ? reference.Geometry : null;
+        // Layer materials aren't modelled: only paint materials are returned.
+        public ICollection<ElementId> GetMaterialIds(bool returnPaintMaterials) => returnPaintMaterials && Document is not null ? Document.PaintedMaterials(Id) : new List<ElementId>();
     }
 
     public class Location { }
