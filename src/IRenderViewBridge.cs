@@ -11,7 +11,7 @@ public interface IRenderViewBridge : IDisposable
     Task<string> ReadFinishesAsync(string root, string key, string view, CancellationToken token = default);
     /// <summary>The bound view as a PNG, exported as it is.</summary>
     Task<byte[]> CaptureViewAsync();
-    /// <summary>The project's 3D views with the room each one looks into; null when the project is no longer the one open.</summary>
+    /// <summary>The project's 3D views with the room each one looks into; null when they could not be read.</summary>
     Task<List<RevitRoomDetector.ViewRoom>?> ListRoomsAsync(string key);
     Task<RenderedCaptures> CaptureRendersAsync(string root, string key, List<RenderedCaptureRequest> requests, bool retryBlank);
 }
