@@ -15,6 +15,8 @@ namespace CyteVan;
 internal sealed class ProjectRooms
 {
     public string Mode { get; set; }
+    /// <summary>The mode saved when the project keeps one space for all its views.</summary>
+    internal const string Single = "single";
     /// <summary>
     /// Compares with the multi-room mode value from RevitRoomDetector using ordinary string
     /// equality.
