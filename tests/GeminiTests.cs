@@ -16,6 +16,9 @@ static class Gemini
         return server;
     }
 
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Point() => _ = Server;
+
     internal static string LastBody(string model) => Server.Requests.Last(r => r.Path == model + ":generateContent").Body;
 }
 
@@ -56,6 +59,27 @@ public sealed class GeminiTests : IDisposable
         // A reply naming a photo the user never gave is refused.
         await Assert.ThrowsAsync<InvalidOperationException>(() =>
             GeminiAdjustmentChat.Ask("key-1", Png, "", "Again", "{}", [], CancellationToken.None));
+    }
+
+    // Video: the photos and the prompt go to the interactions route, and the finished clip comes back with its interaction id.
+    [Fact]
+    public async Task Video_RequestSendsPhotosAndPrompt_AndReturnsTheClip()
+    {
+        byte[] photo = [0xFF, 0xD8, 0xFF, 0xE0, 1, 2, 3];
+        var result = await VideoClient.GenerateAsync("key-1", [photo], "Orbit", "16:9", "720p", null, CancellationToken.None);
+        Assert.Equal([.. photo, .. "Orbit"u8.ToArray()], result.Video);
+        Assert.Matches("^[0-9a-f]{32}$", result.InteractionId);
+        await Assert.ThrowsAsync<ArgumentException>(() => VideoClient.GenerateAsync("key-1", [photo], "Orbit", "4:5", "720p", null, CancellationToken.None));
+    }
+
+    // Post editor: a board request asks for the schema's designs and the reply is read back as JSON.
+    [Fact]
+    public async Task PostBoard_AsksForDesignsAndReadsTheReply()
+    {
+        var reply = await PostAi.AskAsync("key-1", new PostAiRequest("board", "Lançamento", "", "", "Casa", "Sala", 3, []), CancellationToken.None);
+        Assert.Equal("single", reply.GetProperty("format").GetString());
+        Assert.Contains("Lançamento", reply.GetProperty("caption").GetString());
+        Assert.Contains("swipe post of 3 slides", Gemini.LastBody(GeminiAccess.TextModel));
     }
 
     [Fact]
