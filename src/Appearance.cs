@@ -41,6 +41,7 @@ internal sealed class Appearance
         ("pBtn", "button"),
         ("pBorderL", "border"),
         ("pAccent", "accent"),
+        ("pAccentText", "accent-text"),
         ("WindowBg", "background"),
         ("Text", "text"),
     };

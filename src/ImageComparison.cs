@@ -279,7 +279,7 @@ public partial class ImageComparison : System.Windows.Controls.UserControl
         // Example: a 1920×1080 bitmap gives about 1.778; a non-bitmap source or a zero pixel
         // height gives 1.5.
         double aspect = sized is { PixelHeight: > 0 } ? (double)sized.PixelWidth / sized.PixelHeight : 1.5;
-        var (fitWidth, height) = RenderFormats.PreviewCanvas(Host.ActualWidth, Host.ActualHeight, aspect);
+        var (fitWidth, height) = RenderFormats.PreviewCanvas(Host.ActualWidth, Host.ActualHeight, aspect, null);
         Stage.Width = fitWidth;
         Stage.Height = height;
 

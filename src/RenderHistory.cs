@@ -33,6 +33,12 @@ public sealed record RenderFormat(
     public string Description => AspectRatio is null
         ? "Forma atual do viewport"
         : Width + "x" + Height + " · " + AspectRatio;
+
+    /// <summary>
+    /// The file type the preview's save button asks for, as the save menu's tags name it; every
+    /// format is saved as PNG.
+    /// </summary>
+    public string Extension => "png";
 }
 
 public static partial class RenderFormats
