@@ -14,6 +14,24 @@ namespace CyteVan;
 
 public static class MaterialReferenceStore
 {
+    /// <summary>The scopes a reference is stored under, as the reference panel's scenes name them.</summary>
+    public const string Architecture = ModeCatalog.Architecture;
+    public const string Interiors = ModeCatalog.Interior;
+
+    /// <summary>The category filter entry that stands for every category.</summary>
+    public const string All = "all";
+
+    /// <summary>Category ids the reference panel gives shortcut chips.</summary>
+    public const string Context = "context";
+    public const string Materials = "materials";
+    public const string Landscape = "landscape";
+    public const string Elements = "elements";
+    public const string Wood = "wood";
+    public const string OtherCategory = "other";
+    public const string Colors = "colors";
+    public const string Lighting = "lighting";
+    public const string Furniture = "furniture";
+
     /// <summary>
     /// Fixed category tables for each scope. Validate accepts a CategoryId only if it occurs in the
     /// table for the item's own Scope, so the same id can be valid in one scope and rejected in the

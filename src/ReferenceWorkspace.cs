@@ -461,6 +461,8 @@ public partial class ReferenceWorkspace : UserControl
         };
     }
 
+    private static readonly string[] ImageExtensions = [".jpg", ".jpeg", ".png"];
+
     /// <summary>
     /// Picks the first dropped path that exists and whose extension, lowercased, is in
     /// ImageExtensions. A drop with no file list gives null.
@@ -750,9 +752,9 @@ public partial class ReferenceWorkspace : UserControl
             byte[] bytes = File.ReadAllBytes(fileName);
             BitmapImage preview = MaterialReferenceImages.Preview(bytes, 480);
             var saved = MaterialReferenceStore.AddImage(root, projectKey, bytes);
-            imageFile = saved.Name; imageHash = saved.Sha256;
+            imageFile = saved.FileName; imageHash = saved.Hash;
             MaterialPreview.Source = preview;
-            thumbnails[saved.Name] = preview;
+            thumbnails[saved.FileName] = preview;
             selectedPaint = null; SelectedPaintInfo.Text = BuiltInPaints.UploadedInfo;
             dirty = true;
             ReferenceStatus.Text = BuiltInPaints.ImageAttached;
@@ -928,7 +930,7 @@ public partial class ReferenceWorkspace : UserControl
         }
         token.ThrowIfCancellationRequested();
         // The finished list is validated once more as a payload before it is returned.
-        MaterialReferencePayload.Validate(prepared);
+        MaterialReferencePayload.Validate(prepared, 0);
         return (prepared, warnings);
     }
     /// <summary>
