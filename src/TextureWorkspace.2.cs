@@ -72,8 +72,8 @@ namespace CyteVan
             // Fails before any image is downloaded when the page carries no size.
             if (!match.Success) throw new IOException("A página da peça não trouxe referências.");
             double scale = item.Manufacturer == "" ? 10d : 1d;
-            double width = ParseMetric(match.Groups[1]) * scale;
-            double height = ParseMetric(match.Groups[2]) * scale;
+            double width = ParseNumber(match.Groups[1]) * scale;
+            double height = ParseNumber(match.Groups[2]) * scale;
             // The gap must fit inside the shorter side: a 60x120 piece accepts gaps from 0 to 59.
             // Rejecting a zero size also keeps the ratio division below finite.
             if (width <= 0 || height <= 0 || gap < 0 || gap >= Math.Min(width, height))

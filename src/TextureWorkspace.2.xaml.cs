@@ -121,11 +121,11 @@ public partial class TextureWorkspace : UserControl
     private ListBox PersonalGallery;
     private TextBlock Message;
     private Border PhonePanel;
-    private TextBlock PhoneTitle;
-    private WorkspaceTools PhoneGlobalTools;
+    internal TextBlock PhoneTitle;
+    internal WorkspaceTools PhoneGlobalTools;
     private Grid TextureBodyArea;
     private StackPanel Controls;
-    private TabControl ModeTabs;
+    internal TabControl ModeTabs;
     private StackPanel RecentTools;
     private TextBox LibraryQuery;
     private TextBlock RecentHint;
@@ -167,7 +167,7 @@ public partial class TextureWorkspace : UserControl
     private UniformGrid AngleChips;
     private ComboBox Angle;
     private Button SaveToLibrary;
-    private UniformGrid TextureActions;
+    internal UniformGrid TextureActions;
     private Button DownloadProduct;
     private Button SaveTile;
     private Button ApplyTile;

@@ -291,7 +291,7 @@ namespace CyteVan
             string content;
             try
             {
-              content = await TextureWorkspace.CatalogCache.GetPageAsync(TextureWorkspace.CatalogHttp, product.Page, token);
+              content = await CatalogCache.GetPageAsync(TextureWorkspace.CatalogHttp, product.Page, token);
               await System.Threading.Tasks.Task.Delay(300, token);
             }
             finally
