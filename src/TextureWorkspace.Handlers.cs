@@ -17,7 +17,11 @@ public partial class TextureWorkspace
     /// <summary>Tab 0 shows the manufacturers, tab 1 the product search, tab 2 the personal gallery.</summary>
     void ModeChanged(object sender, SelectionChangedEventArgs e)
     {
-        if (e.Source != ModeTabs || RecentTools is null) return;
+        if (e.Source == ModeTabs) ShowMode();
+    }
+
+    void ShowMode()
+    {
         int tab = ModeTabs.SelectedIndex;
         RecentTools.Visibility = tab == 2 ? Visibility.Visible : Visibility.Collapsed;
         ManufacturerTools.Visibility = tab == 0 ? Visibility.Visible : Visibility.Collapsed;

@@ -36,7 +36,7 @@ public partial class TextureWorkspace
         CategoryFilter.ItemsSource = CategoryOrder;
         CategoryFilter.SelectedIndex = 0;
         ModeTabs.SelectedIndex = 0;
-        UpdateTextureActions();
+        ShowMode();
     }
 
     /// <summary>Sets the session root (also home of the personal library) and the API key source.</summary>
