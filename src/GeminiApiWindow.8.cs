@@ -120,10 +120,10 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
     {
         // A project change resets expansion so rooms from the previous project do not stay open.
         if (roomsProject != projectKey) { roomsProject = projectKey; expandedRooms.Clear(); roomAutoExpanded = null; }
-        var known = new HashSet<string>(sequenceRows.Select(row => row.Entry.Id), StringComparer.Ordinal);
+        var known = new HashSet<string>(sequenceRows.Select(row => row.entry.Id), StringComparer.Ordinal);
         // Roots come from the rows; the active root is added even without a row, but the known
         // filter below drops it unless it is an entry id.
-        var current = sequenceRows.Where(row => row.Root != null).Select(row => row.Root).Distinct().ToList();
+        var current = sequenceRows.Where(row => row.parent != null).Select(row => row.parent).Distinct().ToList();
         if (active != null && !current.Contains(active)) current.Add(active);
         var assigned = new HashSet<string>(rooms.Rooms.SelectMany(room => room.Roots), StringComparer.Ordinal);
         var groups = rooms.Rooms.Select(room => (room.Name, current: room.Roots.Where(known.Contains).ToList())).ToList();
@@ -141,7 +141,7 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
         foreach (var group in groups)
         {
             // Drafts are rows that share a root but are not the root, and whose view still exists.
-            var drafts = group.current.ToDictionary(id => id, id => sequenceRows.Where(row => row.Root == id && row.Entry.Id != id && ViewExists(row.Entry.ViewName)).ToList());
+            var drafts = group.current.ToDictionary(id => id, id => sequenceRows.Where(row => row.parent == id && row.entry.Id != id && ViewExists(row.entry.ViewName)).ToList());
             var expanded = expandedRooms.Contains(group.Name);
             // The header count adds roots and drafts: two roots with one and two drafts show 5.
             PhotoSequence.Children.Add(RoomHeader(group.Name, group.current.Count + drafts.Values.Sum(list => list.Count), expanded));
@@ -151,8 +151,8 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
                 // finds a row because each id passed the known filter.
                 foreach (var id in group.current)
                 {
-                    visiblePhotoViews.Add(sequenceRows.First(row => row.Entry.Id == id).Entry.ViewName);
-                    foreach (var draft in drafts[id]) visiblePhotoViews.Add(draft.Entry.ViewName);
+                    visiblePhotoViews.Add(sequenceRows.First(row => row.entry.Id == id).entry.ViewName);
+                    foreach (var draft in drafts[id]) visiblePhotoViews.Add(draft.entry.ViewName);
                 }
                 continue;
             }
@@ -163,7 +163,7 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
             }
             foreach (string id in group.current)
             {
-                Card(sequenceRows.First(row => row.Entry.Id == id).Entry, "Latest " + group.Name);
+                Card(sequenceRows.First(row => row.entry.Id == id).entry, "Latest " + group.Name);
                 // Card always appends its button last, so the last child is the card just built
                 // and the move item goes to the top of its menu.
                 if (PhotoSequence.Children[PhotoSequence.Children.Count - 1] is Button card && card.ContextMenu != null)
@@ -176,7 +176,7 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
                 // The root counts as 1, so drafts are labelled from 2: the first draft reads "2 -
                 // " plus its view name.
                 int number = 1;
-                foreach (var draft in drafts[id]) Card(draft.Entry, (++number) + " - " + draft.Entry.ViewName);
+                foreach (var draft in drafts[id]) Card(draft.entry, (++number) + " - " + draft.entry.ViewName);
             }
             // The add-angle button targets the last root listed in the room.
             string last = group.current[group.current.Count - 1];
@@ -225,7 +225,7 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
                 // The linked scene must match both the source hash and the view, and it is dropped
                 // when its approved angle does not belong to this entry's current root.
                 var scene = LinkedStore.List().FirstOrDefault(item => item.Hash == original.SourceSha256 && item.View == entry.ViewName);
-                string currentRoot = sequenceRows.FirstOrDefault(row => row.Entry.Id == entry.Id).Root;
+                string currentRoot = sequenceRows.FirstOrDefault(row => row.entry.Id == entry.Id).parent;
                 if (scene != null && ReadApprovedAngle(ApprovedAnglePath(scene))?.SessionId != currentRoot) scene = null;
                 UnlinkView(scene, entry, currentRoot);
             }
