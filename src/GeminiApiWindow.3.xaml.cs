@@ -160,7 +160,7 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
         {
             // The display image is the clean render with the stored logos overlaid; the clean
             // bytes are kept separately.
-            var stored = LogoSnapshot.LoadFolder(Path.Combine(folder, SavePolicy.LogoDirectoryName));
+            var stored = LogoSnapshot.LoadFolder(Path.Combine(folder, LogoSnapshot.DefaultFolderName));
             return new(bytes, LogoOverlay.Apply(bytes, stored), stored, session.Prompt, session.Id,
                 "");
         }
@@ -217,7 +217,7 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
             Specs = selectedSpecs.ToArray(),
             Lines = lines.Where(l => IsSpecLine(l) &&
                 SettingsPresetStore.LineCategory(l) is { } c && included.Contains(c)).ToList(),
-            Text = included.Contains(Localization.StabilityPropertyKey) ? string.Join(Environment.NewLine,
+            Text = included.Contains(SettingsKeys.Note) ? string.Join(Environment.NewLine,
                 lines.Where(l => !IsSpecLine(l))).Trim() : null
         };
     }
@@ -310,16 +310,16 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
     {
         var differences = new List<string>();
         var scene = SelectedScene;
-        if (preset.Has(Localization.ModelPropertyKey))
+        if (preset.Has(SettingsKeys.Controls))
         {
             if (preset.Model is not null && preset.Model != SelectedModel)
                 differences.Add("Model: " + ModelLabel(SelectedModel) + " → " + ModelLabel(preset.Model));
             if (preset.Resolution is not null && preset.Resolution != SelectedSize)
                 differences.Add("Resolution: " + SelectedSize + " → " + preset.Resolution);
         }
-        if (preset.Has(Localization.SlProcessKey) && preset.Scene is not null && preset.Scene != scene.Scene)
+        if (preset.Has(SettingsKeys.Diffusions) && preset.Scene is not null && preset.Scene != scene.Scene)
             differences.Add("Time of day: " + ChoiceLabel(RenderSceneOptions.Scenes, scene.Scene) + " → " + ChoiceLabel(RenderSceneOptions.Scenes, preset.Scene));
-        if (preset.Has(Localization.AtmosPropertyKey))
+        if (preset.Has(SettingsKeys.Atmosphere))
         {
             if (preset.Atmosphere is not null && preset.Atmosphere != scene.Atmosphere)
                 differences.Add("Atmosphere: " + ChoiceLabel(RenderSceneOptions.Atmospheres, scene.Atmosphere) + " → " + ChoiceLabel(RenderSceneOptions.Atmospheres, preset.Atmosphere));
@@ -332,8 +332,8 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
         // {A,B}, stored lines {B,C} and one differing slot give 1+1+1 = "+3 lines". Slots are
         // compared only up to the shorter array.
         foreach (var (id, label, _) in SettingsPreset.Parts.Where(p =>
-            p.Item1 == Localization.AtmosPropertyKey || p.Item1 == Localization.MaterialsPropertyKey ||
-            p.Item1 == Localization.LightPropertyKey || p.Item1 == Localization.DraftPropertyKey))
+            p.Item1 == SettingsKeys.Atmosphere || p.Item1 == SettingsKeys.Specs ||
+            p.Item1 == SettingsKeys.Lights || p.Item1 == SettingsKeys.Palette))
         {
             if (!preset.Has(id)) continue;
             var current = new HashSet<string>(currentLines.Where(l => SettingsPresetStore.LineCategory(l) == id));
@@ -345,7 +345,7 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
         }
         // Uses the same trimmed join as CapturePreset, so a preset captured from unchanged text
         // shows no difference. A null Text compares as empty.
-        if (preset.Has(Localization.StabilityPropertyKey) &&
+        if (preset.Has(SettingsKeys.Note) &&
             (preset.Text ?? "") != string.Join(Environment.NewLine,
                 SceneSpecificationNotes.Lines(Directions.Text).Where(l => !IsSpecLine(l))).Trim())
             differences.Add("Custom stability specification");
@@ -384,7 +384,7 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
         try
         {
             // All settings update first; one scene refresh below handles scene changes.
-            if (preset.Has(Localization.ModelPropertyKey))
+            if (preset.Has(SettingsKeys.Controls))
             {
                 var model = Model.Items.Cast<ComboBoxItem>().FirstOrDefault(x => (string?)x.Tag == preset.Model);
                 // A model or size not present in the combo boxes leaves the current selection
@@ -397,20 +397,20 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
             // Each scene field falls back to the current value when the preset excludes it or
             // leaves it null.
             var options = new RenderSceneOptions(
-                preset.Has(Localization.SlProcessKey) && preset.Scene is not null ? preset.Scene : current.Scene,
-                preset.Has(Localization.AtmosPropertyKey) && preset.Atmosphere is not null ? preset.Atmosphere : current.Atmosphere,
-                preset.Has(Localization.AtmosPropertyKey) && preset.Lights is not null ? preset.Lights : current.Lights);
+                preset.Has(SettingsKeys.Diffusions) && preset.Scene is not null ? preset.Scene : current.Scene,
+                preset.Has(SettingsKeys.Atmosphere) && preset.Atmosphere is not null ? preset.Atmosphere : current.Atmosphere,
+                preset.Has(SettingsKeys.Atmosphere) && preset.Lights is not null ? preset.Lights : current.Lights);
             RestoreSceneOptions(options);
             // Directions are rebuilt as free text first, then the spec lines of categories the
             // preset excludes, then the preset's own lines for the included categories.
             var lines = SceneSpecificationNotes.Lines(Directions.Text).ToList();
-            var categories = new[] { Localization.AtmosPropertyKey, Localization.MaterialsPropertyKey, Localization.LightPropertyKey, Localization.DraftPropertyKey }
+            var categories = new[] { SettingsKeys.Atmosphere, SettingsKeys.Specs, SettingsKeys.Lights, SettingsKeys.Palette }
                 .Where(preset.Has).ToArray();
             var kept = lines.Where(l => !IsSpecLine(l)).ToList();
             var rest = lines.Where(l => IsSpecLine(l) && !categories.Contains(SettingsPresetStore.LineCategory(l))).ToList();
             rest.AddRange(preset.Lines.Where(l => categories.Contains(SettingsPresetStore.LineCategory(l))));
             // When stability is included, the preset's text replaces the free text entirely.
-            if (preset.Has(Localization.StabilityPropertyKey)) kept = SceneSpecificationNotes.Lines(preset.Text ?? "").ToList();
+            if (preset.Has(SettingsKeys.Note)) kept = SceneSpecificationNotes.Lines(preset.Text ?? "").ToList();
             Directions.Text = string.Join(Environment.NewLine, kept.Concat(rest)).Trim('\r', '\n');
             var specs = selectedSpecs.ToArray();
             // A spec slot is replaced only when its category is included and the stored value is

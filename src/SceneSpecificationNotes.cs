@@ -14,6 +14,10 @@ namespace CyteVan;
 /// </summary>
 internal static class SceneSpecificationNotes
 {
+    /// <summary>Start of an interior specification line, as Key writes it.</summary>
+    internal const string Prefix = "Interno | ";
+    /// <summary>Start of an exterior specification line, as Key writes it.</summary>
+    internal const string LegacyPrefix = "Externo | ";
     internal const string CustomSurroundings = "Entorno personalizado";
     internal const string Car = "Carro na garagem";
     internal const string Model = "Modelo do carro";

@@ -38,6 +38,9 @@ internal sealed class SettingsPreset
     /// </summary>
     internal bool Has(string part) => Included.Contains(part);
 
+    /// <summary>The labels of the parts the preset covers, in the order of Parts.</summary>
+    internal string Summary => string.Join(", ", Parts.Where(p => Has(p.Key)).Select(p => p.Label));
+
     /// <summary>Window parts a preset can cover: key, label and description.</summary>
     internal static readonly (string Key, string Label, string Description)[] Parts =
     [
