@@ -259,6 +259,31 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
     }
 
     /// <summary>
+    /// Saves the scene, the specifications and the free text as the default preset, the one
+    /// ApplyDefaultPresetIfPending applies to a project without saved specifications.
+    /// </summary>
+    void OnSetDefaultPreset(object sender, RoutedEventArgs e)
+    {
+        if (closed || cancellation is not null || capturePending) return;
+        if (!FinishDrawer(false)) return;
+        try
+        {
+            var stored = SettingsPresetStore.Load(root);
+            var preset = CapturePreset("Default", [SettingsKeys.Diffusions, SettingsKeys.Specs, SettingsKeys.Note], false, true);
+            foreach (var s in stored) s.IsDefault = false;
+            stored.Add(preset);
+            SettingsPresetStore.Save(root, stored);
+            appliedPresetId = preset.Id;
+            RefreshPresetLabel();
+            Status.Text = "Preset " + preset.Name + " saved, default";
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            Status.Text = "Preset was not saved: " + ex.Message;
+        }
+    }
+
+    /// <summary>
     /// Builds a new context menu on each click, with disabled headers that act as group titles.
     /// </summary>
     void OnPresetMenu(object sender, RoutedEventArgs e)
