@@ -294,7 +294,7 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
             if (rooms.Multi)
             {
                 activationParent = parent;
-                AddRoomPhotoSequences(rooms, parent);
+                BuildRooms(rooms, parent);
                 return;
             }
             if (parent == null) return;
@@ -304,7 +304,7 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
             // then skipped, but numbering still starts at 2.
             var directResult = sequenceRows.FirstOrDefault(row => row.entry.Id == parent).entry;
             var columns = 1;
-            if (directResult != null) AddSequenceStep(directResult, "Original");
+            if (directResult != null) Card(directResult, "Original");
             // Example: parent P with children A and B gives "Original", "2 · A-view", "3 ·
             // B-view". Children whose Revit view is gone are dropped, and so is a row naming
             // itself as parent.
@@ -312,7 +312,7 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
                          row.parent == parent && row.entry.Id != parent && ViewExists(row.entry.ViewName)))
             {
                 var child = childRow.entry;
-                AddSequenceStep(child, (++columns) + " · " + childRow.entry.ViewName);
+                Card(child, (++columns) + " · " + childRow.entry.ViewName);
             }
 
             var newButton = RoomButton("+", true);
