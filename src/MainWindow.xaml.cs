@@ -51,7 +51,7 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
                 // The linked path cannot work without the saved render, so a missing photo aborts
                 // with a message rather than opening the angle empty.
                 var photo = ReadSessionPhoto(session) ?? throw new IOException("A imagem renderizada deste ângulo não foi gravada.");
-                ActivateLinkedScene(linked, LinkedStore.Read(linked), preserveResult: true, savedPhoto: photo);
+                ActivateLinkedScene(linked, LinkedStore.Read(linked), savedPreview: true, chosenPhoto: photo);
                 Comparison.ViewMode = ImageViewMode.Photo;
                 Status.Text = linked.Label + " aberto do histórico. " + photo.Warning;
             }
@@ -67,7 +67,7 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
     private async void OnRecentImage(object sender, RoutedEventArgs e)
     {
         // The drawer is dismissed only after the session opens successfully.
-        if (sender is Button { Tag: string id } && await OpenHistorySessionSmoothAsync(id, preferLinkedAngle: true)) DismissDrawer(animated: false);
+        if (sender is Button { Tag: string id } && await OpenHistorySessionSmoothAsync(id, preferLinkedAngle: true)) DismissDrawer(animate: false);
     }
 
     private void OnRecentCompare(object sender, RoutedEventArgs e)
@@ -75,7 +75,7 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
         // If the session has no after image, the handler stops here, leaving the drawer open and
         // the view mode unchanged.
         if (sender is not Button { Tag: string id } || !OpenHistorySession(id, preferLinkedAngle: true) || Comparison.AfterSource is null) return;
-        DismissDrawer(animated: false);
+        DismissDrawer(animate: false);
         Comparison.ViewMode = ImageViewMode.Compare;
     }
 
