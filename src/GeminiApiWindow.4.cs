@@ -41,7 +41,7 @@ namespace CyteVan
             // A resource reference rather than a fixed brush, so the border follows theme changes.
             if (open) button.SetResourceReference(Control.BorderBrushProperty, AppStyleKeys.PrimaryBrush);
             // Only the user's own rooms can be renamed or removed.
-            if (name != HostApp.NameOfUnrecognized)
+            if (name != ProjectRenderWorkflow.UnsortedRoom)
             {
                 var rename = new System.Windows.Controls.MenuItem { Header = AppText.Get(AppTextKey.Actions_Rename_Button) };
                 rename.Click += (_, _) => RenameRoom(name);

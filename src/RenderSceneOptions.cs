@@ -22,6 +22,10 @@ public sealed record RenderSceneOptions(
     string Atmosphere = "reference",
     string Lights = "reference")
 {
+    /// <summary>Ids of the exterior and interior scenes in Scenes.</summary>
+    internal const string OutdoorScene = "exterior";
+    internal const string IndoorScene = "interior";
+
     /// <summary>
     /// Lookups take the first entry whose Id matches, so an Id repeated in a catalog would hide its
     /// later entries.
