@@ -643,7 +643,7 @@ namespace CyteVan
                 return;
             // The base output price for the selected model and size is formatted with invariant
             // culture, so the decimal separator does not follow the user's locale.
-            double amount = GeminiImageClient.BaseOutputUsd(SelectedModel, SelectedSize);
+            decimal amount = GeminiImageClient.BaseOutputUsd(SelectedModel, SelectedSize);
             Cost.Text = akx.bhk.abE() + amount.ToString(akx.bhk.abe(), CultureInfo.InvariantCulture)
                 + akx.bhk.abF();
         }
