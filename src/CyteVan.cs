@@ -232,7 +232,16 @@ namespace CyteVan
     public sealed record GeminiSession(string Id, string Prompt, string ProjectName,
         string ViewName, string SourceSha256, string CreatedUtc, string? ResultFile = null,
         string? ResultSha256 = null, string? ProjectKey = null, string? FormatId = null,
-        RenderSceneOptions? SceneOptions = null, string[]? MaterialReferenceIds = null);
+        RenderSceneOptions? SceneOptions = null, string[]? MaterialReferenceIds = null)
+    {
+        /// <summary>
+        /// True when the reference's image is this session's result, whose hex SHA-256 is
+        /// resultHash; a missing reference or hash never matches.
+        /// </summary>
+        internal bool Matches(GeminiProjectReference? reference, string? resultHash) =>
+            reference != null && resultHash != null &&
+            string.Equals(RuntimeCompatibility.Hex(RuntimeCompatibility.Sha256(reference.Image)), resultHash, StringComparison.OrdinalIgnoreCase);
+    }
 
     public static class GeminiSessionStore
     {

@@ -235,8 +235,8 @@ public partial class GeminiApiWindow
             {
                 GeminiSession session = RenderHistoryStore.ReadSession(root, id);
                 string folder = GeminiSessionStore.Folder(root, session.Id);
-                await PrewarmFilesAsync(Path.Combine(folder, GeminiSessionStore.SourceFile),
-                    GeminiSessionStore.ResultPath(root, session), Path.Combine(folder, GeminiSessionStore.OutputFile));
+                await PrewarmFilesAsync(Path.Combine(folder, Constants.SourceName),
+                    GeminiSessionStore.ResultPath(root, session), Path.Combine(folder, GeminiSessionStore.FidelityVariantFile));
             });
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or NotSupportedException
@@ -588,7 +588,7 @@ public partial class GeminiApiWindow
             if ((session.ProjectKey ?? GeminiProjectStore.KeyFromModel(RenderTerms.ResultFile, session.ProjectName, RenderTerms.FinishesFile)) != projectKey)
                 throw new IOException(RenderTerms.ImageFromAnotherProject);
             string linkedFolder = GeminiSessionStore.Folder(root, id);
-            byte[] linkedSource = File.ReadAllBytes(Path.Combine(linkedFolder, GeminiSessionStore.SourceFile));
+            byte[] linkedSource = File.ReadAllBytes(Path.Combine(linkedFolder, Constants.SourceName));
             // The source file on disk must still match its recorded hash; otherwise the link is
             // refused.
             if (RuntimeCompatibility.Hex(RuntimeCompatibility.Sha256(linkedSource)) != session.SourceSha256)
