@@ -201,7 +201,7 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
         // Only the listed fields are copied into the stored configuration; fields not listed keep
         // their stored values.
         if (closed || cancellation != null || capturePending) return;
-        try { var config = SharedSettings(); LinkedStore.Update(value => value with { Format = config.Format, Model = config.Model, Resolution = config.Resolution, CaptureMode = config.CaptureMode, AnalysisDepth = config.AnalysisDepth, Scene = config.Scene, Specifications = config.Specifications, SpecificationTab = config.SpecificationTab, Materials = config.Materials, MatrixId = config.MatrixId, LockMaterials = config.LockMaterials, Prompt = config.Prompt, Directions = config.Directions }); Status.Text = Strings.LinkedScenes.SettingsSaved; }
+        try { var config = SharedSettings(); LinkedStore.Update(value => value with { Format = config.Format, Render = value.Render with { Model = config.Render.Model, Resolution = config.Render.Resolution, CaptureMode = config.Render.CaptureMode, AnalysisDepth = config.Render.AnalysisDepth, Specifications = config.Render.Specifications, SpecificationTab = config.Render.SpecificationTab, MatrixId = config.Render.MatrixId }, Scene = config.Scene, LockMaterials = config.LockMaterials, Prompt = config.Prompt, Directions = config.Directions }); Status.Text = Strings.LinkedScenes.SettingsSaved; }
         catch (Exception ex) when (IsLinkedError(ex)) { Status.Text = ex.Message; }
     }
     private void OnLinkedItemLoaded(object sender, RoutedEventArgs e)
