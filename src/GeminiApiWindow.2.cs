@@ -468,8 +468,8 @@ namespace CyteVan
                     var picker = new Window { Owner = this, Title = JalneliaAmbienteBrWindow.RecentEntriesTitle,
                         Width = 650, Height = 500, WindowStartupLocation = WindowStartupLocation.CenterOwner };
                     Appearance.Attach(picker);
-                    picker.SetResourceReference(Control.BackgroundProperty, ThemeColors.S3);
-                    picker.SetResourceReference(Control.ForegroundProperty, ThemeColors.T1);
+                    picker.SetResourceReference(Control.BackgroundProperty, RenderTheme.Surface);
+                    picker.SetResourceReference(Control.ForegroundProperty, RenderTheme.TextPrimary);
                     var panel = new DockPanel { Margin = new Thickness(12) };
                     var apply = new Button { Content = JalneliaAmbienteBrWindow.RecentSelectionPrompt, IsEnabled = false, Margin = new Thickness(0, 8, 0, 0) };
                     DockPanel.SetDock(apply, Dock.Bottom); panel.Children.Add(apply);

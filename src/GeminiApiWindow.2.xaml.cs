@@ -34,8 +34,8 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
             // Resource references rather than fixed brushes let the picker follow later theme
             // changes. Setting Owner does not give the picker the owner's resources, so the
             // implicit control styles are copied in explicitly.
-            picker.SetResourceReference(BackgroundProperty, Theme.WindowKey);
-            picker.SetResourceReference(ForegroundProperty, Theme.PrimaryKey);
+            picker.SetResourceReference(BackgroundProperty, RenderTheme.Stage);
+            picker.SetResourceReference(ForegroundProperty, RenderTheme.TextPrimary);
             picker.Resources[typeof(Button)] = FindResource(typeof(Button));
             picker.Resources[typeof(CheckBox)] = FindResource(typeof(CheckBox));
             picker.Resources[typeof(TextBox)] = FindResource(typeof(TextBox));
