@@ -359,7 +359,7 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
             rooms.Save(this.root, this.projectKey);
             return true;
         }
-        rooms.Mode = ProjectRooms.Multi;
+        rooms.Mode = RevitRoomDetector.Multi;
         rooms.Assign(sessionId, picker.RoomName);
         rooms.Save(this.root, this.projectKey);
         // The trimmed name goes into expandedRooms, so the chosen room shows opened in the
@@ -388,7 +388,7 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
             }
             ProjectRooms rooms = ProjectRooms.Load(this.root, this.projectKey);
             // Moving always switches the project to multi mode, even if it was single before.
-            rooms.Mode = ProjectRooms.Multi;
+            rooms.Mode = RevitRoomDetector.Multi;
             rooms.Assign(rootId, picker.RoomName);
             rooms.Save(this.root, this.projectKey);
             this.expandedRooms.Add(picker.RoomName.Trim());
@@ -415,7 +415,7 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
                 return;
             }
             ProjectRooms rooms = ProjectRooms.Load(this.root, this.projectKey);
-            rooms.Mode = ProjectRooms.Multi;
+            rooms.Mode = RevitRoomDetector.Multi;
             // Ensure adds the room by name without assigning any session to it.
             rooms.Ensure(picker.RoomName);
             rooms.Save(this.root, this.projectKey);

@@ -466,7 +466,7 @@ public partial class GeminiApiWindow
         {
             // SetLink returns the shared original now in use, or null when the connection was
             // removed, and the status message is chosen from that result.
-            angleOriginal = LinkedStore.SetLink(openedLinkedScene, LinkToOriginal.IsChecked);
+            angleOriginal = LinkedStore.SetLink(openedLinkedScene, LinkToOriginal.IsChecked == true);
             RefreshLinkedScenes();
             Status.Text = angleOriginal == null ? RenderText.ConnectionRemoved : RenderText.ConnectedSharedOriginal;
         }

@@ -68,6 +68,8 @@ public partial class GeminiApiWindow
     private const string AtomicWriteExtension = ".tmp";
 
     // Capture mode
+    private const string RevitCaptureMethod = "revit";
+    private const string CaptureModeWindow = "window";
     private const string CaptureModeLoadFailedText = "The capture mode could not be read.";
     private const string CaptureModeSavedText = "Capture mode saved.";
     private const string CaptureModeSaveFailedText = "The capture mode could not be saved: ";
