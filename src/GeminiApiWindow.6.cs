@@ -286,7 +286,7 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
   ImageScaleGuard.Hook(MatrixPreview, (w, h) => MatrixPreviewSurface.MinHeight = w > 0 ? MatrixPreview.ActualWidth * h / w : 272); ImageScaleGuard.Recompute(MatrixPreview); // Foto alta: escala pela largura e rola as curvas — nada some
  };
  // Files may be dropped only while `UseMatrix` is unchecked and generation is possible.
- FileDrop.Hook(MatrixPreview, DroppedPaths, () => UseMatrix.IsChecked != true && GenerateButton.IsEnabled, null);
+ FileDrop.Hook(MatrixPreview, DroppedPaths, () => UseMatrix.IsChecked != true && Generate.IsEnabled, null);
  double minWidth = Width, minHeight = Height; var work = SystemParameters.WorkArea;
  // The designed size is clamped to the work area, e.g. a 1400-wide design on a 1280-wide area
  // opens 1280 wide.
@@ -327,7 +327,7 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
  if (string.IsNullOrWhiteSpace(ApiKey.Password)) { GeminiKeyGuide.IsExpanded = true; Loaded += (_, _) => MessageBox.Show(this, tabInfo.zl(), bhk.aJm()); }
  // Loaded handlers run in the order they were added, so the button state is set before the render,
  // update and room work starts.
- Loaded += (_, _) => UpdateGenerateButton();
+ Loaded += (_, _) => UpdateGenerateLock();
  Loaded += (_, _) => _ = GenerateProfessionalImage(false); // Atualiza uma vez na abertura e sem falha fora da Revit API
  Loaded += (_, _) => _ = CheckForUpdateAsync();
  Loaded += async (_, _) => // Primeira abertura e vistas ganhas depois
