@@ -26,7 +26,7 @@ namespace CyteVan;
 
 public partial class GeminiApiWindow : Window, IFloorPlanHost
 {
-    private (string project, string view, ApprovedAngle approval)? restoredApproval;
+    private (string ProjectKey, string ViewHash, ApprovedAngle approval)? restoredApproval;
     /// <summary>
     /// Null until SetLiveViews runs, and while it is null ViewExists counts every view as present.
     /// While it names a project other than projectKey, ViewExists counts no view as present.
