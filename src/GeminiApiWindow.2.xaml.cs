@@ -281,7 +281,7 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
     /// <summary>
     /// The match is an ordinal substring test on the model id.
     /// </summary>
-    private static bool UsesMaskEdit(string model) => model.Contains(RemoteModelCatalog.ImagePreviewModel, StringComparison.Ordinal);
+    private static bool UsesMaskEdit(string model) => model.Contains(ModelCatalog.FastPreview, StringComparison.Ordinal);
     private async Task<(byte[] Image, string Usage, string Label)?> TryMaskedEditAsync(string key, string model, string instruction, System.Windows.Media.Imaging.BitmapSource photo, System.Windows.Media.Imaging.BitmapSource? guide, LocalPhotoEdit.Selection picked, IReadOnlyList<ChatPhoto> references, CancellationToken token)
     {
         // A whole-image selection, or a mask whose length does not match the photo's pixel count,
