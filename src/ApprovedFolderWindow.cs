@@ -1,0 +1,58 @@
+/*
+ * Modal view of a project's approved drawings: one thumbnail card per approved render. A double
+ * click or Open closes it with DialogResult true and the session id in SelectedSessionId; a card's
+ * Remove action hands its id to the remove callback and drops the card when that succeeds.
+ */
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+
+namespace CyteVan;
+
+internal sealed class ApprovedFolderWindow : Window
+{
+    internal string? SelectedSessionId { get; private set; }
+
+    internal ApprovedFolderWindow(string root, string project, IReadOnlyList<RenderHistoryCard> approved, Func<string, bool> remove)
+    {
+        Title = "Approved drawings — " + project;
+        Width = 720;
+        Height = Math.Min(600, SystemParameters.WorkArea.Height * 0.85);
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        Appearance.Attach(this);
+        var dock = new DockPanel { Margin = new Thickness(12) };
+        var open = new Button { Content = "Open", IsDefault = true, IsEnabled = false, Padding = new Thickness(12, 4, 12, 4), Margin = new Thickness(0, 0, 6, 0) };
+        var close = new Button { Content = "Close", IsCancel = true, Padding = new Thickness(12, 4, 12, 4) };
+        var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 8, 0, 0) };
+        buttons.Children.Add(open);
+        buttons.Children.Add(close);
+        DockPanel.SetDock(buttons, Dock.Bottom);
+        dock.Children.Add(buttons);
+        var list = new ListBox();
+        ScrollViewer.SetHorizontalScrollBarVisibility(list, ScrollBarVisibility.Disabled);
+        list.ItemsPanel = new ItemsPanelTemplate(new FrameworkElementFactory(typeof(WrapPanel)));
+        foreach (var card in approved)
+        {
+            var panel = new StackPanel { Width = 150, Margin = new Thickness(4), Tag = card.Entry.Id, ToolTip = card.Detail };
+            panel.Children.Add(new Image { Source = card.Thumbnail, Height = 96, Stretch = System.Windows.Media.Stretch.UniformToFill });
+            panel.Children.Add(new TextBlock { Text = card.Title, TextTrimming = TextTrimming.CharacterEllipsis });
+            var removeItem = new MenuItem { Header = "Remove from approved drawings" };
+            removeItem.Click += (_, _) => { if (remove(card.Entry.Id)) list.Items.Remove(panel); };
+            panel.ContextMenu = new ContextMenu();
+            panel.ContextMenu.Items.Add(removeItem);
+            list.Items.Add(panel);
+        }
+        if (approved.Count == 0) list.Items.Add(new TextBlock { Text = "No approved drawings yet.", Margin = new Thickness(4) });
+        list.SelectionChanged += (_, _) => open.IsEnabled = list.SelectedItem is StackPanel;
+        void choose()
+        {
+            if (list.SelectedItem is not StackPanel { Tag: string id }) return;
+            SelectedSessionId = id;
+            DialogResult = true;
+        }
+        open.Click += (_, _) => choose();
+        list.MouseDoubleClick += (_, e) => { if (e.ChangedButton == MouseButton.Left) choose(); };
+        dock.Children.Add(list);
+        Content = dock;
+    }
+}
