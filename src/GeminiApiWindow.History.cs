@@ -1,6 +1,6 @@
 /*
- * Reloads the render history of the window: the recent strip, the project's photo lineage and the
- * history drawer's status line. Callers pass true to open the history drawer afterwards.
+ * Reloads the render history of the window: the recent strip, the project's photo lineage, the
+ * approved folder and the history drawer's status line. Callers pass true to open the history drawer afterwards.
  * ImportFilesAsync adds image files as history sessions of the open project: each file is the
  * result of a session whose source is its own PNG copy, named after the file.
  */
@@ -13,12 +13,14 @@ public partial class GeminiApiWindow
     private async Task RefreshHistoryAsync(bool open = false)
     {
         var key = projectKey;
-        // The database scan runs off the UI thread; the cards and the lineage are built after it.
-        var recent = await Task.Run(() => { RenderHistoryStore.Reconcile(root); return RenderHistoryStore.Recent(root, key); });
+        // LoadHistory reads the store off the UI thread: the recent cards, the project's photo
+        // lineage and the approved folder's count and cover; opening the drawer also reconciles.
+        var (cards, sequence, approved, cover) = await Task.Run(() => LoadHistory(open, key));
         if (closed) return;
-        RecentImages.ItemsSource = recent.Select(entry => new RenderHistoryCard(root, entry)).ToList();
-        sequenceRows = key == null ? [] : ReadPhotoSequence(key);
-        HistoryStatus.Text = recent.Count == 0 ? "No images in the history yet." : recent.Count + (recent.Count == 1 ? " image in the history." : " images in the history.");
+        RecentImages.ItemsSource = cards;
+        sequenceRows = sequence;
+        PaintApprovedFolder(approved, cover);
+        HistoryStatus.Text = cards.Count == 0 ? "No images in the history yet." : cards.Count + (cards.Count == 1 ? " recent image." : " recent images.");
         UpdatePhotoSequence();
         HighlightRecentSoon();
         if (open) ShowDrawer(RecentPage);
