@@ -352,12 +352,12 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
  for (int i = 0; i < rooms.Count; i++) if (rooms[i] is { ViewId: var id, View: var vista, Room: var comodo } && id > 0 && historicoRooms.TryGetValue(vista, out var antigo) && markupString.Ay(antigo, comodo, i, rooms) is { } roomId) requests.Add(new(id, vista, roomId, comodo));
  // With no requests, the bridge is not called and an empty result stands in.
  var captures = requests.Count > 0 ? await revitBridge.CaptureRendersAsync(this.root, this.projectKey, requests, false) : new(new List<RenderedCaptureRequest>(), new List<RenderedCaptureRequest>());
- foreach (var capture in captures.Rendered) primeira[capture.ViewName] = capture;
+ foreach (var capture in captures.Rendered) primeira[capture.ViewName] = capture.Capture;
  requests.Clear();
  // Second pass: only rooms marked accurate and not already captured in the first pass.
  for (int i = 0; i < rooms.Count; i++) if (rooms[i] is { ViewId: var id, View: var vista, Room: var comodo, Accurate: true } && id > 0 && !primeira.ContainsKey(vista) && repItemsItems.If(this.projectKey, vista, LinkedViewMode.Rendered, taskInfo.background, historicoRooms) is { } cena && markupString.Ay(cena, comodo, i, rooms) is { } roomId) requests.Add(new(id, vista, roomId, comodo));
  captures = requests.Count > 0 ? await revitBridge.CaptureRendersAsync(this.root, this.projectKey, requests, false) : new(new List<RenderedCaptureRequest>(), new List<RenderedCaptureRequest>());
- foreach (var capture in captures.Rendered) later[capture.ViewName] = capture;
+ foreach (var capture in captures.Rendered) later[capture.ViewName] = capture.Capture;
  // Logs the explicit failures, plus second-pass requests that got no rendered capture with the
  // same view name.
  foreach (var failure in captures.Failed.Concat(requests.Where(pedido => !captures.Rendered.Any(sucesso => sucesso.ViewName == pedido.ViewName))))
