@@ -7,7 +7,7 @@ using Autodesk.Revit.UI;
 
 namespace CyteVan;
 
-public sealed partial class RevitViewBridge
+public sealed partial class RevitViewBridge : ITextureInspector
 {
     /// <summary>
     /// Raises the external event so Revit calls Execute; a refused raise throws, and each caller
@@ -59,4 +59,11 @@ public sealed partial class RevitViewBridge
             }
             return result;
         });
+
+    /// <summary>
+    /// The finishes painted in the bound view, read on Revit's API thread; an empty text when that
+    /// view is gone.
+    /// </summary>
+    Task<string> ITextureInspector.InspectAppliedFinishesAsync(string key) =>
+        QueueLinked(key, doc => doc.GetElement(viewId) is View3D view && !view.IsTemplate ? AppliedFinishes.Read(doc, view, "", key, default) : "");
 }
