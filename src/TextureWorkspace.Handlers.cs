@@ -48,17 +48,10 @@ public partial class TextureWorkspace
         RefreshMakerCards();
     }
 
-    async void ChangeManufacturer(object sender, SelectionChangedEventArgs e)
+    void ChangeManufacturer(object sender, SelectionChangedEventArgs e)
     {
         ResetCards();
         ProductMatches.ItemsSource = null;
-        if (ManufacturerFilter.SelectedItem is not string maker) { RefreshMakerCards(); return; }
-        if (maker == "Portinari" && currentPortinari == null)
-        {
-            try { currentPortinari = await ReadPortinari(CancellationToken.None); }
-            catch (Exception error) { Message.Text = error.Message; }
-            if (ManufacturerFilter.SelectedItem as string != maker) return;
-        }
         FillFilters(CatalogSource);
         RefreshMakerCards();
     }
@@ -68,10 +61,19 @@ public partial class TextureWorkspace
         if (ProductMatches is not null) ProductMatches.ItemsSource = null;
     }
 
-    /// <summary>Shows the manufacturer's products that pass the filters and the query as cards.</summary>
-    void FindProduct(object sender, RoutedEventArgs e)
+    /// <summary>
+    /// Shows the manufacturer's products that pass the filters and the query as cards. Portinari's
+    /// own list is read on its first search; a failure to read it is shown and ends the search.
+    /// </summary>
+    async void FindProduct(object sender, RoutedEventArgs e)
     {
-        if (ManufacturerFilter.SelectedItem == null) { Message.Text = "Escolha um fabricante."; return; }
+        if (ManufacturerFilter.SelectedItem is not string maker) { Message.Text = "Escolha um fabricante."; return; }
+        if (maker == "Portinari" && currentPortinari == null)
+        {
+            try { currentPortinari = await ReadPortinari(CancellationToken.None); FillFilters(CatalogSource); }
+            catch (Exception error) { Message.Text = error.Message; return; }
+            if (ManufacturerFilter.SelectedItem as string != maker) return;
+        }
         var matches = Matching(CatalogSource);
         ProductMatches.ItemsSource = matches;
         ProductMatches.SelectedIndex = matches.Length > 0 ? 0 : -1;
