@@ -1,11 +1,9 @@
 namespace CyteVan;
 
 /// <summary>
-/// A view bridge that can read, from the host model itself, the finishes applied to a project's
-/// surfaces, as the text the texture workspace keeps in step with. The window falls back to no
-/// text for a bridge without it.
+/// A bridge that reads back, from the model itself, the finishes painted in the view it is bound to.
 /// </summary>
-public interface ITextureInspector
+internal interface ITextureInspector
 {
     Task<string> InspectAppliedFinishesAsync(string key);
 }
