@@ -3,8 +3,6 @@
  * the assembly as an embedded resource.
  */
 using System.Collections.Generic;
-using System.Reflection;
-using System.Text.Json;
 
 namespace CyteVan
 {
@@ -18,11 +16,7 @@ namespace CyteVan
         /// </summary>
         internal static string Get(string key)
         {
-            if (keyed is null)
-            {
-                using Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("CyteVan.Localization.json")!;
-                keyed = JsonSerializer.Deserialize<Dictionary<string, string>>(stream)!;
-            }
+            keyed ??= Texts.Load("CyteVan.Localization.json");
             return keyed[key];
         }
     }

@@ -18,12 +18,15 @@ namespace CyteVan
         /// </summary>
         internal static string Get(string key)
         {
-            if (keyed is null)
-            {
-                using Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("CyteVan.Texts.json")!;
-                keyed = JsonSerializer.Deserialize<Dictionary<string, string>>(stream)!;
-            }
+            keyed ??= Load("CyteVan.Texts.json");
             return keyed[key];
+        }
+
+        /// <summary>Reads an embedded JSON object of keyed texts.</summary>
+        internal static Dictionary<string, string> Load(string resource)
+        {
+            using Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resource)!;
+            return JsonSerializer.Deserialize<Dictionary<string, string>>(stream)!;
         }
 
         // Look of the preset windows: font and the theme resource keys they bind to.

@@ -4,8 +4,6 @@
  */
 using System.Collections.Generic;
 using System.Globalization;
-using System.Reflection;
-using System.Text.Json;
 
 namespace CyteVan
 {
@@ -18,11 +16,7 @@ namespace CyteVan
         /// </summary>
         internal static string Format(string key, params object[] args)
         {
-            if (keyed is null)
-            {
-                using Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("CyteVan.UiText.json")!;
-                keyed = JsonSerializer.Deserialize<Dictionary<string, string>>(stream)!;
-            }
+            keyed ??= Texts.Load("CyteVan.UiText.json");
             string text = keyed[key];
             return args.Length == 0 ? text : string.Format(CultureInfo.CurrentCulture, text, args);
         }

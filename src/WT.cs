@@ -3,8 +3,6 @@
  * which ships inside the assembly as an embedded resource.
  */
 using System.Collections.Generic;
-using System.Reflection;
-using System.Text.Json;
 
 namespace CyteVan
 {
@@ -17,11 +15,7 @@ namespace CyteVan
         /// </summary>
         internal static string Get(string key)
         {
-            if (keyed is null)
-            {
-                using Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("CyteVan.WT.json")!;
-                keyed = JsonSerializer.Deserialize<Dictionary<string, string>>(stream)!;
-            }
+            keyed ??= Texts.Load("CyteVan.WT.json");
             return keyed[key];
         }
     }
