@@ -82,6 +82,29 @@ public sealed class GeminiTests : IDisposable
         Assert.Contains("swipe post of 3 slides", Gemini.LastBody(GeminiAccess.TextModel));
     }
 
+    // Settings, model check: the key is checked before anything is sent, the model is looked up by name, and failures read the error body.
+    [Fact]
+    public async Task ModelCheck_KeyRulesLookupAndErrorMessages()
+    {
+        Assert.Contains("is reachable", await GeminiAccess.CheckModelAsync(ModelCatalog.Pro, "  key-1  ", CancellationToken.None));
+        Assert.Throws<ArgumentException>(() => GeminiAccess.ReadKey(Guid.NewGuid().ToString()));
+        Assert.Throws<ArgumentException>(() => GeminiAccess.ReadKey("ab\"c"));
+
+        static HttpResponseMessage Reply(int status, string body, string path) => new((System.Net.HttpStatusCode)status)
+        {
+            Content = new StringContent(body),
+            RequestMessage = new HttpRequestMessage(HttpMethod.Post, "http://127.0.0.1/v1beta/models/" + path),
+        };
+        var limited = await Assert.ThrowsAsync<InvalidOperationException>(() => GeminiAccess.EnsureSuccessAsync(
+            Reply(429, """{"error":{"message":"[429 Too Many Requests] quota"}}""", "m:generateContent"), "m", CancellationToken.None));
+        Assert.Equal("Gemini HTTP 429: " + ProviderProtection.Text, limited.Message);
+        Assert.False(GoogleStatus.Last["m"].Healthy);
+        var missing = await Assert.ThrowsAsync<InvalidOperationException>(() => GeminiAccess.EnsureSuccessAsync(
+            Reply(404, "not json", "m"), "m", CancellationToken.None));
+        Assert.Equal("Gemini HTTP 404: Model 'm' was not found. Check the exact Gemini model name.", missing.Message);
+        Assert.True(GoogleStatus.Last["m"].Healthy);
+    }
+
     [Fact]
     public void SessionStore_CreateImportAndReadLatest_GuardTheirFiles()
     {
