@@ -98,25 +98,9 @@ namespace CyteVan
                 using FileStream input = await FloorDownload.OpenAsync(CatalogHttp,
                     new Uri(url + (item.Manufacturer == ""
                         ? "?w=900" : string.Empty)), token);
-                // DecodePixelWidth caps decoding at 768 pixels wide to bound memory, and the
-                // height scales with it.
-                var bitmap = new BitmapImage();
-                bitmap.BeginInit();
-                bitmap.DecodePixelWidth = 768;
-                // OnLoad reads the whole stream during EndInit, so the file can be disposed when
-                // the loop iteration ends.
-                bitmap.CacheOption = BitmapCacheOption.OnLoad;
-                bitmap.StreamSource = input;
-                bitmap.EndInit();
-                // Freezing makes the bitmap read-only and usable from other threads.
-                bitmap.Freeze();
-                double aspect = (double)bitmap.PixelWidth / bitmap.PixelHeight;
-                // Uses a 6% tolerance against the piece ratio. For a 60x120 piece the ratio is
-                // 0.5, so a 384x768 image is kept as is. A 768x384 image matches the inverse ratio
-                // of 2 and is rotated 90°, and a 768x768 image is dropped.
-                if (Math.Abs(aspect / (width / height) - 1) < 0.06) maps.Add(bitmap);
-                else if (Math.Abs(aspect / (height / width) - 1) < 0.06)
-                    maps.Add(new TransformedBitmap(bitmap, new RotateTransform(90))); // páginas em paisagem
+                // Decoded at most 768 pixels wide; kept within 6% of the piece ratio, turned 90° when
+                // it matches the inverse ratio, and dropped otherwise.
+                ReadMap(maps, input, width, height);
             }
             // Thrown when no image met either ratio.
             if (maps.Count == 0) throw new IOException("Nenhuma peça publica o tamanho exigido.");
