@@ -74,6 +74,15 @@ public partial class TextureWorkspace
             catch (Exception error) { Message.Text = error.Message; return; }
             if (ManufacturerFilter.SelectedItem as string != maker) return;
         }
+        ShowMatches("Nenhum produto encontrado.");
+    }
+
+    /// <summary>
+    /// Lists the catalogue items that pass the filters and the query, selects the first, draws
+    /// them as cards and says what to do next, or shows <paramref name="none"/> when nothing matches.
+    /// </summary>
+    void ShowMatches(string none)
+    {
         var matches = Matching(CatalogSource);
         ProductMatches.ItemsSource = matches;
         ProductMatches.SelectedIndex = matches.Length > 0 ? 0 : -1;
@@ -81,7 +90,7 @@ public partial class TextureWorkspace
         DisplayCatalog(true);
         DrawCards();
         UpdateFilterChips();
-        Message.Text = matches.Length == 0 ? "Nenhum produto encontrado." : "Clique no produto desejado.";
+        Message.Text = matches.Length == 0 ? none : "Clique no produto desejado.";
     }
 
     /// <summary>Fills the texture fields from the chosen product.</summary>

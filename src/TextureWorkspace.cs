@@ -260,14 +260,7 @@ public partial class TextureWorkspace : UserControl
         // Ignores events raised while FillFilters runs, and any that arrive while the list or the
         // manufacturer selection is missing.
         if (fillingFilters || ProductMatches == null || ManufacturerFilter.SelectedItem == null) return;
-        var matches = Matching(CatalogSource);
-        ProductMatches.ItemsSource = matches;
-        ProductMatches.SelectedIndex = matches.Length > 0 ? 0 : -1;
-        cardResults = matches;
-        DisplayCatalog(true);
-        DrawCards();
-        UpdateFilterChips();
-        Message.Text = matches.Length == 0 ? "Nenhum item com esse filtro." : "Clique no produto desejado.";
+        ShowMatches("Nenhum item com esse filtro.");
     }
 
     /// <summary>
