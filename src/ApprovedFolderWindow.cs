@@ -21,13 +21,7 @@ internal sealed class ApprovedFolderWindow : Window
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         Appearance.Attach(this);
         var dock = new DockPanel { Margin = new Thickness(12) };
-        var open = new Button { Content = "Open", IsDefault = true, IsEnabled = false, Padding = new Thickness(12, 4, 12, 4), Margin = new Thickness(0, 0, 6, 0) };
-        var close = new Button { Content = "Close", IsCancel = true, Padding = new Thickness(12, 4, 12, 4) };
-        var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 8, 0, 0) };
-        buttons.Children.Add(open);
-        buttons.Children.Add(close);
-        DockPanel.SetDock(buttons, Dock.Bottom);
-        dock.Children.Add(buttons);
+        var open = RenderGalleryWindow.AddButtons(dock, "Open", "Close", false);
         var list = new ListBox();
         ScrollViewer.SetHorizontalScrollBarVisibility(list, ScrollBarVisibility.Disabled);
         list.ItemsPanel = new ItemsPanelTemplate(new FrameworkElementFactory(typeof(WrapPanel)));

@@ -23,13 +23,7 @@ internal sealed class LinkedViewsWindow : Window
         DockPanel.SetDock(heading, Dock.Top);
         dock.Children.Add(heading);
         var boxes = new List<(CheckBox Box, LinkedViewOption Option)>();
-        var use = new Button { Content = "Use", IsDefault = true, Padding = new Thickness(12, 4, 12, 4), Margin = new Thickness(0, 0, 6, 0) };
-        var cancel = new Button { Content = "Cancel", IsCancel = true, Padding = new Thickness(12, 4, 12, 4) };
-        var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 8, 0, 0) };
-        buttons.Children.Add(use);
-        buttons.Children.Add(cancel);
-        DockPanel.SetDock(buttons, Dock.Bottom);
-        dock.Children.Add(buttons);
+        var use = RenderGalleryWindow.AddButtons(dock, "Use", "Cancel", true);
         var list = new StackPanel();
         // Use is enabled only while at least one view is checked.
         void update() => use.IsEnabled = boxes.Any(item => item.Box.IsChecked == true);
