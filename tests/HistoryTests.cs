@@ -20,8 +20,9 @@ public sealed class HistoryTests : IDisposable
         var second = GeminiSessionStore.Import(root, GeminiSessionStore.Create(root, Png, "Two", "Casa", "3D B"), Jpeg);
         GeminiSessionStore.Create(root, Png, "Unfinished", "Casa", "3D C");
         RenderHistoryStore.Reconcile(root);
-        Assert.Equal([second.Id, first.Id], RenderHistoryStore.Recent(root, null).Select(e => e.Id));
-        Assert.Equal(["3D B"], RenderHistoryStore.Recent(root, second.ProjectKey ?? RenderHistoryStore.Recent(root, null)[0].ProjectKey, 1).Select(e => e.ViewName));
+        var recent = RenderHistoryStore.Recent(root, null);
+        Assert.Equal([second.Id, first.Id], recent.Select(e => e.Id));
+        Assert.Equal(["3D B"], RenderHistoryStore.Recent(root, recent[0].ProjectKey, 1).Select(e => e.ViewName));
 
         Assert.Equal("", RenderHistoryStore.Delete(root, second.Id));
         Assert.True(RenderHistoryStore.IsDeleted(root, second.Id));
