@@ -79,7 +79,7 @@ namespace CyteVan
         {
             inline_data = new
             {
-                mime_type = GeminiSessionStore.ImageExtension(image) == Constants.PngExtension ? "image/png" : "image/jpeg",
+                mime_type = GeminiImageClient.MimeOf(image),
                 data = Convert.ToBase64String(image)
             }
         });
