@@ -182,31 +182,35 @@ namespace CyteVan
             // Fails on a non-success status before the body is parsed.
             await GeminiAccess.EnsureSuccessAsync(response, Constants.onlineEndpoint, token)
                 .ConfigureAwait(false);
-            JsonElement parts;
             using JsonDocument json = JsonDocument.Parse(await response.Content.ReadAsStringAsync(token));
-            // A missing candidates array, an empty one, or a first candidate without content.parts
-            // all count as a failed analysis.
-            if (!json.RootElement.TryGetProperty(Constants.Candidates, out JsonElement candidates) ||
-                candidates.GetArrayLength() <= 0 ||
-                !candidates[0].TryGetProperty(Constants.Content, out JsonElement content) ||
-                !content.TryGetProperty(Constants.Parts, out parts))
-                throw new InvalidOperationException(LocalizationText.GeminiAnalyzeFailedText());
-            // Parts flagged with thought set to true are skipped, and parts without a text
-            // property contribute an empty string. For example, parts [thought "a", "b", " c "]
-            // give "b c " before trimming.
-            string suggestion = string.Concat(parts.EnumerateArray()
-                .Where(ordered =>
-                    !ordered.TryGetProperty(Constants.Thought, out JsonElement thought) ||
-                    thought.ValueKind != JsonValueKind.True)
-                .Select(ordered => ordered.TryGetProperty(Constants.Text, out JsonElement text)
-                    ? text.GetString() : RuntimeCompatibility.EmptyString));
-            suggestion = suggestion.Trim();
+            string suggestion = ReplyText(json).Trim();
             // A reply that is empty or only whitespace after trimming is treated the same as a
             // malformed one.
             if (suggestion.Length > 0)
                 return suggestion;
             throw new InvalidOperationException(LocalizationText.GeminiAnalyzeFailedText());
         }
+        /// <summary>
+        /// The joined text of the first candidate's parts. A missing candidates array, an empty one,
+        /// or a first candidate without content.parts all count as a failed analysis. Parts flagged
+        /// with thought set to true are skipped, and parts without a text property contribute an
+        /// empty string: parts [thought "a", "b", " c "] give "b c ".
+        /// </summary>
+        private static string ReplyText(JsonDocument json)
+        {
+            if (!json.RootElement.TryGetProperty(Constants.Candidates, out JsonElement candidates) ||
+                candidates.GetArrayLength() <= 0 ||
+                !candidates[0].TryGetProperty(Constants.Content, out JsonElement content) ||
+                !content.TryGetProperty(Constants.Parts, out JsonElement parts))
+                throw new InvalidOperationException(LocalizationText.GeminiAnalyzeFailedText());
+            return string.Concat(parts.EnumerateArray()
+                .Where(ordered =>
+                    !ordered.TryGetProperty(Constants.Thought, out JsonElement thought) ||
+                    thought.ValueKind != JsonValueKind.True)
+                .Select(ordered => ordered.TryGetProperty(Constants.Text, out JsonElement text)
+                    ? text.GetString() : RuntimeCompatibility.EmptyString));
+        }
+
         /// <summary>
         /// Passes Fast and Regular through unchanged and maps anything else, including null or
         /// "Deep", to Regular.

@@ -51,14 +51,7 @@ namespace CyteVan
             using var response = await http.SendAsync(request, token).ConfigureAwait(false);
             await GeminiAccess.EnsureSuccessAsync(response, AnalysisModel, token).ConfigureAwait(false);
             using var json = JsonDocument.Parse(await response.Content.ReadAsStringAsync(token).ConfigureAwait(false));
-            if (!json.RootElement.TryGetProperty(Constants.Candidates, out var candidates) ||
-                candidates.GetArrayLength() <= 0 ||
-                !candidates[0].TryGetProperty(Constants.Content, out var content) ||
-                !content.TryGetProperty(Constants.Parts, out var answer))
-                throw new InvalidOperationException(LocalizationText.GeminiAnalyzeFailedText());
-            string reply = string.Concat(answer.EnumerateArray()
-                .Where(part => !part.TryGetProperty(Constants.Thought, out var thought) || thought.ValueKind != JsonValueKind.True)
-                .Select(part => part.TryGetProperty(Constants.Text, out var value) ? value.GetString() : ""));
+            string reply = ReplyText(json);
             try
             {
                 using var result = JsonDocument.Parse(reply);
