@@ -429,6 +429,28 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
         }
     }
 
+    /// <summary>
+    /// Shows what the rooms' captures saved: the linked angles are listed again and the photo
+    /// strip is rebuilt, after the history is read again for generated renders. True when the
+    /// current view now has a photo in the strip.
+    /// </summary>
+    private bool ShowSaved(string current, bool generation)
+    {
+        this.RefreshLinkedScenes();
+        if (generation)
+        {
+            _ = this.RefreshHistoryAsync(false);
+        }
+        this.UpdatePhotoSequence();
+        return this.visiblePhotoViews.Contains(current);
+    }
+
+    /// <summary>When Revit finds no rooms, the rooms list offers the project's saved rooms.</summary>
+    private void RefreshRoomsCopyMenu()
+    {
+        this.RoomsList.ItemsSource = ProjectRooms.Load(this.root, this.projectKey).Rooms;
+    }
+
     private void NewAngleInRoom(string rootId)
     {
         if (this.closed || this.cancellation != null || this.capturePending)
@@ -437,7 +459,7 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
         }
         // A new angle is created in the room's session first. The approval then runs as if its
         // button had been clicked, and only when the session opened.
-        if (!this.OpenHistorySession(rootId, createAngle: true))
+        if (!this.OpenHistorySession(rootId, true))
         {
             return;
         }

@@ -328,7 +328,7 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
  // Loaded handlers run in the order they were added, so the button state is set before the render,
  // update and room work starts.
  Loaded += (_, _) => UpdateGenerateLock();
- Loaded += (_, _) => _ = GenerateProfessionalImage(false); // Atualiza uma vez na abertura e sem falha fora da Revit API
+ Loaded += (_, _) => _ = RefreshHistoryAsync(false); // Atualiza uma vez na abertura e sem falha fora da Revit API
  Loaded += (_, _) => _ = CheckForUpdateAsync();
  Loaded += async (_, _) => // Primeira abertura e vistas ganhas depois
  {

@@ -128,6 +128,29 @@ public partial class GeminiApiWindow
         }
     }
 
+    /// <summary>
+    /// Approves the shown result as this angle: it becomes the project reference, and the approval
+    /// names its session and that reference, in the opened linked angle's file or else the
+    /// project's.
+    /// </summary>
+    void OnApproveAngle(object sender, System.Windows.RoutedEventArgs e)
+    {
+        var before = projectReference;
+        OnSetMatrix(sender, e);
+        if (projectReference is null || ReferenceEquals(before, projectReference) || currentResultSessionId is null) return;
+        try
+        {
+            var path = openedLinkedScene != null ? ApprovedAnglePath(openedLinkedScene)
+                : Path.Combine(GeminiProjectStore.Folder(root, projectKey), "angulo-aprovado.json");
+            GeminiSessionStore.WriteJson(path, new ApprovedAngle(currentResultSessionId, projectReference.ReferenceId));
+            UpdatePhotoSequence();
+        }
+        catch (Exception error) when (IsExpected(error))
+        {
+            Status.Text = Texts.Get("referenceMatrix.useFailed") + error.Message;
+        }
+    }
+
     void OnLoadMatrix(object sender, System.Windows.RoutedEventArgs e)
     {
         if (cancellation is not null || capturePending) return;

@@ -192,7 +192,7 @@ public partial class GeminiApiWindow {
             var mapCapture = source!;
             // The spatial map is built on a worker thread, and scene, key and capture are copied
             // to locals first so the lambda does not read those window fields itself.
-            var analysisMap = await Task.Run(() => SpatialMapStore.EnsureAnalysis(root, mapKey, original!, mapCapture, mapScene));
+            var analysisMap = await Task.Run(() => SpatialMapStore.EnsureAnalysis(root, mapKey, angleOriginal, mapCapture, mapScene));
             var materialImage = MaterialReferenceImages.ForAnalysis(analysisMap);
             // The reference image is converted with the same helper used for the analysis image.
             if (matrix != null) matrix = matrix with { Image = MaterialReferenceImages.ForAnalysis(matrix.Image) };
@@ -210,11 +210,11 @@ public partial class GeminiApiWindow {
             deadline.CancelAfter(limit);
             reportingTransport = true;
             UpdateProgress(AiResponseWaitingText);
-            // Response progress reports are parsed into a progress fraction for the timing
-            // display, and they are ignored once a newer run owns `cancellation`.
+            // Each response progress report refreshes the timing estimate; reports are ignored
+            // once a newer run owns `cancellation`.
             var progress = new Progress<string>(received => {
                 if (cancellation != cts) return;
-                SetProgress(TimingProfile.ForAnalysis(SelectedAnalysisDepth, ResponseProgress.Parse(received)));
+                SetProgress(TimingProfile.ForAnalysis(SelectedAnalysisDepth));
             });
             var client = analyzer as GeminiPromptClient;
             // The Gemini client gets the converted material image and a progress callback; any

@@ -1,6 +1,9 @@
 /*
  * Keeps, per model, how Google last answered: the status code and whether it counts as healthy
- * (any status below 500 except 429).
+ * (any status below 500 except 429). FetchAsync gathers those answers into a snapshot whose
+ * groups the window's status pills and banner read: "operational" when every answer in the group
+ * was healthy, "unavailable" when one was 429 or 503, "outage" for any other failure, and
+ * "unknown" when no model of the group has answered yet.
  */
 using System.Collections.Concurrent;
 
@@ -12,4 +15,29 @@ internal static partial class GoogleStatus
 
     internal static void Report(string model, bool healthy, int status) =>
         Last[model] = (healthy, status, DateTime.UtcNow);
+
+    internal sealed record StatusGroup(string status, string Admonition);
+
+    internal sealed record Snapshot(IReadOnlyDictionary<string, (bool Healthy, int Status, DateTime Utc)> Models)
+    {
+        /// <summary>A service notice; the answers themselves carry none.</summary>
+        internal string aviso { get; init; }
+
+        internal StatusGroup Group(Func<string, bool> member)
+        {
+            var answers = Models.Where(m => member(m.Key)).Select(m => m.Value).ToList();
+            if (answers.Count == 0) return new("unknown", "");
+            var failed = answers.Where(a => !a.Healthy).Select(a => a.Status).Distinct().ToList();
+            var status = failed.Count == 0 ? "operational" : failed.All(s => s is 429 or 503) ? "unavailable" : "outage";
+            return new(status, failed.Count == 0 ? "" : " (HTTP " + string.Join(", ", failed) + ")");
+        }
+    }
+
+    /// <summary>Null until some model has answered.</summary>
+    internal static Task<Snapshot> FetchAsync() =>
+        Task.FromResult(Last.IsEmpty ? null : new Snapshot(new Dictionary<string, (bool, int, DateTime)>(Last)));
+
+    internal static bool Operational(StatusGroup group) => group.status is "operational" or "unavailable";
+    internal static bool Healthy(StatusGroup group) => group.status == "operational";
+    internal static bool Alarmed(StatusGroup group) => group.status == "outage";
 }

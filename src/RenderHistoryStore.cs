@@ -163,6 +163,15 @@ public static partial class RenderHistoryStore
             select new RenderHistoryEntry(row[0], row[1], row[2], row[3], row[4], row[5], row[6])).ToList();
     }
 
+    // The project's newest render of each view, by view name in any case; ProjectSequence is
+    // oldest first, so a later row replaces an earlier one.
+    internal static Dictionary<string, RenderHistoryEntry> LatestPerName(string root, string projectKey)
+    {
+        var latest = new Dictionary<string, RenderHistoryEntry>(StringComparer.OrdinalIgnoreCase);
+        foreach (var entry in ProjectSequence(root, projectKey)) latest[entry.ViewName] = entry;
+        return latest;
+    }
+
     // The newest attempt for the exact project, view, and capture hash wins.
     internal static GeminiSession? LatestForCapture(
         string root, string projectKey, string view, string sourceHash)

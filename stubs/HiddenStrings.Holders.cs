@@ -36,3 +36,22 @@ public static class tabInfo
 {
     public static string zl() => nameof(zl);
 }
+
+// Three more scrambled names that the window's constructor calls in its rooms pass. Their hidden
+// code is not part of the source either: each stand-in gives its placeholder (its own name) or
+// nothing, so the pass finds no room to capture and ends.
+public static class markupString
+{
+    public static string Ay<TEntry, TRoom>(TEntry entry, string room, int index, IReadOnlyList<TRoom> rooms) => null;
+}
+
+public static class repItemsItems
+{
+    public static TEntry If<TMode, TEntry>(string key, string view, TMode mode, string kind,
+        IReadOnlyDictionary<string, TEntry> history) where TEntry : class => null;
+}
+
+public static class taskInfo
+{
+    public static string background => nameof(background);
+}
