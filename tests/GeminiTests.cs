@@ -105,6 +105,22 @@ public sealed class GeminiTests : IDisposable
         Assert.True(GoogleStatus.Last["m"].Healthy);
     }
 
+    // Status banner: the last answers per model are grouped; a 429 or 503 makes a group unavailable, any other failure an outage.
+    [Fact]
+    public async Task GoogleStatus_GroupsTheLastAnswers()
+    {
+        GoogleStatus.Report("status-ok", true, 200);
+        GoogleStatus.Report("status-busy", false, 503);
+        GoogleStatus.Report("status-down", false, 500);
+        var snapshot = await GoogleStatus.FetchAsync();
+        Assert.True(GoogleStatus.Healthy(snapshot.Group(m => m == "status-ok")));
+        var busy = snapshot.Group(m => m is "status-ok" or "status-busy");
+        Assert.Equal("unavailable", busy.status);
+        Assert.True(GoogleStatus.Operational(busy) && !GoogleStatus.Alarmed(busy));
+        Assert.True(GoogleStatus.Alarmed(snapshot.Group(m => m.StartsWith("status-"))));
+        Assert.Equal("unknown", snapshot.Group(m => m == "never asked").status);
+    }
+
     [Fact]
     public void SessionStore_CreateImportAndReadLatest_GuardTheirFiles()
     {
