@@ -15,6 +15,24 @@ public sealed class StoreTests : IDisposable
 
     static readonly byte[] Png = [137, 80, 78, 71, 13, 10, 26, 10, 1, 2, 3];
 
+    // References: the saved reference becomes the active one, an altered image or a foreign id is refused, and deactivating keeps the archive.
+    [Fact]
+    public void ProjectReference_SaveLoadGuardAndDeactivate()
+    {
+        string key = GeminiProjectStore.KeyFromModel("casa.rvt", "Casa", "id-1"), other = GeminiProjectStore.KeyFromModel("loja.rvt", "Loja", "id-2");
+        var saved = GeminiProjectStore.Save(root, key, "Casa", Png, "oak floor", "Render it", "abc");
+        var active = GeminiProjectStore.Load(root, key);
+        Assert.Equal((saved.ReferenceId, "oak floor"), (active.ReferenceId, active.Notes));
+        Assert.Equal(Png, active.Image);
+        Assert.Throws<IOException>(() => GeminiProjectStore.LoadReference(root, key, "../" + saved.ReferenceId));
+        Assert.ThrowsAny<IOException>(() => GeminiProjectStore.LoadReference(root, other, saved.ReferenceId));
+        GeminiProjectStore.Deactivate(root, key);
+        Assert.Null(GeminiProjectStore.Load(root, key));
+        string image = Directory.GetFiles(Path.Combine(GeminiProjectStore.Folder(root, key), "references", saved.ReferenceId), "image.*").Single();
+        File.WriteAllBytes(image, [.. Png, 0]);
+        Assert.Throws<IOException>(() => GeminiProjectStore.LoadReference(root, key, saved.ReferenceId));
+    }
+
     [Fact]
     public void Favorites_KeepNewestFirstOncePerIdAndSurviveCorruptFiles()
     {
