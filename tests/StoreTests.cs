@@ -33,6 +33,23 @@ public sealed class StoreTests : IDisposable
         Assert.Throws<IOException>(() => GeminiProjectStore.LoadReference(root, key, saved.ReferenceId));
     }
 
+    // Render timing: the estimate starts at the default range, then follows the recorded durations (clamped to 600 s, the last nine kept, unreadable lines dropped).
+    [Fact]
+    public void Timing_EstimateFollowsRecordedDurations()
+    {
+        var profile = TimingProfile.ForImage("gemini-image", "1K");
+        Assert.Equal(new TimeEstimate(25, 75, 0), profile.Estimate(root));
+        profile.Record(root, TimeSpan.FromSeconds(39.2));
+        Assert.Equal(new TimeEstimate(30, 54, 1), profile.Estimate(root));
+        profile.Record(root, TimeSpan.FromHours(1));
+        Assert.Equal(new TimeEstimate(30, 810, 2), profile.Estimate(root));
+        string file = Directory.GetFiles(root, "*", SearchOption.AllDirectories).MinBy(f => f.Length); // the samples, not their lock file
+        File.AppendAllLines(file, ["not a number", "0"]);
+        Assert.Equal(2, profile.Estimate(root).Samples);
+        for (int seconds = 10; seconds <= 90; seconds += 10) profile.Record(root, TimeSpan.FromSeconds(seconds));
+        Assert.Equal(new TimeEstimate(22, 95, 9), profile.Estimate(root));
+    }
+
     [Fact]
     public void Favorites_KeepNewestFirstOncePerIdAndSurviveCorruptFiles()
     {
