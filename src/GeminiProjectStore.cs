@@ -45,11 +45,12 @@ public static class GeminiProjectStore
             System.Text.Encoding.UTF8.GetBytes((path ?? "") + "\n" + (title ?? "") + "\n" + (id ?? ""))))
             .ToLowerInvariant()[..32];
 
-    /// <summary>The key is checked before it becomes a path segment; the root is made absolute.</summary>
+    /// <summary>The key is checked before it becomes a path segment; the root is made absolute and
+    /// the folder exists on return, since callers write their files straight into it.</summary>
     public static string Folder(string root, string key)
     {
         if (key is null || !Regex.IsMatch(key, KeyPattern)) throw new IOException("Chave de projeto inválida.");
-        return Path.Combine(Path.GetFullPath(root), ProjectsFolderName, key);
+        return Directory.CreateDirectory(Path.Combine(Path.GetFullPath(root), ProjectsFolderName, key)).FullName;
     }
 
     public static string PromptPath(string root, string key, string project) =>

@@ -50,6 +50,25 @@ public sealed class StoreTests : IDisposable
         Assert.Equal(new TimeEstimate(22, 95, 9), profile.Estimate(root));
     }
 
+    // Rooms of the history: names match trimmed and in any case, a session sits in one room at most, and a damaged file reads as no rooms.
+    [Fact]
+    public void Rooms_AssignMovesASessionAndLoadNormalizes()
+    {
+        string key = GeminiProjectStore.KeyFromModel("casa.rvt", "Casa", "id-1");
+        var rooms = ProjectRooms.Load(root, key);
+        rooms.Assign("s1", "Sala");
+        rooms.Assign("s1", " sala ");
+        rooms.Assign("s1", "Cozinha");
+        rooms.Rooms.Add(new ProjectRooms.Room { Name = " ", Roots = null });
+        rooms.Save(root, key);
+        var read = ProjectRooms.Load(root, key);
+        Assert.Equal(["Sala", "Cozinha"], read.Rooms.Select(r => r.Name));
+        Assert.Equal("Cozinha", read.RoomOf("s1").Name);
+        Assert.Empty(read.Rooms[0].Roots);
+        File.WriteAllText(Path.Combine(GeminiProjectStore.Folder(root, key), "rooms.json"), "{ broken");
+        Assert.Empty(ProjectRooms.Load(root, key).Rooms);
+    }
+
     [Fact]
     public void Favorites_KeepNewestFirstOncePerIdAndSurviveCorruptFiles()
     {
