@@ -215,12 +215,12 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
         if (result is null) return;
         // This saves the displayed version when one exists, otherwise the raw result.
         var output = displayResult ?? result;
-        // The extension comes from the image bytes. Only ".jpg" selects the JPEG filter, and
+        // The extension comes from the image bytes. Only ".jpeg" selects the JPEG filter, and
         // anything else falls to PNG.
         var extension = GeminiSessionStore.ImageExtension(output);
         var dialog = new Microsoft.Win32.SaveFileDialog
         {
-            Filter = extension == ".jpg" ? "Imagem JPEG|*.jpg;*.jpeg" : "Imagem PNG|*.png",
+            Filter = extension == ".jpeg" ? "Imagem JPEG|*.jpg;*.jpeg" : "Imagem PNG|*.png",
             DefaultExt = extension,
             AddExtension = true,
             FileName = OutputNames.For(project, view, null)
