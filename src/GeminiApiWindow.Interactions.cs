@@ -190,9 +190,10 @@ public partial class GeminiApiWindow {
             var mapScene = SelectedScene.Scene;
             var mapKey = projectKey;
             var mapCapture = source!;
-            // The spatial map is built on a worker thread, and scene, key and capture are copied
-            // to locals first so the lambda does not read those window fields itself.
-            var analysisMap = await Task.Run(() => SpatialMapStore.EnsureAnalysis(root, mapKey, angleOriginal, mapCapture, mapScene));
+            var mapOriginal = angleOriginal;
+            // The spatial map is built on a worker thread, and scene, key, capture and the angle's
+            // original are copied to locals first so the lambda does not read those window fields itself.
+            var analysisMap = await Task.Run(() => SpatialMapStore.EnsureAnalysis(root, mapKey, mapOriginal, mapCapture, mapScene));
             var materialImage = MaterialReferenceImages.ForAnalysis(analysisMap);
             // The reference image is converted with the same helper used for the analysis image.
             if (matrix != null) matrix = matrix with { Image = MaterialReferenceImages.ForAnalysis(matrix.Image) };
