@@ -18,7 +18,9 @@ public partial class GeminiApiWindow
         var (cards, sequence, approved, cover) = await Task.Run(() => LoadHistory(open, key));
         if (closed) return;
         RecentImages.ItemsSource = cards;
-        sequenceRows = sequence;
+        // The rows belong to the key they were read for; UpdatePhotoSequence shows them only while
+        // that is still the open project.
+        sequenceRows = sequence; sequenceProject = key;
         PaintApprovedFolder(approved, cover);
         HistoryStatus.Text = cards.Count == 0 ? "No images in the history yet." : cards.Count + (cards.Count == 1 ? " recent image." : " recent images.");
         UpdatePhotoSequence();

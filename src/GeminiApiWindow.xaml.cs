@@ -71,11 +71,11 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
     private FrameworkElement activePage;
     private Button drawerLauncher;
     private AreaSpecifications areaEditor;
-    private readonly DispatcherTimer studioSaveTimer;
+    private readonly DispatcherTimer studioSaveTimer = new() { Interval = TimeSpan.FromSeconds(1) };
     private bool drawerClosing;
     private Point? recentDragStart;
     private const string FavoriteDragFormat = "BraveRex.HistoryId";
-    private readonly DispatcherTimer timingTimer;
+    private readonly DispatcherTimer timingTimer = new() { Interval = TimeSpan.FromSeconds(1) };
     private readonly Stopwatch operationClock = new();
     private TimingProfile measuredProfile;
     private TimeEstimate currentEstimate;
