@@ -42,6 +42,33 @@ public sealed class StepCard : Border
     private bool active;
     private bool open;
 
+    /// <summary>
+    /// Builds the card: a band on top, the header (badge with the number, title and subtitle, the
+    /// chevron) that a click toggles, and the body below it. A new card is open and inactive.
+    /// </summary>
+    public StepCard()
+    {
+        band = new Border { Height = 3, Margin = new Thickness(0, 0, 0, 6) };
+        band.SetResourceReference(Border.BackgroundProperty, "BrandBrush");
+        number = new TextBlock { FontWeight = FontWeights.Bold, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+        badge = new Border { Width = 22, Height = 22, CornerRadius = new CornerRadius(11), Margin = new Thickness(0, 0, 8, 0), Child = number };
+        title = new TextBlock { FontWeight = FontWeights.SemiBold };
+        sub = new TextBlock { Opacity = 0.7, TextWrapping = TextWrapping.Wrap };
+        chevron = new TextBlock { FontWeight = FontWeights.Bold, Margin = new Thickness(8, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
+        DockPanel.SetDock(badge, Dock.Left);
+        DockPanel.SetDock(chevron, Dock.Right);
+        bar = new DockPanel { Background = System.Windows.Media.Brushes.Transparent, Cursor = Cursors.Hand, Children = { badge, chevron, new StackPanel { Children = { title, sub } } } };
+        bar.MouseLeftButtonDown += OnHeaderMouseDown;
+        body = new ContentPresenter { Margin = new Thickness(0, 8, 0, 0) };
+        BorderThickness = new Thickness(1);
+        CornerRadius = new CornerRadius(6);
+        Padding = new Thickness(10);
+        Margin = new Thickness(0, 0, 0, 8);
+        Child = new StackPanel { Children = { band, bar, body } };
+        IsOpen = true;
+        Paint();
+    }
+
     public string Number { get => number.Text; set => number.Text = value; }
     public string Title { get => title.Text; set => title.Text = value; }
     public string Sub { get => sub.Text; set => sub.Text = value; }
