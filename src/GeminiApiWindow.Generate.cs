@@ -42,7 +42,7 @@ public partial class GeminiApiWindow
             if (closed) return;
             session = GeminiSessionStore.Import(root, session, answer.Image);
             var saved = session;
-            await Task.Run(() => RenderHistoryStore.Add(root, saved, model, size));
+            await Task.Run(() => AddToHistory(saved, model, size));
             WriteReceipt(session, model, size, "completed", answer.UsageJson);
             if (closed) return;
             ShowPhoto(new AnglePhoto(answer.Image, LogoOverlay.Apply(answer.Image, resultLogo), resultLogo, prompt, session.Id));

@@ -1,22 +1,12 @@
 /*
- * Keeps, per project and scene, the image the prompt analysis reads the room's layout from: the
- * opened angle's original capture when there is one, else the current capture. The map is written
- * once under the hash of capture, scene and original, and read back for the same three.
+ * The image the prompt analysis reads the room from: the opened angle's original capture when
+ * there is one, else the current capture, with the project's material map painted over it
+ * (MaterialMap.Apply), so the analysis sees which surface takes which reference.
  */
-using System.IO;
-
 namespace CyteVan;
 
 internal static class SpatialMapStore
 {
-    internal static byte[] EnsureAnalysis(string root, string key, OriginalCapture original, byte[] capture, string scene)
-    {
-        var folder = Path.Combine(GeminiProjectStore.Folder(root, key), "spatial-maps");
-        var path = Path.Combine(folder, RuntimeCompatibility.Hex(RuntimeCompatibility.Sha256([.. capture, .. System.Text.Encoding.UTF8.GetBytes(scene + "\n" + original?.Hash)])) + ".bin");
-        if (File.Exists(path)) return File.ReadAllBytes(path);
-        var map = original?.Image ?? capture;
-        Directory.CreateDirectory(folder);
-        File.WriteAllBytes(path, map);
-        return map;
-    }
+    internal static byte[] EnsureAnalysis(string root, string key, OriginalCapture original, byte[] capture, string scene) =>
+        MaterialMap.Apply(root, key, scene, original?.Image ?? capture);
 }
