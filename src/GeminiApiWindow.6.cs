@@ -373,6 +373,7 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
  }
  RefreshRoomsCopyMenu();
  };
+ HookImageSave(); HookStatusBar(); InitStepCards(); Loaded += (_, _) => { StartGoogleStatus(); ShowTourIfFirstTime(); }; // Set-up nothing else starts: the comparison's save, the status bar, the step cards, the Google status and the first-run tour
  InitializeStudio(); // Fim de tudo: ApiKey, Comparison.AfterImage e vistas só existem agora
  }
 

@@ -189,6 +189,24 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
         catch (Exception ex) when (IsExpected(ex)) { if (!closed) Status.Text = "Close-up gerado, mas o histórico falhou: " + ex.Message; }
     }
 
+    /// <summary>
+    /// Opens the post editor on the shown result with the window's own helpers: the logo editor,
+    /// close-up location and generation on that result, and the project's gallery with the AI and
+    /// expansion requests.
+    /// </summary>
+    private void OnOpenPostEditor(object sender, RoutedEventArgs e)
+    {
+        if (closed || result is not { } image) return;
+        try
+        {
+            PostEditor.Open(this, image, resultLogo, project, view, ConfigureEditorLogo,
+                (description, token) => LocateCloseUpAsync(image, description, token), null,
+                (request, token) => GenerateCloseUpAsync(image, request, token),
+                PostHost.ForProject(root, projectKey, Ask, ExpandForPostAsync, source));
+        }
+        catch (Exception ex) when (IsExpected(ex)) { Status.Text = "Não foi possível abrir o editor: " + ex.Message; }
+    }
+
     private async Task<byte[]> ExpandForPostAsync(byte[] padded, string ratio, CancellationToken token)
     {
         var key = GeminiAccess.ReadKey(ApiKey.Password);
