@@ -129,15 +129,16 @@ public partial class GeminiApiWindow
     }
 
     /// <summary>
-    /// Approves the shown result as this angle: it becomes the project reference, and the approval
-    /// names its session and that reference, in the opened linked angle's file or else the
-    /// project's.
+    /// Approves the shown result as this angle, once its room is known: it becomes the project
+    /// reference, and the approval names its session and that reference, in the opened linked
+    /// angle's file or else the project's.
     /// </summary>
     void OnApproveAngle(object sender, System.Windows.RoutedEventArgs e)
     {
+        if (currentResultSessionId is null || !AskRoomForNewApproval(currentResultSessionId)) return;
         var before = projectReference;
         OnSetMatrix(sender, e);
-        if (projectReference is null || ReferenceEquals(before, projectReference) || currentResultSessionId is null) return;
+        if (projectReference is null || ReferenceEquals(before, projectReference)) return;
         try
         {
             var path = openedLinkedScene != null ? ApprovedAnglePath(openedLinkedScene)

@@ -47,6 +47,7 @@ public partial class GeminiApiWindow
             if (closed) return;
             ShowPhoto(new AnglePhoto(answer.Image, LogoOverlay.Apply(answer.Image, resultLogo), resultLogo, prompt, session.Id));
             completed = true;
+            SignalImage(true);
             Status.Text = "Render ready.";
             await RefreshHistoryAsync(false);
             ReviewAfterGenerationIfWanted();
@@ -54,12 +55,12 @@ public partial class GeminiApiWindow
         catch (OperationCanceledException)
         {
             TryReceipt(session, model, size, "cancelled");
-            if (!closed) Status.Text = "Canceled by the user.";
+            if (!closed) { Status.Text = "Canceled by the user."; SignalImage(false); }
         }
         catch (Exception error) when (IsExpected(error) || error is HttpRequestException)
         {
             TryReceipt(session, model, size, "failed");
-            if (!closed) Status.Text = "The render failed: " + error.Message;
+            if (!closed) { Status.Text = "The render failed: " + error.Message; SignalImage(false); }
         }
         finally
         {
