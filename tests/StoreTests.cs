@@ -33,6 +33,23 @@ public sealed class StoreTests : IDisposable
         Assert.Throws<IOException>(() => GeminiProjectStore.LoadReference(root, key, saved.ReferenceId));
     }
 
+    // Render workflow: every mode but independent needs a reference, a new angle may not be the reference's own capture, an unknown saved mode falls back, and the appended instructions come off again.
+    [Fact]
+    public void Workflow_ReferenceRulesAndInstructions()
+    {
+        var newAngle = new ProjectRenderWorkflow(ProjectRenderWorkflow.Modes[1], false);
+        byte[] capture = [1, 2, 3];
+        var reference = new GeminiProjectReference("r", Png, "image.png", RuntimeCompatibility.Hex(RuntimeCompatibility.Sha256(capture)), "");
+        Assert.Throws<ArgumentException>(() => newAngle.ValidateCapture(null, capture));
+        Assert.Throws<ArgumentException>(() => newAngle.ValidateCapture(reference, capture));
+        newAngle.ValidateCapture(reference, [1, 2, 4]);
+        new ProjectRenderWorkflow().ValidateCapture(null, capture);
+        Assert.Equal("Sala clara", ProjectRenderWorkflow.WithoutInstructions("Sala clara" + newAngle.Instructions));
+        Directory.CreateDirectory(root);
+        File.WriteAllText(Path.Combine(root, "workflow.json"), """{"Mode":"gone","LockMaterials":false}""");
+        Assert.Equal(new ProjectRenderWorkflow(), ProjectRenderWorkflow.Load(root));
+    }
+
     // Render timing: the estimate starts at the default range, then follows the recorded durations (clamped to 600 s, the last nine kept, unreadable lines dropped).
     [Fact]
     public void Timing_EstimateFollowsRecordedDurations()
