@@ -70,6 +70,12 @@ public sealed class GeminiTests : IDisposable
         Assert.Equal([.. photo, .. "Orbit"u8.ToArray()], result.Video);
         Assert.Matches("^[0-9a-f]{32}$", result.InteractionId);
         await Assert.ThrowsAsync<ArgumentException>(() => VideoClient.GenerateAsync("key-1", [photo], "Orbit", "4:5", "720p", null, CancellationToken.None));
+        // The studio keeps the clip under a fresh id, and only such ids are read back.
+        string folder = Path.Combine(root, "videos");
+        var meta = VideoStore.Save(folder, result.Video, new VideoMeta { Prompt = "Orbit", InteractionId = result.InteractionId });
+        Assert.Equal(result.Video, File.ReadAllBytes(Path.Combine(folder, meta.Id + ".mp4")));
+        Assert.Equal(result.InteractionId, VideoStore.Read(folder, meta.Id).InteractionId);
+        Assert.Null(VideoStore.Read(folder, "../" + meta.Id));
     }
 
     // Post editor: a board request asks for the schema's designs and the reply is read back as JSON.
