@@ -314,8 +314,12 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
         save.Click += OnSavePreset;
         var def = new MenuItem { Header = "Set scene and stability specification as default for this project" };
         def.Click += OnSetDefaultPreset;
+        // Renaming, deleting and the default toggle live in their own window, which nothing else opens.
+        var manage = new MenuItem { Header = "Manage presets…" };
+        manage.Click += (_, _) => new ManagePresetsWindow(root) { Owner = this }.ShowDialog();
         menu.Items.Add(save);
         menu.Items.Add(def);
+        menu.Items.Add(manage);
         menu.IsOpen = true;
     }
 
