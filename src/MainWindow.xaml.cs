@@ -207,6 +207,18 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
         catch (Exception ex) when (IsExpected(ex)) { Status.Text = "Não foi possível abrir o editor: " + ex.Message; }
     }
 
+    /// <summary>Opens the video studio on the project's gallery; its clips are kept in the project folder.</summary>
+    private void OnOpenVideoStudio(object sender, RoutedEventArgs e)
+    {
+        if (closed) return;
+        try
+        {
+            VideoStudioWindow.Open(this, Path.Combine(GeminiProjectStore.Folder(root, projectKey), "videos"),
+                PostHost.ForProject(root, projectKey, Ask, ExpandForPostAsync, source), project, () => ApiKey.Password);
+        }
+        catch (Exception ex) when (IsExpected(ex)) { Status.Text = "Não foi possível abrir o estúdio de vídeo: " + ex.Message; }
+    }
+
     private async Task<byte[]> ExpandForPostAsync(byte[] padded, string ratio, CancellationToken token)
     {
         var key = GeminiAccess.ReadKey(ApiKey.Password);

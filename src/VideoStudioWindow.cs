@@ -62,6 +62,37 @@ internal sealed class VideoStudioWindow : System.Windows.Window
         Closed += (_, _) => { disposed = true; running?.Cancel(); browser.Dispose(); };
     }
 
+    /// <summary>
+    /// Writes the studio page into the clip folder, with the project's gallery and the stored clips
+    /// as its data, opens the studio on it and removes the page when the studio closes.
+    /// </summary>
+    internal static void Open(System.Windows.Window owner, string folder, PostHost host, string project, Func<string> key)
+    {
+        Directory.CreateDirectory(folder);
+        var clips = Directory.EnumerateFiles(folder, "*" + CyteVanRes.WebVideoJsonV)
+            .Select(file => VideoStore.Read(folder, Path.GetFileNameWithoutExtension(file))).OfType<VideoMeta>()
+            .OrderBy(meta => meta.CreatedUtc, StringComparer.Ordinal).Select(Payload);
+        string data = JsonSerializer.Serialize(new
+        {
+            gallery = host.Gallery.Select(item => new { id = item.Id, label = item.Name + " · " + item.Kind }),
+            clips,
+        });
+        string pageName = "studio-" + Guid.NewGuid().ToString("N") + ".html";
+        using (var template = new StreamReader(typeof(VideoStudioWindow).Assembly.GetManifestResourceStream("VideoStudio.html")!))
+            File.WriteAllText(Path.Combine(folder, pageName), template.ReadToEnd().Replace("/*DATA*/null", data));
+        try
+        {
+            PostEditor.EnsureWebView2();
+            Show(owner, folder, pageName, host, project, key);
+        }
+        finally { File.Delete(Path.Combine(folder, pageName)); }
+    }
+
+    /// <summary>Kept apart so the WebView2 types are resolved only after EnsureWebView2 has run.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static void Show(System.Windows.Window owner, string folder, string pageName, PostHost host, string project, Func<string> key)
+        => new VideoStudioWindow(owner, folder, pageName, host, project, key).ShowDialog();
+
     // Metadados em camelCase — o JS os consome sem adaptação.
     // Hora local, já formatada na máquina do usuário.
     internal static object Payload(VideoMeta m) => new
@@ -90,6 +121,8 @@ internal sealed class VideoStudioWindow : System.Windows.Window
         };
         browser.CoreWebView2.DownloadStarting += static (_, a) => a.Cancel = true;
         browser.CoreWebView2.WebMessageReceived += OnMessage;
+        // The page and the clips it plays are files of the clip folder, served under the page's host.
+        browser.CoreWebView2.SetVirtualHostNameToFolderMapping(page.Host, folder, CoreWebView2HostResourceAccessKind.Allow);
         browser.Source = page;
     }
 
