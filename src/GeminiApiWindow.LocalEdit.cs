@@ -42,7 +42,7 @@ public partial class GeminiApiWindow
             if (closed || edit.IsCancellationRequested) return;
             var session = GeminiSessionStore.Create(root, HistoryImport.Png(target), instruction, project, view, projectKey, SelectedFormat.Id);
             var saved = GeminiSessionStore.Import(root, session, edited);
-            await Task.Run(() => RenderHistoryStore.Add(root, saved, model, size));
+            await Task.Run(() => AddToHistory(saved, model, size));
             if (closed) return;
             ShowPhoto(new AnglePhoto(edited, LogoOverlay.Apply(edited, resultLogo), resultLogo, instruction, saved.Id));
             completed = true;
