@@ -5,7 +5,6 @@
  */
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Input;
 
 namespace CyteVan;
 
@@ -22,14 +21,10 @@ internal sealed class ApprovedFolderWindow : Window
         Appearance.Attach(this);
         var dock = new DockPanel { Margin = new Thickness(12) };
         var open = RenderGalleryWindow.AddButtons(dock, "Open", "Close", false);
-        var list = new ListBox();
-        ScrollViewer.SetHorizontalScrollBarVisibility(list, ScrollBarVisibility.Disabled);
-        list.ItemsPanel = new ItemsPanelTemplate(new FrameworkElementFactory(typeof(WrapPanel)));
+        var list = RenderGalleryWindow.CardList();
         foreach (var card in approved)
         {
-            var panel = new StackPanel { Width = 150, Margin = new Thickness(4), Tag = card.Entry.Id, ToolTip = card.Detail };
-            panel.Children.Add(new Image { Source = card.Thumbnail, Height = 96, Stretch = System.Windows.Media.Stretch.UniformToFill });
-            panel.Children.Add(new TextBlock { Text = card.Title, TextTrimming = TextTrimming.CharacterEllipsis });
+            var panel = RenderGalleryWindow.Card(card, card.Entry.Id);
             var removeItem = new MenuItem { Header = "Remove from approved drawings" };
             removeItem.Click += (_, _) => { if (remove(card.Entry.Id)) list.Items.Remove(panel); };
             panel.ContextMenu = new ContextMenu();
@@ -37,15 +32,7 @@ internal sealed class ApprovedFolderWindow : Window
             list.Items.Add(panel);
         }
         if (approved.Count == 0) list.Items.Add(new TextBlock { Text = "No approved drawings yet.", Margin = new Thickness(4) });
-        list.SelectionChanged += (_, _) => open.IsEnabled = list.SelectedItem is StackPanel;
-        void choose()
-        {
-            if (list.SelectedItem is not StackPanel { Tag: string id }) return;
-            SelectedSessionId = id;
-            DialogResult = true;
-        }
-        open.Click += (_, _) => choose();
-        list.MouseDoubleClick += (_, e) => { if (e.ChangedButton == MouseButton.Left) choose(); };
+        RenderGalleryWindow.WireChoice(list, open, id => { SelectedSessionId = id; DialogResult = true; });
         dock.Children.Add(list);
         Content = dock;
     }
