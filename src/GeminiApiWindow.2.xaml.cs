@@ -6,8 +6,8 @@
  * to ActivateLinkedScene, which validates the stored configuration before it loads the photo and
  * sets the controls. Unlinking starts from the button or a per-item context menu and ends in
  * UnlinkView. Masked edits run TryMaskedEditAsync, then PrepareMask and Dilate, then the service
- * call and LocalPhotoEdit.Merge. The handlers share the closed, cancellation and capturePending
- * flags to refuse work while another operation is running.
+ * call, PatchAlignment.AlignAsync and LocalPhotoEdit.Merge. The handlers share the closed,
+ * cancellation and capturePending flags to refuse work while another operation is running.
  */
 using System.IO;
 using System.Windows;
@@ -295,7 +295,7 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
             // the window in photo pixels.
             var (window, photoCrop, maskCrop, fullMask, width, height) = prepared.Value;
             var answer = await GeminiImageClient.EditMaskedAsync(key, model, instruction, photoCrop, maskCrop, token, references);
-            var patch = await LoadImageAsync(answer.Image);
+            var patch = await PatchAlignment.AlignAsync(photo, window, fullMask, await LoadImageAsync(answer.Image));
             // The patch is merged into the photo rather than into the guide, using the dilated
             // full-size mask, so only pixels inside the grown selection change.
             var merged = await Task.Run(() => LocalPhotoEdit.Merge(photo, new LocalPhotoEdit.Selection(window, fullMask, false), patch), token);
