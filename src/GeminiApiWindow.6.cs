@@ -313,7 +313,7 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
  References.SwitchProject(root, this.projectKey, project);
  References.ReadApiKey = () => ApiKey.Password;
  // Without an `IRenderViewBridge`, the capture is the PNG of the comparison's before image.
- References.ReadCapture = () => revitBridge is IRenderViewBridge hostedView ? hostedView.CaptureViewAsync().GetAwaiter().GetResult() : PngBytes(Comparison.BeforeSource);
+ References.ReadCapture = async () => revitBridge is IRenderViewBridge hostedView ? await hostedView.CaptureViewAsync() : PngBytes(Comparison.BeforeSource);
  References.ReferencesChanged += UpdateMaterialsSummary;
  Comparison.BeforeSource = LoadImage(source);
  ImageFormat.ItemsSource = RenderFormats.All; SetFormatSelection(RenderFormats.All[0]);

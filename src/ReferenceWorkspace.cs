@@ -336,12 +336,12 @@ public partial class ReferenceWorkspace : UserControl
     /// message instead of going on.
     /// </summary>
     internal Func<string?>? ReadApiKey { get; set; }
-    internal Func<byte[]?>? ReadCapture { get; set; }
-    private void OpenMaterialMap()
+    internal Func<Task<byte[]?>>? ReadCapture { get; set; }
+    private async void OpenMaterialMap()
     {
         // FlushDraft runs outside the try, so its exceptions reach the caller.
         FlushDraft();
-        var bytes = ReadCapture?.Invoke();
+        var bytes = ReadCapture is null ? null : await ReadCapture();
         if (bytes is not { Length: > 0 })
         { ReferenceStatus.Text = BuiltInPaints.StartCatalogBlocked; return; }
         if (projectKey.Length == 0)
