@@ -190,7 +190,7 @@ static class FloorPlanAnalysis
     /// </summary>
     static async Task<JsonElement> AskAsync(string key, string instructions, List<object> parts, object schema, CancellationToken token)
     {
-        using HttpRequestMessage request = GeminiAccess.Request(HttpMethod.Post, "models/gemini-3.1-pro-preview:generateContent", key);
+        using HttpRequestMessage request = GeminiAccess.Request(HttpMethod.Post, "gemini-3.1-pro-preview", key);
         // Setting responseMimeType together with responseSchema asks the service for JSON matching
         // the schema rather than free text.
         request.Content = new StringContent(JsonSerializer.Serialize(new
@@ -201,7 +201,7 @@ static class FloorPlanAnalysis
         }), Encoding.UTF8, "application/json");
         using HttpResponseMessage response = await Client.SendAsync(request, token);
         // Non-success statuses are handled by GeminiAccess before the body is read.
-        await GeminiAccess.EnsureSuccessAsync(response, "models/gemini-3.1-pro-preview:generateContent", token);
+        await GeminiAccess.EnsureSuccessAsync(response, "gemini-3.1-pro-preview", token);
         using JsonDocument body = JsonDocument.Parse(await response.Content.ReadAsStringAsync(token));
         // Only the first candidate is used. A reply missing candidates, content or parts throws
         // instead of yielding an empty result.
