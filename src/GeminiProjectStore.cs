@@ -125,13 +125,15 @@ public static class GeminiProjectStore
     }
 
     /// <summary>
-    /// The text held by the project's prompt file, for the status line; a missing file gives a
-    /// plain note instead.
+    /// Clears the finishes the project's prompt file records (the paints picked from the catalogue),
+    /// so the prompt forgets what it had applied; returns the status line telling what was done.
     /// </summary>
     public static string ReadPromptAppliedFinishes(string root, string key, string project)
     {
         string path = PromptPath(root, key, project);
-        return File.Exists(path) ? File.ReadAllText(path) : "Nenhum prompt salvo para " + project + ".";
+        if (!File.Exists(path)) return "Nenhum acabamento no prompt de " + project + ".";
+        File.Delete(path);
+        return "Acabamentos do prompt de " + project + " limpos.";
     }
 
     /// <summary>Adds the original capture after the matrix, labelled, when there is one.</summary>

@@ -135,4 +135,17 @@ public sealed class StoreTests : IDisposable
         Assert.Throws<ArgumentException>(() => CropFrameMath.Expand(0, 0, 0, 100, 1));
         Assert.Throws<ArgumentException>(() => CropFrameMath.Expand(0, 0, 100, 100, 0));
     }
+
+    // Textures, 'Limpar acabamentos do prompt': the paints the project's prompt file recorded are cleared, and the status line says so instead of showing the file.
+    [Fact]
+    public void PromptFinishes_ClearForgetsThePicks()
+    {
+        string key = GeminiProjectStore.KeyFromModel("casa.rvt", "Casa", "id-1");
+        string path = GeminiProjectStore.PromptPath(root, key, "Casa");
+        File.WriteAllText(path, """[{"Brand":"Coral","Code":"1234"}]""");
+        string cleared = GeminiProjectStore.ReadPromptAppliedFinishes(root, key, "Casa");
+        Assert.False(File.Exists(path));
+        Assert.DoesNotContain("Coral", cleared);
+        Assert.NotEqual(cleared, GeminiProjectStore.ReadPromptAppliedFinishes(root, key, "Casa"));
+    }
 }
