@@ -12,6 +12,7 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Media;
 
 namespace CyteVan;
@@ -44,6 +45,26 @@ internal sealed class Appearance
         ("pAccentText", "accent-text"),
         ("WindowBg", "background"),
         ("Text", "text"),
+        (AppStyleKeys.PrimaryBrush, "accent"),
+        (AppStyleKeys.SecondaryForegroundBrush, "accent-text"),
+        (AppStyleKeys.MutedBorderBrush, "muted"),
+        (AppStyleKeys.Area, "surface"),
+        ("BrandBrush", "accent"),
+        ("ArtemBrush", "accent-text"),
+        ("BorderBrush", "border"),
+        ("CardBackground", "surface"),
+        ("CardBorder", "border"),
+        ("TextPrimary", "text"),
+        ("Accent", "accent"),
+        ("AccentForeground", "accent-text"),
+        ("TileBackground", "button"),
+        ("TileForeground", "text"),
+        ("PanelForeground", "text"),
+        ("CyteVan.SurfaceSoft", "surface"),
+        ("CyteVan.BorderSoft", "border"),
+        ("CyteVan.InkSoft", "text"),
+        ("CyteVan.Highlight", "accent"),
+        ("CyteVan.HighlightText", "accent-text"),
     };
 
     private static readonly ResourceDictionary Shared = new();
@@ -52,7 +73,23 @@ internal sealed class Appearance
     internal static Appearance Current { get; private set; } = new Appearance(new Dictionary<string, string>(Defaults));
 
     // The defaults fill the shared dictionary, so windows attached before any Apply get brushes.
-    static Appearance() => Current.Apply();
+    // The styles looked up by key go in once; their colours follow the brushes.
+    static Appearance()
+    {
+        Current.Apply();
+        Shared["PanelFrame"] = Style(typeof(Border), (Border.BackgroundProperty, "pSurface"), (Border.BorderBrushProperty, "pBorderL"), (Border.BorderThicknessProperty, new Thickness(1)));
+        Shared["HomeTileButton"] = Style(typeof(Button), (Control.PaddingProperty, new Thickness(12, 10, 12, 10)), (Control.BorderBrushProperty, "pBorderL"));
+        Shared["GhostButton"] = Style(typeof(Button), (Control.BackgroundProperty, Brushes.Transparent), (Control.BorderBrushProperty, "pAccent"), (Control.ForegroundProperty, "pAccent"));
+    }
+
+    // A style of the given setters; a text value names a brush of the shared dictionary.
+    private static Style Style(Type type, params (DependencyProperty Property, object Value)[] setters)
+    {
+        var style = new Style(type);
+        foreach (var (property, value) in setters)
+            style.Setters.Add(new Setter(property, value is string key ? new DynamicResourceExtension(key) : value));
+        return style;
+    }
 
     private readonly Dictionary<string, string> colors;
 
