@@ -82,7 +82,7 @@ public partial class GeminiApiWindow
     private const string DirectionsPropertyName = "directions";
     private const string SceneTypePropertyName = "scene";
     private const string SpecificationTabPropertyName = "tab";
-    private const string ExteriorAreaTag = "Exterior";
+    private const string ExteriorAreaTag = RenderSceneOptions.OutdoorScene;
     private const string InteriorAreaTag = "Interior";
     private const string ProjectSpecsLoadFailedText = "The project specifications could not be read: ";
     private const string ProjectSpecsSaveFailedText = "The project specifications could not be saved: ";
@@ -90,13 +90,13 @@ public partial class GeminiApiWindow
     private const string WorkDescriptionLabel = "Work description";
     private const string HoverHeightLabel = "Aspect";
     private const string VerticalUnknownText = "frame ";
-    private const string HorizontalAutoText = "Auto";
+    private const string HorizontalAutoText = "Minimal";
     private const string ViewDirectionTag = "Vista";
     private const string ExpectedViewText = "Expected view: ";
     private const string LimitCropToVisibleProgramText = ", keep the crop to what the view shows.";
-    private const string ViewPortraitText = "Portrait";
+    private const string ViewPortraitText = "On";
     private const string PortraitViewInstructionText = "Compose the image in portrait.";
-    private const string ViewLandscapeText = "Landscape";
+    private const string ViewLandscapeText = "Off";
     private const string LandscapeViewPriorityInstructionText = "Compose the image in landscape first.";
     private const string PreviousConfiguredDetailsText = "Details set for this project: ";
 

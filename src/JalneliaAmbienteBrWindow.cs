@@ -70,9 +70,9 @@ internal static class JalneliaAmbienteBrWindow
     public const string HistoryDeleteFailed = "The images could not be deleted: ";
 
     // Gallery and feedback.
-    public const string SceneTopDown = "Top-down scene";
+    public const string SceneTopDown = "roof";
     public const string GalleryTopDown = "Top-down";
-    public const string SceneFloorFinish = "Floor finish scene";
+    public const string SceneFloorFinish = RenderSceneOptions.IndoorScene;
     public const string GalleryFloorFinish = "Floor finish";
     public const string PublishNoResult = "Render an image before publishing.";
     public const string PublishFailed = "The image could not be published: ";

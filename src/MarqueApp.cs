@@ -45,7 +45,7 @@ internal static class MarqueApp
     internal const string PostVerticalMode = "vertical";
     internal const string PostHorizontalMode = "horizontal";
     internal const string PostSquarePrompt = "1:1";
-    internal const string PostVerticalPrompt = "3:4";
+    internal const string PostVerticalPrompt = "4:3";
     internal const string PostHorizontalPrompt = "16:9";
 
     internal const string PostLogoError = "Não foi possível configurar o logo: ";
