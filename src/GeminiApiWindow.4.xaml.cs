@@ -302,7 +302,7 @@ namespace CyteVan
             viewer.ShowDialog();
         }
 
-        private RenderFormat SelectedFormat => RenderFormats.All[0];
+        private RenderFormat SelectedFormat => ImageFormat.SelectedItem as RenderFormat ?? RenderFormats.All[0];
 
         private void SetFormatSelection(RenderFormat format)
         {
