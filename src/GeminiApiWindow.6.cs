@@ -297,8 +297,8 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
  PluginVersion.Text = bhk.aBj() + version; Title = $"{bhk.aBK()}{version}{bhk.aBk()}";
  this.root = root; timingTimer.Tick += UpdateElapsed; this.source = source; this.project = project; this.view = view;
  this.renderer = renderer ?? GeminiImageClient.CreateDefault();
- // The analyzer reads `ApiKey` on each call, so a key typed later is used.
- this.analyzer = analyzer ?? GeminiPromptClient.CreateDefault(() => ApiKey.Password);
+ // The analyzer reads the selected depth on each call, so a depth chosen later is used.
+ this.analyzer = analyzer ?? GeminiPromptClient.CreateDefault(() => SelectedAnalysisDepth);
  // Without a given key, one is derived from the project name.
  keyStore = new GeminiKeyStore(root); this.projectKey = projectKey ?? GeminiProjectStore.KeyFromModel(bhk.bD(), project, bhk.Pn());
  // A logo that fails to load is reported in the status line, and the window still opens.
