@@ -1,7 +1,10 @@
 /*
- * The render itself: the prompt box, the capture, the quality reference and the prepared material
- * photos go to the window's renderer; the session is written before the request (so a receipt
- * records every attempt), the result is imported into it, added to the history and shown.
+ * The render itself: the prompt box, with the area rules, the framing note and the format, scene
+ * and workflow instructions that a restore strips again, goes with the capture (the project's
+ * material map painted over it), the quality reference and the prepared material photos to the
+ * window's renderer. The session is written before the request (so a receipt records every
+ * attempt), keeping the editable prompt beside what was sent; the result is imported into it,
+ * added to the history and shown.
  */
 using System.Threading;
 using System.Threading.Tasks;
@@ -17,11 +20,20 @@ public partial class GeminiApiWindow
         if (key.Length == 0) { RevealApiSettings(); Status.Text = ApiKeyRequiredText; return; }
         var prompt = Prompt.Text.Trim();
         if (prompt.Length == 0) { Prompt.Focus(); return; }
+        try { ValidateWorkflow(); }
+        catch (Exception error) when (IsLinkedError(error)) { Status.Text = error.Message; return; }
         // The selections are read once, so the session and receipt record what the call used.
         var model = SelectedModel;
         var size = SelectedSize;
         var format = SelectedFormat;
         var scene = SelectedScene;
+        var workflow = SelectedWorkflow;
+        var directions = Directions.Text;
+        var capture = source;
+        var mapKey = projectKey;
+        // Each area's people choice, as its area editor stored it, becomes a prompt rule.
+        var rules = new awm { notes = SceneSpecificationNotes.Lines(directions), dlo = this, scene = scene.Scene };
+        rules.AddSpecLine(4, DiagnosticLocalization.Active.SpecPeopleCombo, rules.PeopleInstruction);
         var render = new CancellationTokenSource();
         cancellation = render;
         SetBusy(true);
@@ -35,9 +47,17 @@ public partial class GeminiApiWindow
             CostLedger.Feature = "render";
             var matrix = CurrentReference();
             var materials = await References.PrepareForRequestAsync(scene.Scene, render.Token);
-            session = GeminiSessionStore.Create(root, source, prompt, project, view, projectKey, format.Id, scene,
+            var requestSource = await Task.Run(() => ApplyMaterialMap(mapKey, scene.Scene, capture), render.Token);
+            if (FramingInstruction(capture) is { } framing) rules.lines.Add(framing);
+            // The restore strips the workflow, scene and format instructions in that order.
+            var sent = prompt + (rules.lines.Count == 0 ? "" : "\n\n" + string.Join("\n", rules.lines))
+                + RenderFormats.Instructions(format) + scene.Instructions() + workflow.InstructionsFor(prompt);
+            session = GeminiSessionStore.Create(root, capture, sent, project, view, projectKey, format.Id, scene,
                 materials.Select(material => material.Reference.Id).ToArray());
-            var answer = await renderer.RenderAsync(key, model, size, prompt, source, render.Token, matrix,
+            // The session keeps what was sent; its prompt file, which a restore puts back in the box,
+            // keeps the prompt as typed.
+            File.WriteAllText(Path.Combine(GeminiSessionStore.Folder(root, session.Id), Texts.Get("files.promptTxt")), prompt);
+            var answer = await renderer.RenderAsync(key, model, size, sent, requestSource, render.Token, matrix,
                 format.AspectRatio, materials, angleOriginal?.Image);
             if (closed) return;
             session = GeminiSessionStore.Import(root, session, answer.Image);
@@ -48,7 +68,7 @@ public partial class GeminiApiWindow
             ShowPhoto(new AnglePhoto(answer.Image, LogoOverlay.Apply(answer.Image, resultLogo), resultLogo, prompt, session.Id));
             completed = true;
             SignalImage(true);
-            Status.Text = "Render ready.";
+            Status.Text = "Render ready." + (ZoomWarning(capture, answer.Image) is { } zoom ? " " + zoom : "");
             await RefreshHistoryAsync(false);
             ReviewAfterGenerationIfWanted();
         }
