@@ -3,8 +3,9 @@
  * and workflow instructions that a restore strips again, goes with the capture (the project's
  * material map painted over it), the quality reference and the prepared material photos to the
  * window's renderer. The session is written before the request (so a receipt records every
- * attempt), keeping the editable prompt beside what was sent; the result is imported into it,
- * added to the history and shown.
+ * attempt) with the inputs its readers look for: the editable prompt, the directions, the
+ * settings, the workflow, the materials snapshot and, on an approved angle, its approval. The
+ * result is imported into it, added to the history and shown as stored.
  */
 using System.Threading;
 using System.Threading.Tasks;
@@ -28,6 +29,7 @@ public partial class GeminiApiWindow
         var format = SelectedFormat;
         var scene = SelectedScene;
         var workflow = SelectedWorkflow;
+        var settings = SessionSettings();
         var directions = Directions.Text;
         var capture = source;
         var mapKey = projectKey;
@@ -46,6 +48,11 @@ public partial class GeminiApiWindow
         {
             CostLedger.Feature = "render";
             var matrix = CurrentReference();
+            // The approval of the opened angle, or else the project's, as the photo strip reads it.
+            var approval = ReadApprovedAngle(openedLinkedScene != null ? ApprovedAnglePath(openedLinkedScene)
+                : Path.Combine(GeminiProjectStore.Folder(root, projectKey), Texts.Get("files.approvedAngle")));
+            // The settings name the angle's original, which a restore loads from the project archive.
+            angleOriginal?.Archive(root, projectKey);
             var materials = await References.PrepareForRequestAsync(scene.Scene, render.Token);
             var requestSource = await Task.Run(() => ApplyMaterialMap(mapKey, scene.Scene, capture), render.Token);
             if (FramingInstruction(capture) is { } framing) rules.lines.Add(framing);
@@ -54,21 +61,32 @@ public partial class GeminiApiWindow
                 + RenderFormats.Instructions(format) + scene.Instructions() + workflow.InstructionsFor(prompt);
             session = GeminiSessionStore.Create(root, capture, sent, project, view, projectKey, format.Id, scene,
                 materials.Select(material => material.Reference.Id).ToArray());
+            var folder = GeminiSessionStore.Folder(root, session.Id);
             // The session keeps what was sent; its prompt file, which a restore puts back in the box,
             // keeps the prompt as typed.
-            File.WriteAllText(Path.Combine(GeminiSessionStore.Folder(root, session.Id), Texts.Get("files.promptTxt")), prompt);
+            File.WriteAllText(Path.Combine(folder, Texts.Get("files.promptTxt")), prompt);
+            File.WriteAllText(Path.Combine(folder, Texts.Get("files.directionsTxt")), directions);
+            settings.Save(folder);
+            ProjectRenderWorkflow.Save(folder, workflow);
+            MaterialReferenceStore.Snapshot(folder, materials);
+            // A render that uses the approved reference descends from that approved angle.
+            if (approval != null && approval.ReferenceId == matrix?.ReferenceId)
+                GeminiSessionStore.WriteJson(Path.Combine(folder, Texts.Get("files.approvedAngle")), approval);
             var answer = await renderer.RenderAsync(key, model, size, sent, requestSource, render.Token, matrix,
                 format.AspectRatio, materials, angleOriginal?.Image);
             if (closed) return;
             session = GeminiSessionStore.Import(root, session, answer.Image);
             var saved = session;
+            // The stored bytes carry the trace mark, so a reference made from the shown result
+            // matches its session.
+            var stored = File.ReadAllBytes(GeminiSessionStore.ResultPath(root, session));
             await Task.Run(() => AddToHistory(saved, model, size));
             WriteReceipt(session, model, size, "completed", answer.UsageJson);
             if (closed) return;
-            ShowPhoto(new AnglePhoto(answer.Image, LogoOverlay.Apply(answer.Image, resultLogo), resultLogo, prompt, session.Id));
+            ShowPhoto(new AnglePhoto(stored, LogoOverlay.Apply(stored, resultLogo), resultLogo, prompt, session.Id));
             completed = true;
             SignalImage(true);
-            Status.Text = "Render ready." + (ZoomWarning(capture, answer.Image) is { } zoom ? " " + zoom : "");
+            Status.Text = "Render ready." + (ZoomWarning(capture, stored) is { } zoom ? " " + zoom : "");
             await RefreshHistoryAsync(false);
             ReviewAfterGenerationIfWanted();
         }
