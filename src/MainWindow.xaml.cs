@@ -150,7 +150,7 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
         if (result is null || closed || capturePending || cancellation is not null) { Status.Text = "Aguarde a renderização terminar antes de editar."; return; }
         try
         {
-            var editor = new SketchWindow(root, SketchPen.Defaults(), LoadImage(result)) { Owner = this };
+            var editor = new SketchWindow(root, SketchPalette.Load(root), LoadImage(result)) { Owner = this };
             // A cancelled sketch, or one without both a guide and a box, leaves the image
             // untouched.
             if (editor.ShowDialog() != true || editor.Guide is null || editor.Box is null) return;
