@@ -426,7 +426,7 @@ internal sealed partial class PostEditorWindow : Window
                     var prompt = expandMode switch
                     {
                         MarqueApp.PostSquareMode => MarqueApp.PostSquarePrompt,
-                        MarqueApp.PostVerticalMode => MarqueApp.PostVerticalPrompt,
+                        MarqueApp.PostClassicMode => MarqueApp.PostClassicPrompt,
                         MarqueApp.PostHorizontalMode => MarqueApp.PostHorizontalPrompt,
                         _ => string.Empty
                     };

@@ -40,12 +40,13 @@ internal static class MarqueApp
     internal const string PostCarouselMode = "board";
     internal const string PostMarketingMode = "caption";
 
-    // Expand formats and the ratio passed to the expand call for each.
+    // Expand formats and the ratio passed to the expand call for each: GeminiImageClient.ExpandAsync
+    // takes 1:1, 4:3 and 16:9.
     internal const string PostSquareMode = "square";
-    internal const string PostVerticalMode = "vertical";
+    internal const string PostClassicMode = "classic";
     internal const string PostHorizontalMode = "horizontal";
     internal const string PostSquarePrompt = "1:1";
-    internal const string PostVerticalPrompt = "3:4";
+    internal const string PostClassicPrompt = "4:3";
     internal const string PostHorizontalPrompt = "16:9";
 
     internal const string PostLogoError = "Não foi possível configurar o logo: ";
