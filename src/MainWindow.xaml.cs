@@ -192,7 +192,7 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
     /// <summary>
     /// Opens the post editor on the shown result with the window's own helpers: the logo editor,
     /// close-up location and generation on that result, and the project's gallery with the AI and
-    /// expansion requests.
+    /// expansion requests. From the Close-up item it opens the close-up page on the result's scene.
     /// </summary>
     private void OnOpenPostEditor(object sender, RoutedEventArgs e)
     {
@@ -200,7 +200,8 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
         try
         {
             PostEditor.Open(this, image, resultLogo, project, view, ConfigureEditorLogo,
-                (description, token) => LocateCloseUpAsync(image, description, token), null,
+                (description, token) => LocateCloseUpAsync(image, description, token),
+                sender is MenuItem { Tag: "closeup" } ? EffectiveStudioScene ?? SelectedScene.Scene : null,
                 (request, token) => GenerateCloseUpAsync(image, request, token),
                 PostHost.ForProject(root, projectKey, Ask, ExpandForPostAsync, source));
         }
