@@ -149,6 +149,20 @@ public sealed class GeminiTests : IDisposable
         Assert.Null(GeminiSessionStore.ReadLatest(root));
     }
 
+    // Video studio, suggest: the start and end frames and the user's request go to Gemini, and the ideas come back as the schema's JSON.
+    [Fact]
+    public async Task VideoSuggest_SendsBothFramesAndTheRequest_AndReadsTheIdeas()
+    {
+        byte[] start = [0xFF, 0xD8, 0xFF, 0xE0, 7, 7], end = [0xFF, 0xD8, 0xFF, 0xE0, 9, 9];
+        var ideas = await VideoClient.SuggestAsync("key-1", [start, end], " Slow orbit ", CancellationToken.None);
+        string analysis = ideas.GetProperty("analysis").GetString();
+        Assert.Contains("first and last frame", analysis);
+        Assert.Contains("Current request: Slow orbit", analysis);
+        Assert.Equal("walk", ideas.GetProperty("suggestions")[0].GetProperty("motion").GetString());
+        string body = Gemini.LastBody(GeminiAccess.Images);
+        Assert.InRange(body.IndexOf(Convert.ToBase64String(start)), 0, body.IndexOf(Convert.ToBase64String(end)));
+    }
+
     sealed class SyncProgress(Action<string> report) : IProgress<string>
     {
         public void Report(string value) => report(value);
