@@ -150,7 +150,7 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
         if (result is null || closed || capturePending || cancellation is not null) { Status.Text = "Aguarde a renderização terminar antes de editar."; return; }
         try
         {
-            var editor = new SketchWindow(root, SketchPen.Defaults(), LoadImage(result)) { Owner = this };
+            var editor = new SketchWindow(root, SketchPalette.Load(root), LoadImage(result)) { Owner = this };
             // A cancelled sketch, or one without both a guide and a box, leaves the image
             // untouched.
             if (editor.ShowDialog() != true || editor.Guide is null || editor.Box is null) return;
@@ -192,7 +192,7 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
     /// <summary>
     /// Opens the post editor on the shown result with the window's own helpers: the logo editor,
     /// close-up location and generation on that result, and the project's gallery with the AI and
-    /// expansion requests.
+    /// expansion requests. From the Close-up item it opens the close-up page on the result's scene.
     /// </summary>
     private void OnOpenPostEditor(object sender, RoutedEventArgs e)
     {
@@ -200,7 +200,8 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
         try
         {
             PostEditor.Open(this, image, resultLogo, project, view, ConfigureEditorLogo,
-                (description, token) => LocateCloseUpAsync(image, description, token), null,
+                (description, token) => LocateCloseUpAsync(image, description, token),
+                sender is MenuItem { Tag: "closeup" } ? EffectiveStudioScene ?? SelectedScene.Scene : null,
                 (request, token) => GenerateCloseUpAsync(image, request, token),
                 PostHost.ForProject(root, projectKey, Ask, ExpandForPostAsync, source));
         }
