@@ -369,7 +369,7 @@ namespace CyteVan
                 var g = snap.Group(m => m == label || m == hint);
                 bool ok = GoogleStatus.Operational(g);
                 bool good = GoogleStatus.Healthy(g);
-                icon.Foreground = ok ? StatusDown : StatusWarn;
+                icon.Foreground = good ? StatusOk : ok ? StatusWarn : StatusDown;
                 icon.ToolTip = HostApp.Text(good ? JalneliaAmbienteBrWindow.GoogleRemoteNote + g.Admonition : ok ? JalneliaAmbienteBrWindow.GoogleWarnNote + g.Admonition : ok ? $"{JalneliaAmbienteBrWindow.GoogleOutage}{g.status})" : JalneliaAmbienteBrWindow.GoogleUnknown);
             }
             Show(PillNano2, JalneliaAmbienteBrWindow.GoogleNano2, JalneliaAmbienteBrWindow.GoogleNano2Hint);

@@ -1,7 +1,8 @@
 /*
  * Keeps, per model, how Google last answered: the status code and whether it counts as healthy
- * (any status below 500 except 429). FetchAsync gathers those answers into a snapshot whose
- * groups the window's status pills and banner read: "operational" when every answer in the group
+ * (any status below 500 except 429). FetchAsync gathers those answers into a snapshot keyed by the
+ * label of the pill each model shows on (Pill), whose groups the window's status pills and banner
+ * read: "operational" when every answer in the group
  * was healthy, "unavailable" when one was 429 or 503, "outage" for any other failure, and
  * "unknown" when no model of the group has answered yet.
  */
@@ -15,6 +16,17 @@ internal static partial class GoogleStatus
 
     internal static void Report(string model, bool healthy, int status) =>
         Last[model] = (healthy, status, DateTime.UtcNow);
+
+    /// <summary>The label of the window's pill that shows the model; a model no pill shows keeps its id.</summary>
+    static string Pill(string model) => model switch
+    {
+        ModelCatalog.Fast => JalneliaAmbienteBrWindow.GoogleNano2,
+        ModelCatalog.FastPreview => JalneliaAmbienteBrWindow.GoogleNano21,
+        ModelCatalog.Nano => JalneliaAmbienteBrWindow.GoogleNano3,
+        ModelCatalog.Pro => JalneliaAmbienteBrWindow.GooglePro,
+        GeminiPromptClient.AnalysisModel => JalneliaAmbienteBrWindow.GoogleAnalise,
+        _ => model,
+    };
 
     internal sealed record StatusGroup(string status, string Admonition);
 
@@ -35,7 +47,7 @@ internal static partial class GoogleStatus
 
     /// <summary>Null until some model has answered.</summary>
     internal static Task<Snapshot> FetchAsync() =>
-        Task.FromResult(Last.IsEmpty ? null : new Snapshot(new Dictionary<string, (bool, int, DateTime)>(Last)));
+        Task.FromResult(Last.IsEmpty ? null : new Snapshot(Last.ToDictionary(m => Pill(m.Key), m => m.Value)));
 
     internal static bool Operational(StatusGroup group) => group.status is "operational" or "unavailable";
     internal static bool Healthy(StatusGroup group) => group.status == "operational";

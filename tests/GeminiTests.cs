@@ -111,20 +111,21 @@ public sealed class GeminiTests : IDisposable
         Assert.True(GoogleStatus.Last["m"].Healthy);
     }
 
-    // Status banner: the last answers per model are grouped; a 429 or 503 makes a group unavailable, any other failure an outage.
+    // Status pills: each pill finds its models' last answers under its label or hint, as the window looks them up; a 429 or 503 makes a pill unavailable, any other failure an outage.
     [Fact]
-    public async Task GoogleStatus_GroupsTheLastAnswers()
+    public async Task GoogleStatus_PillsFindTheirModelsAnswers()
     {
-        GoogleStatus.Report("status-ok", true, 200);
-        GoogleStatus.Report("status-busy", false, 503);
-        GoogleStatus.Report("status-down", false, 500);
+        GoogleStatus.Report(ModelCatalog.Pro, true, 200);
+        GoogleStatus.Report(ModelCatalog.Nano, false, 503);
+        GoogleStatus.Report(GeminiPromptClient.AnalysisModel, false, 500);
         var snapshot = await GoogleStatus.FetchAsync();
-        Assert.True(GoogleStatus.Healthy(snapshot.Group(m => m == "status-ok")));
-        var busy = snapshot.Group(m => m is "status-ok" or "status-busy");
+        GoogleStatus.StatusGroup Pill(string label, string hint) => snapshot.Group(m => m == label || m == hint);
+        Assert.True(GoogleStatus.Healthy(Pill(JalneliaAmbienteBrWindow.GooglePro, JalneliaAmbienteBrWindow.GoogleProHint)));
+        var busy = Pill(JalneliaAmbienteBrWindow.GoogleNano3, JalneliaAmbienteBrWindow.GoogleNano3Hint);
         Assert.Equal("unavailable", busy.status);
         Assert.True(GoogleStatus.Operational(busy) && !GoogleStatus.Alarmed(busy));
-        Assert.True(GoogleStatus.Alarmed(snapshot.Group(m => m.StartsWith("status-"))));
-        Assert.Equal("unknown", snapshot.Group(m => m == "never asked").status);
+        Assert.True(GoogleStatus.Alarmed(Pill(JalneliaAmbienteBrWindow.GoogleAnalise, JalneliaAmbienteBrWindow.GoogleAnaliseHint)));
+        Assert.Equal("unknown", Pill(JalneliaAmbienteBrWindow.GoogleNano2, JalneliaAmbienteBrWindow.GoogleNano2Hint).status);
     }
 
     [Fact]
