@@ -118,7 +118,7 @@ internal static class ImageReview
                         type = "object",
                         properties = new
                         {
-                            severity = new { type = "string", @enum = new[] { "alta", "média", "baixa" } },
+                            severity = new { type = "string", @enum = new[] { "blocker", "warning", "observation" } },
                             category = new { type = "string" },
                             title = new { type = "string" },
                             detail = new { type = "string" },
@@ -196,9 +196,9 @@ internal static class ImageReview
                                 ? Math.Max(0, Math.Min(1000, v)) : -1).ToArray();
                     if (c.All(x => x >= 0) && c[2] > c[0] && c[3] > c[1]) box = c;
                 }
-                // A missing severity becomes média, and lowercasing lets ALTA rank as alta. Any
-                // other string is kept as written and ranks with média.
-                string sev = (Str(it, "severity") ?? "média").ToLowerInvariant();
+                // A missing severity becomes warning, and lowercasing lets BLOCKER rank as blocker.
+                // Any other string is kept as written and ranks with warning.
+                string sev = (Str(it, "severity") ?? "warning").ToLowerInvariant();
                 items.Add(new ReviewItem(0, sev, Str(it, "category") ?? "", Str(it, "title") ?? "",
                                          Str(it, "detail") ?? "", Str(it, "fix") ?? "", box));
             }
@@ -244,5 +244,5 @@ internal static class ImageReview
     /// A lower rank sorts first. OrderBy is stable, so findings of equal severity keep the model's
     /// order.
     /// </summary>
-    internal static int Rank(string sev) => sev switch { "alta" => 0, "baixa" => 2, _ => 1 };
+    internal static int Rank(string sev) => sev switch { "blocker" => 0, "observation" => 2, _ => 1 };
 }

@@ -11,15 +11,15 @@ public class ReviewTests
     {
         var review = ImageReview.Parse("""
             {"score": 11.3, "issues": [
-              {"severity": "baixa", "title": "a", "box_2d": [10, 20, 30, 40]},
+              {"severity": "observation", "title": "a", "box_2d": [10, 20, 30, 40]},
               {"title": "b", "box_2d": [100, 200, 50, 300]},
-              {"severity": "ALTA", "title": "c", "box_2d": [0, 0, 1200, 12.5]}]}
+              {"severity": "BLOCKER", "title": "c", "box_2d": [0, 0, 1200, 12.5]}]}
             """);
         Assert.Equal(10, review.Score);
         Assert.Equal("Entregaria", review.Verdict);
         Assert.Equal(["c", "b", "a"], review.Items.Select(i => i.Title));
         Assert.Equal([1, 2, 3], review.Items.Select(i => i.Number));
-        Assert.Equal(["alta", "média", "baixa"], review.Items.Select(i => i.Severity));
+        Assert.Equal(["blocker", "warning", "observation"], review.Items.Select(i => i.Severity));
         Assert.Equal([null, null, new[] { 10, 20, 30, 40 }], review.Items.Select(i => i.Box));
 
         // A score that is not a number counts as 0, which never passes.
