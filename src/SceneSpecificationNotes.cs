@@ -137,14 +137,14 @@ internal static class SceneSpecificationNotes
         foreach (string line in lines)
         {
             if (ChoiceKeys.Any(key => line.StartsWith(key, StringComparison.Ordinal)) || line.StartsWith(custom, StringComparison.Ordinal) || line.StartsWith(customCar, StringComparison.Ordinal) || line.StartsWith(customCarCnt, StringComparison.Ordinal)) continue;
-            // Scene names are matched exactly against "Interior" and "Exterior"; any other name
-            // keeps both sides' scoped lines.
-            if (scene == "Interior" && line.StartsWith("Externo | ", StringComparison.Ordinal)) continue;
-            if (scene == "Exterior" && line.StartsWith("Interno | ", StringComparison.Ordinal)) continue;
+            // Scene ids are matched exactly against "interior" and "exterior"; any other id keeps
+            // both sides' scoped lines.
+            if (scene == "interior" && line.StartsWith("Externo | ", StringComparison.Ordinal)) continue;
+            if (scene == "exterior" && line.StartsWith("Interno | ", StringComparison.Ordinal)) continue;
             // Unscoped lines of the other side's sections.
-            if (Groups.Any(g => ((g.Area == SpecArea.Interior && scene == "Exterior") || (g.Area == SpecArea.Exterior && scene == "Interior")) &&
+            if (Groups.Any(g => ((g.Area == SpecArea.Interior && scene == "exterior") || (g.Area == SpecArea.Exterior && scene == "interior")) &&
                 g.Fields.Any(f => line.StartsWith(f.Label + ": ", StringComparison.Ordinal)))) continue;
-            // For scene "Interior", "Externo | Sky: Noite" and "Sky: Noite" are both dropped. "Cor
+            // For scene "interior", "Externo | Sky: Noite" and "Sky: Noite" are both dropped. "Cor
             // do carro: Prata" stays, because Carro is a Both group and Both groups are never
             // filtered.
             kept.Add(line);
@@ -160,12 +160,12 @@ internal static class SceneSpecificationNotes
         // The style comes from the full lines, since the horizon line was filtered out of kept.
         // The or-pattern applies to style alone, so an interior scene gets the garage car line for
         // any of the three styles.
-        bool showGarage = includeGarage && scene == "Interior" && style is "Na garagem" or "Fachada" or "Carro com garagem";
+        bool showGarage = includeGarage && scene == "interior" && style is "Na garagem" or "Fachada" or "Carro com garagem";
         if (showGarage) kept.Add(SceneGenerator.GarageCarLine);
         // Each non-interior scene gets at most one composition line. "Na garagem" adds the colour
         // phrase only when a car colour is set, "Carro com garagem" adds a line only when a
         // surroundings text is set, and "Fachada" always adds its line.
-        if (includeGarage && scene != "Interior")
+        if (includeGarage && scene != "interior")
         {
             if (style == "Na garagem")
             {
