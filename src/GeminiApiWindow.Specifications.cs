@@ -530,11 +530,11 @@ public partial class GeminiApiWindow
             // A cancel during the finishes read stops here, before anything is written to the
             // store.
             token.ThrowIfCancellationRequested();
-            (LinkedScene scene, bool bothPhotos) = LinkedStore.Add(capture, settings);
+            (LinkedScene scene, bool created) = LinkedStore.Add(capture, settings);
             RefreshLinkedScenes();
             string placement = ActivateLinkedScene(scene, capture, savedAnglePreview || restoredFinishes != null);
-            // bothPhotos selects the saved-angle message over the added-angle message.
-            Status.Text = (!bothPhotos ? RenderText.AddedConnectedAngle(scene.Label) : RenderText.SavedConnectedAngle(scene.Label)) + placement;
+            // A created scene gets the added-angle message, a re-linked one the saved-angle message.
+            Status.Text = (created ? RenderText.AddedConnectedAngle(scene.Label) : RenderText.SavedConnectedAngle(scene.Label)) + placement;
         });
     }
 
@@ -555,7 +555,7 @@ public partial class GeminiApiWindow
         string finishes = await bridge.ReadFinishesAsync(root, projectKey, shot.ViewName);
         token.ThrowIfCancellationRequested();
         var capture = new LinkedCapture(shot.ViewName, shot.Image, finishes);
-        (LinkedScene scene, bool both) = LinkedStore.Add(capture, settings);
+        (LinkedScene scene, bool created) = LinkedStore.Add(capture, settings);
         // With "link next view" checked, the new angle immediately uses the approved photo, and
         // the shared matrix points at the current reference.
         if (LinkNextView.IsChecked && projectReference != null)
@@ -566,7 +566,7 @@ public partial class GeminiApiWindow
         }
         RefreshLinkedScenes();
         string placement = ActivateLinkedScene(scene, capture, false);
-        Status.Text = (!both ? RenderText.AddedCurrentConnectedAngle(scene.Label) : RenderText.UpdatedCurrentConnectedAngle(scene.Label)) + placement;
+        Status.Text = (created ? RenderText.AddedCurrentConnectedAngle(scene.Label) : RenderText.UpdatedCurrentConnectedAngle(scene.Label)) + placement;
     });
 
     private async void OnLinkFromHistory(object sender, RoutedEventArgs e)

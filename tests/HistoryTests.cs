@@ -31,15 +31,17 @@ public sealed class HistoryTests : IDisposable
         Assert.Equal([first.Id], RenderHistoryStore.Recent(root, null).Select(e => e.Id));
     }
 
-    // Linked scenes: a capture is stored once per image in SQLite with the linked project's configuration, and read back checked.
+    // Linked scenes: a capture is stored once per image in SQLite with the linked project's configuration, Add answers whether it created the scene, and it is read back checked.
     [Fact]
     public void LinkedScenes_AddListReadAndRemoveThroughSqlite()
     {
         var store = new LinkedScenesStore(root, GeminiProjectStore.KeyFromModel("", "Casa", "id"));
         Assert.Empty(store.List());
         var configuration = new LinkedConfiguration("Render", "Norte", "16:9", null, null, true);
-        var (scene, _) = store.Add(new LinkedCapture("3D Sala", Png, "Piso: Madeira"), configuration);
-        Assert.Equal(scene.Number, store.Add(new LinkedCapture("3D Sala", Png, "Piso: Madeira"), configuration).Scene.Number);
+        var (scene, created) = store.Add(new LinkedCapture("3D Sala", Png, "Piso: Madeira"), configuration);
+        Assert.True(created);
+        var again = store.Add(new LinkedCapture("3D Sala", Png, "Piso: Madeira"), configuration);
+        Assert.Equal((scene.Number, false), (again.Scene.Number, again.Created));
         Assert.Contains(store.List(), s => s.Hash == scene.Hash && s.View == "3D Sala");
         var read = store.Read(scene);
         Assert.Equal(Png, read.Image);
