@@ -1,10 +1,10 @@
 /*
  * Keeps the approved reference images of a project. Each project has a folder under the root named
  * by its key (KeyFromModel hashes the model's path, title and id). Every saved reference gets a
- * folder of its own under "references", holding the image, its notes, its prompt and a JSON record;
- * a pointer file in the project folder names the active one. Load follows that pointer,
- * LoadReference reads any archived reference by id, and Deactivate removes the pointer while the
- * archived references stay.
+ * folder of its own under "project_references" (where the window reads its notes), holding the
+ * image, its notes, its prompt and a JSON record; a pointer file in the project folder names the
+ * active one. Load follows that pointer, LoadReference reads any archived reference by id, and
+ * Deactivate removes the pointer while the archived references stay.
  */
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -17,7 +17,7 @@ public static class GeminiProjectStore
     public const string PromptFileName = "prompt.json";
 
     const string ProjectsFolderName = "projects";
-    const string ReferencesFolderName = "references";
+    const string ReferencesFolderName = "project_references";
     const string ReferenceFileName = "reference.json";
     const string NotesFileName = "notes.txt";
     const string ReferencePromptFileName = "prompt.txt";

@@ -28,7 +28,7 @@ public sealed class StoreTests : IDisposable
         Assert.ThrowsAny<IOException>(() => GeminiProjectStore.LoadReference(root, other, saved.ReferenceId));
         GeminiProjectStore.Deactivate(root, key);
         Assert.Null(GeminiProjectStore.Load(root, key));
-        string image = Directory.GetFiles(Path.Combine(GeminiProjectStore.Folder(root, key), "references", saved.ReferenceId), "image.*").Single();
+        string image = Directory.GetFiles(Path.Combine(GeminiProjectStore.Folder(root, key), "project_references", saved.ReferenceId), "image.*").Single();
         File.WriteAllBytes(image, [.. Png, 0]);
         Assert.Throws<IOException>(() => GeminiProjectStore.LoadReference(root, key, saved.ReferenceId));
     }
