@@ -141,9 +141,7 @@ public partial class GeminiApiWindow
         if (projectReference is null || ReferenceEquals(before, projectReference)) return;
         try
         {
-            var path = openedLinkedScene != null ? ApprovedAnglePath(openedLinkedScene)
-                : Path.Combine(GeminiProjectStore.Folder(root, projectKey), "angulo-aprovado.json");
-            GeminiSessionStore.WriteJson(path, new ApprovedAngle(currentResultSessionId, projectReference.ReferenceId));
+            GeminiSessionStore.WriteJson(CurrentApprovalPath(), new ApprovedAngle(currentResultSessionId, projectReference.ReferenceId));
             UpdatePhotoSequence();
         }
         catch (Exception error) when (IsExpected(error))

@@ -14,6 +14,10 @@ namespace CyteVan;
 
 public partial class GeminiApiWindow
 {
+    // Where an approval is written and read: the opened angle's, or else the project's.
+    private string CurrentApprovalPath() => openedLinkedScene != null ? ApprovedAnglePath(openedLinkedScene)
+        : Path.Combine(GeminiProjectStore.Folder(root, projectKey), Texts.Get("files.approvedAngle"));
+
     private async Task GenerateAsync()
     {
         if (cancellation != null || closed || capturePending || source == null) return;
@@ -48,9 +52,8 @@ public partial class GeminiApiWindow
         {
             CostLedger.Feature = "render";
             var matrix = CurrentReference();
-            // The approval of the opened angle, or else the project's, as the photo strip reads it.
-            var approval = ReadApprovedAngle(openedLinkedScene != null ? ApprovedAnglePath(openedLinkedScene)
-                : Path.Combine(GeminiProjectStore.Folder(root, projectKey), Texts.Get("files.approvedAngle")));
+            // The approval the render descends from, as the photo strip reads it.
+            var approval = ReadApprovedAngle(CurrentApprovalPath());
             // The settings name the angle's original, which a restore loads from the project archive.
             angleOriginal?.Archive(root, projectKey);
             var materials = await References.PrepareForRequestAsync(scene.Scene, render.Token);
