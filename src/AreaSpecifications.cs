@@ -439,6 +439,8 @@ public partial class AreaSpecifications : UserControl
             {
                 if (category == DiagnosticLocalization.Active.CategoryLighting)
                     expander.Style = (Style)FindResource("ColoredGroupHeader");
+                else
+                    expander.ClearValue(FrameworkElement.StyleProperty);
                 // The room features and lighting features groups stay hidden under every category.
                 var hidden = expander.Header is string title
                              && (title == DiagnosticLocalization.Active.SpecRoomFeaturesSection
