@@ -43,7 +43,7 @@ namespace CyteVan
                 + "sales panel with a white margin or captions, and not a group spread.\n"
                 + "- If that distinctive close-up exists ANYWHERE in the document, wherever it is, the\n"
                 + "  description alone suffices for its location; select that panel and return\n"
-                + "  where_was_described=true.\n"
+                + "  found=true with its box_2d.\n"
                 + "- If the only matching close-up is, elsewhere in the document or on this page, a distinctly\n"
                 + "  different field, return found=false.\n"
                 + "Statements whose figure is not present on this page (such as another finish, another\n"
