@@ -176,7 +176,7 @@ internal static class EmailLogin
         {
             return new MailAddress(address).Address == address;
         }
-        catch (FormatException)
+        catch (Exception ex) when (ex is FormatException or ArgumentException)
         {
             return false;
         }
