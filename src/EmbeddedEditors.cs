@@ -387,10 +387,12 @@ internal sealed partial class PostEditorWindow : Window
                         try
                         {
                             var source = Array.Empty<byte>();
-                            // At most 8,388,608 base64 characters are read; an empty value leaves
-                            // the source as an empty array, and bad base64 ends up as a
-                            // FormatException message.
-                            var sourceText = Text(root, MarqueApp.PostSourceImage, 8 * 1024 * 1024);
+                            // At most 8,388,608 base64 characters are accepted and a longer value is
+                            // rejected; an empty value leaves the source as an empty array, and bad
+                            // base64 ends up as a FormatException message.
+                            var sourceText = Text(root, MarqueApp.PostSourceImage, 8 * 1024 * 1024 + 1);
+                            if (sourceText.Length > 8 * 1024 * 1024)
+                                throw new ArgumentException("A imagem de origem é grande demais.");
                             if (sourceText.Length > 0) source = Convert.FromBase64String(sourceText);
                             // The frame count defaults to 1 when absent or not an Int32.
                             var count = root.TryGetProperty(MarqueApp.PostFrameCount, out var frameElement) &&
@@ -444,9 +446,13 @@ internal sealed partial class PostEditorWindow : Window
                         string? error = null;
                         try
                         {
-                            // Reads up to 41,943,040 base64 characters; an empty source decodes to
-                            // an empty array, which goes to the expand call as it is.
-                            image = await host.Expand(Convert.FromBase64String(Text(root, MarqueApp.PostSourceImage, 40 * 1024 * 1024)), prompt, timer.Token);
+                            // Accepts up to 41,943,040 base64 characters and rejects a longer source;
+                            // an empty source decodes to an empty array, which goes to the expand
+                            // call as it is.
+                            var sourceText = Text(root, MarqueApp.PostSourceImage, 40 * 1024 * 1024 + 1);
+                            if (sourceText.Length > 40 * 1024 * 1024)
+                                throw new ArgumentException("A imagem de origem é grande demais.");
+                            image = await host.Expand(Convert.FromBase64String(sourceText), prompt, timer.Token);
                         }
                         catch (OperationCanceledException) { error = "A geração do close-up foi cancelada."; }
                         catch (HttpRequestException) { error = "Não foi possível concluir o close-up no Gemini."; }
