@@ -300,10 +300,13 @@ public sealed partial class FloorPlanWorkspace : UserControl
 
     /// <summary>
     /// Loading starts from a fully reset panel, so nothing of the previous project survives even
-    /// when the new folder is missing or partly unreadable.
+    /// when the new folder is missing or partly unreadable. A reload of the same project keeps
+    /// captureKey, which a host without a key of its own needs to find the folder again.
     /// </summary>
-    internal void SwitchProject()
+    internal void SwitchProject(bool keepCaptureKey = false)
     {
+        if (!keepCaptureKey)
+            captureKey = null;
         capture = null;
         result = null;
         resultPath = null;

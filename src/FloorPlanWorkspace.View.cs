@@ -586,7 +586,7 @@ public sealed partial class FloorPlanWorkspace : UserControl
         {
             status.Text = Loc.Choose(Loc.En, $"Could not clear the folder: {ex.Message}", $"Não foi possível limpar a pasta: {ex.Message}");
             // If clearing fails, the panel reloads whatever the folder still holds.
-            SwitchProject();
+            SwitchProject(keepCaptureKey: true);
         }
         return Task.CompletedTask;
     }
