@@ -343,14 +343,14 @@ public sealed partial class FloorPlanWorkspace : UserControl
                 // The last version opened wins; otherwise the newest one on disk.
                 string pointer = Path.Combine(folder, CurrentName);
                 // Only the file-name part of the pointer is used, joined to this folder. It must
-                // end in .png and exist; otherwise the newest plan_*.png by ordinal name is taken,
-                // which for these fixed-width timestamp names is the latest one written.
+                // end in .png and exist; otherwise the newest plan_*.png by ordinal name less its
+                // extension is taken, which for these fixed-width timestamp names is the latest one written.
                 string? remembered = File.Exists(pointer)
                     ? Path.Combine(folder, Path.GetFileName(File.ReadAllText(pointer).Trim()))
                     : null;
                 string? latest = remembered != null && remembered.EndsWith(PlanExtension, StringComparison.OrdinalIgnoreCase) && File.Exists(remembered)
                     ? remembered
-                    : Directory.GetFiles(folder, VersionPattern).OrderByDescending(f => f, StringComparer.Ordinal).FirstOrDefault();
+                    : Directory.GetFiles(folder, VersionPattern).OrderByDescending(f => Path.GetFileNameWithoutExtension(f), StringComparer.Ordinal).FirstOrDefault();
                 if (latest != null)
                 {
                     result = File.ReadAllBytes(latest);

@@ -404,8 +404,8 @@ public sealed partial class FloorPlanWorkspace : UserControl
             return;
 
         Directory.CreateDirectory(folder);
-        // Local time stamp in fixed-width, most-significant-first form, so ordinal name order
-        // follows save order.
+        // Local time stamp in fixed-width, most-significant-first form, so ordinal order of the
+        // names less their extension follows save order.
         string stamp = DateTime.Now.ToString("yyyyMMdd-HHmmss");
         string path = Path.Combine(folder, VersionPrefix + stamp + PlanExtension);
         int counter = 2;
@@ -441,7 +441,7 @@ public sealed partial class FloorPlanWorkspace : UserControl
         if (folder is null || !Directory.Exists(folder))
             return [];
         // Oldest first; RefreshVersions reverses this and StepBack walks backwards through it.
-        return Directory.GetFiles(folder, VersionPattern).OrderBy(f => f, StringComparer.Ordinal).ToList();
+        return Directory.GetFiles(folder, VersionPattern).OrderBy(f => Path.GetFileNameWithoutExtension(f), StringComparer.Ordinal).ToList();
     }
 
     private void RefreshVersions()
@@ -500,17 +500,20 @@ public sealed partial class FloorPlanWorkspace : UserControl
             return;
         }
 
+        byte[]? previousResult = result;
+        string? previousPath = resultPath;
+        List<RoomLabel> previousLabels = new(labels);
         try
         {
             result = File.ReadAllBytes(version.Path);
             resultPath = version.Path;
             LoadLabels();
+            if (Folder is { } folder)
+                File.WriteAllText(Path.Combine(folder, CurrentName), Path.GetFileName(version.Path));
             // Issues were found on another version, so they are cleared rather than shown against
             // this one.
             issues = [];
             DrawIssues();
-            if (Folder is { } folder)
-                File.WriteAllText(Path.Combine(folder, CurrentName), Path.GetFileName(version.Path));
             // The status names the version by its "vN" part, the text before the first "·".
             status.Text = version.Label.Split('·')[0].Trim() + Loc.Choose(Loc.En, " opened.", " aberta.");
             RefreshVersions();
@@ -519,6 +522,10 @@ public sealed partial class FloorPlanWorkspace : UserControl
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
         {
             status.Text = Loc.Choose(Loc.En, $"Could not open the version: {ex.Message}", $"Não foi possível abrir a versão: {ex.Message}");
+            result = previousResult;
+            resultPath = previousPath;
+            labels.Clear();
+            labels.AddRange(previousLabels);
             RefreshVersions();
         }
     }
