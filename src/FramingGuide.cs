@@ -74,7 +74,7 @@ internal static class FramingGuide
     {
         int P(double value) => (int)Math.Round(value * 100);
         var frame = Measure(capture);
-        return frame is null || !Loose(frame) ? null : "Início: carro " + P(frame.Top) + "%, topo " + P(frame.Top) + "%–" + P(frame.Bottom) + "%, disco " + P(frame.Left) + "%–" + P(frame.Right) + "%. Afaste-se, mantenha o carro dentro dessa área e o shutter a 1/250 ou mais rápido.";
+        return frame is null || !Loose(frame) ? null : "Início: carro " + P((frame.Right - frame.Left) * (frame.Bottom - frame.Top)) + "%, topo " + P(frame.Top) + "%–" + P(frame.Bottom) + "%, disco " + P(frame.Left) + "%–" + P(frame.Right) + "%. Afaste-se, mantenha o carro dentro dessa área e o shutter a 1/250 ou mais rápido.";
     }
 
     /// <summary>
