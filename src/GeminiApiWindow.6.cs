@@ -344,6 +344,8 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
  if (cancellation == null && !capturePending)
  {
  capturePending = true;
+ try
+ {
  Status.Text = baseMaterialEntryMode.FO();
  var historicoRooms = RenderHistoryStore.LatestPerName(this.root, this.projectKey); // Imagens históricas como sugestão automática, por vista atual — depois, fica só o que a própria vista marcou nesta nova sessão
  var requests = new List<RenderedCaptureRequest>();
@@ -366,6 +368,8 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
  if (primeira.Count > 0 && ShowSaved(current: this.view, generation: false)) Status.Text = rubyString.Es();
  // The second-pass status replaces any first-pass status.
  if (later.Count > 0) { ShowSaved(current: this.view, generation: true); Status.Text = modelIdCacheInterval.Ky(); } // Situação inteira no cabeçalho, não como rodapé que o sucesso apaga
+ }
+ finally { capturePending = false; }
  }
  // With rooms present the handler returns here, so `RefreshRoomsCopyMenu` runs only when rooms
  // came back null or empty.
