@@ -180,10 +180,10 @@ public partial class GeminiApiWindow {
         try {
             var materials = await References.PrepareForRequestAsync(SelectedScene.Scene, token, transportProgress);
             token.ThrowIfCancellationRequested();
-            UpdateProgress(SceneInstructionsText);
+            UpdateProgress(stage = SceneInstructionsText);
             var finishes = IncludeAppliedFinishes ? await ReadFinishes(token) : "";
             token.ThrowIfCancellationRequested();
-            UpdateProgress(AnalysisPreparationText);
+            UpdateProgress(stage = AnalysisPreparationText);
             // `CurrentReference` throws `InvalidOperationException` when session inputs are
             // unavailable; the expected-error branch shows its message.
             var matrix = CurrentReference();
@@ -210,7 +210,7 @@ public partial class GeminiApiWindow {
             // the request goes out.
             deadline.CancelAfter(limit);
             reportingTransport = true;
-            UpdateProgress(AiResponseWaitingText);
+            UpdateProgress(stage = AiResponseWaitingText);
             // Each response progress report refreshes the timing estimate; reports are ignored
             // once a newer run owns `cancellation`.
             var progress = new Progress<string>(received => {
@@ -227,7 +227,7 @@ public partial class GeminiApiWindow {
                 .WaitAsync(token);
             token.ThrowIfCancellationRequested();
             reportingTransport = false;
-            UpdateProgress(PreviewReadyProcessText);
+            UpdateProgress(stage = PreviewReadyProcessText);
             // If the window closed during the request, the result is dropped; the finally block
             // still writes the timing file.
             if (closed) return;
