@@ -142,7 +142,7 @@ public partial class GeminiApiWindow : IFloorPlanHost
             ChatScroll.ScrollToEnd();
             // Record the finished exchange: the next turn rebuilds the context from Prompt
             // and Directions, so without this they cannot see what was just suggested.
-            chatHistory.AppendLine("User: " + string.Join(" ", attached.Select(p => $"(photo #{p.Number}")) + " " + message);
+            chatHistory.AppendLine("User: " + string.Join(" ", attached.Select(p => $"(photo #{p.Number})")) + " " + message);
             chatHistory.AppendLine("You: " + text);
             TrimChatHistory();
             // Drafts become sent photos only after a delivered reply; on failure they stay drafts
