@@ -223,7 +223,7 @@ public sealed class GeminiImageClient : IGeminiRenderer
             matrixMode = matrix is null ? "Conformar a imagem completa; a captura da cena e a instrução definem ângulo, composição e geometria."
                 : swatches ? "Cobrir a cena com materiais reais sem alterar sua perspectiva."
                 : "Conformar a imagem completa aplicando a matriz à perspectiva atual da câmera.",
-            matrixImageSentToRenderer = matrix is not null && !swatches,
+            matrixImageSentToRenderer = matrix is not null,
             images = auditParts
         });
         var result = await SendAsync(key, model, size, aspectRatio, HostApp.Text(styleText), parts, cancellationToken);
