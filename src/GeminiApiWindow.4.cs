@@ -100,9 +100,12 @@ namespace CyteVan
             Save.IsEnabledChanged += (_, _) => ApplyStepCards();
             // FromProperty can return null, hence the conditional call; the ViewLabel text feeds
             // the collapsed step 1 subtitle.
-            System.ComponentModel.DependencyPropertyDescriptor
-                .FromProperty(System.Windows.Controls.TextBlock.TextProperty, typeof(System.Windows.Controls.TextBlock))
-                ?.AddValueChanged(ViewLabel, (_, _) => ApplyStepCards());
+            // The listener is removed when the window closes, so the window can be collected.
+            var viewText = System.ComponentModel.DependencyPropertyDescriptor
+                .FromProperty(System.Windows.Controls.TextBlock.TextProperty, typeof(System.Windows.Controls.TextBlock));
+            EventHandler onView = (_, _) => ApplyStepCards();
+            viewText?.AddValueChanged(ViewLabel, onView);
+            Closed += (_, _) => viewText?.RemoveValueChanged(ViewLabel, onView);
             ApplyStepCards();
         }
         /// <summary>
@@ -230,14 +233,18 @@ namespace CyteVan
         void HookStatusBar()
         {
             // Watching the property catches every writer of the message.
-            System.ComponentModel.DependencyPropertyDescriptor
-                .FromProperty(System.Windows.Controls.TextBlock.TextProperty, typeof(System.Windows.Controls.TextBlock))
-                .AddValueChanged(Status, (_, _) => { PaintStatus(); ShowStatusBriefly(); });
+            var statusText = System.ComponentModel.DependencyPropertyDescriptor
+                .FromProperty(System.Windows.Controls.TextBlock.TextProperty, typeof(System.Windows.Controls.TextBlock));
+            EventHandler onStatus = (_, _) => { PaintStatus(); ShowStatusBriefly(); };
+            statusText.AddValueChanged(Status, onStatus);
             // Progress showing or hiding decides whether the message may time
             // out, so it needs its own hook.
-            System.ComponentModel.DependencyPropertyDescriptor
-                .FromProperty(System.Windows.UIElement.VisibilityProperty, typeof(System.Windows.UIElement))
-                .AddValueChanged(Progress, (_, _) => ShowStatusBriefly());
+            var progressShown = System.ComponentModel.DependencyPropertyDescriptor
+                .FromProperty(System.Windows.UIElement.VisibilityProperty, typeof(System.Windows.UIElement));
+            EventHandler onProgress = (_, _) => ShowStatusBriefly();
+            progressShown.AddValueChanged(Progress, onProgress);
+            // Both hooks are removed when the window closes, so the window can be collected.
+            Closed += (_, _) => { statusText.RemoveValueChanged(Status, onStatus); progressShown.RemoveValueChanged(Progress, onProgress); };
             // Paints and shows whatever message is already present when the hooks are attached.
             PaintStatus();
             ShowStatusBriefly();

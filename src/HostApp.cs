@@ -3,8 +3,8 @@
  * Name, with four extra pair replacements when Name equals a second value. TranslateInterface
  * registers one class-wide Loaded handler, so each FrameworkElement passes through Translate when
  * it loads. Translate rewrites tooltips, window titles, headers, string content and text blocks.
- * Each TextBlock also gets one Text listener, tracked in a weak table, that reapplies FixBlock
- * when the text changes later. Needs guards every write, so strings that need no change are never
+ * Each loaded TextBlock also gets one Text listener, tracked in a weak table, that reapplies
+ * FixBlock when the text changes later; Unloaded removes it and the next Loaded adds it again. Needs guards every write, so strings that need no change are never
  * reassigned.
  */
 using System.Linq;
@@ -70,8 +70,18 @@ namespace CyteVan
                         if (!Watched.TryGetValue(block, out _))
                         {
                             Watched.Add(block, new object());
-                            System.ComponentModel.DependencyPropertyDescriptor.FromProperty(TextBlock.TextProperty, typeof(TextBlock))
-                                .AddValueChanged(block, (_, __) => FixBlock(block));
+                            var descriptor = System.ComponentModel.DependencyPropertyDescriptor.FromProperty(TextBlock.TextProperty, typeof(TextBlock));
+                            System.EventHandler changed = (_, __) => FixBlock(block);
+                            descriptor.AddValueChanged(block, changed);
+                            RoutedEventHandler unloaded = null;
+                            unloaded = (_, __) =>
+                            {
+                                // The listener is released on unload and added again by the next Loaded.
+                                descriptor.RemoveValueChanged(block, changed);
+                                Watched.Remove(block);
+                                block.Unloaded -= unloaded;
+                            };
+                            block.Unloaded += unloaded;
                         }
                         break;
 
