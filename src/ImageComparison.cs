@@ -257,7 +257,7 @@ public partial class ImageComparison : System.Windows.Controls.UserControl
             SideLeft.Source = approved ? ReferenceSource : BeforeSource;
             SideLeftTag.Text = approved ? RenderLocalization.ApprovedLabel : RenderLocalization.Base;
             SideRight.Source = AfterSource ?? BeforeSource;
-            SideRightTag.Text = AfterSource == null ? RenderLocalization.ApprovedLabel : RenderLocalization.Prospection;
+            SideRightTag.Text = AfterSource == null ? RenderLocalization.Base : RenderLocalization.Prospection;
         }
 
         var backdrop = mode switch
