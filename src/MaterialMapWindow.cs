@@ -77,6 +77,10 @@ internal sealed class MaterialMapWindow : Window
     /// </summary>
     private bool[]? edges;
     private int edgesTolerance = -1;
+    /// <summary>
+    /// Index of the row whose name box takes focus again once RenderRows has rebuilt it; -1 when none.
+    /// </summary>
+    private int focusName = -1;
 
     /// <summary>
     /// One material row being edited, whatever its kind; fields that a kind does not use keep their
@@ -841,7 +845,8 @@ internal sealed class MaterialMapWindow : Window
             var name = new TextBox { Text = row.Name, MaxLength = 160, Padding = new Thickness(4, 3, 4, 3) };
             // Edits go straight into row.Name, so SaveAndClose always sees the current text.
             name.TextChanged += (_, _) => row.Name = name.Text;
-            name.GotFocus += (_, _) => Select(index);
+            if (index == focusName) name.Loaded += (_, _) => name.Focus();
+            name.GotFocus += (_, _) => { focusName = index; Select(index); focusName = -1; };
             middle.Children.Add(name);
             var meta = row.Kind == Strings.KD()
                 ? Strings.kC() + row.Rgb[0] + Strings.KT() + row.Rgb[1] + Strings.KT() + row.Rgb[2] + Strings.BZ() + MaterialMap.Hex(row.Rgb)
@@ -869,12 +874,16 @@ internal sealed class MaterialMapWindow : Window
                 FontSize = 10, VerticalAlignment = VerticalAlignment.Top, HorizontalAlignment = HorizontalAlignment.Right,
                 ToolTip = Strings.kE() };
             // A saved row's id goes into removed so SaveAndClose can mark its reference deleted;
-            // selection is clamped and becomes -1 when no rows remain.
+            // selection follows its row, or moves to a row shown in the current mode, or -1 when none is.
             del.Click += (_, _) =>
             {
                 if (row.ReferenceId != null) removed.Add(row.ReferenceId);
-                rows.Remove(row);
-                selected = Math.Min(selected, rows.Count - 1);
+                int at = rows.IndexOf(row);
+                rows.RemoveAt(at);
+                if (selected > at) selected--;
+                else if (selected == at) selected = Math.Min(selected, rows.Count - 1);
+                if (selected >= 0 && selected < rows.Count && !InMode(rows[selected]))
+                    selected = rows.FindIndex(InMode);
                 SyncTolerance();
                 RenderRows();
                 DrawOverlay();
