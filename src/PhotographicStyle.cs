@@ -28,15 +28,15 @@ public static partial class PhotographicStyle
             // out empty. Trim also strips the \r left by CRLF lines, and ListMarker then removes
             // the bullet or number.
             var points = block.Value.TrimEnd('\r', '\n')
-                .Split('\n').Select(point => ListMarker.Replace(point.Trim(), "").TrimEnd());
+                .Split('\n').Select(point => ListMarker.Replace(point.Trim(), "").TrimEnd()).ToArray();
             // The block's own ending is tested against MultiplePeriods first, then Period; a block
             // matching neither gets Sentence.
             string ending = block.Value.EndsWith(MultiplePeriods, StringComparison.Ordinal) ? MultiplePeriods
                 : block.Value.EndsWith(Period, StringComparison.Ordinal) ? Period : Sentence;
-            // Items that do not already end in . ; : ! or ? get a comma, and the items are joined
+            // Items other than the last that do not already end in . ; : ! or ? get a comma, and the items are joined
             // with Space. When the match began with a newline, the first split piece is empty and
             // stays empty, so the output opens with Space where that newline was.
-            return string.Join(Space, points.Select(point => point.Length > 0
+            return string.Join(Space, points.Select((point, i) => point.Length > 0 && i < points.Length - 1
                 && ".;:!?".IndexOf(point[^1]) < 0 ? point + "," : point)) + ending;
         });
 
