@@ -64,10 +64,11 @@ internal static class PluginUninstaller
     {
         // appwiz.cpl with /uninstall opens the Windows list of installed programs, and the user
         // picks the entry there.
-        if (Process.Start(new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "appwiz.cpl"), "/uninstall")
+        using Process? process = Process.Start(new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "appwiz.cpl"), "/uninstall")
         {
             UseShellExecute = true,
-        }) == null)
+        });
+        if (process == null)
         {
             throw new IOException("Não foi possível abrir a janela do Windows para desinstalar.");
         }
@@ -97,10 +98,11 @@ internal static class PluginUninstaller
         string script = string.Concat("$PluginPath = ", Literal(expected), "\n$UninstallerPath = ", Literal(installer), "\n", Script);
         // -EncodedCommand takes base64 of UTF-16LE text, which is what Encoding.Unicode produces.
         string encoded = Convert.ToBase64String(System.Text.Encoding.Unicode.GetBytes(script));
-        if (Process.Start(new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "WindowsPowerShell", "v1.0", "powershell.exe"), string.Concat("-NoProfile -ExecutionPolicy Bypass -EncodedCommand ", encoded))
+        using Process? process = Process.Start(new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "WindowsPowerShell", "v1.0", "powershell.exe"), string.Concat("-NoProfile -ExecutionPolicy Bypass -EncodedCommand ", encoded))
         {
             UseShellExecute = true,
-        }) == null)
+        });
+        if (process == null)
         {
             throw new IOException("Não foi possível iniciar a remoção segura.");
         }
