@@ -77,7 +77,7 @@ public sealed class ProfessionalLogoWindow : Window
         Button apply = new() { Content="Aplicar", Padding=new Thickness(12), Margin=new Thickness(0,16,0,0) };
         // Only ArgumentException and IOException are caught here; their message goes to the status
         // line and the dialog stays open.
-        apply.Click += (_,_)=>{ try { SelectedSnapshot = Draft(); SelectedSnapshot.Validate(); DialogResult = true; } catch (Exception ex) when (ex is ArgumentException or IOException) { status.Text = ex.Message; } };
+        apply.Click += (_,_)=>{ try { LogoSnapshot draft = Draft(); draft.Validate(); SelectedSnapshot = draft; DialogResult = true; } catch (Exception ex) when (ex is ArgumentException or IOException) { status.Text = ex.Message; } };
         panel.Children.Add(apply);
         Border area = new() { Background=Brushes.White, Padding=new Thickness(12), Child=image };
         FrameCorners.SetProfile(area,CornerProfile.Frame); Grid.SetColumn(area,1); root.Children.Add(area);
