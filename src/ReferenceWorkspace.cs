@@ -339,8 +339,9 @@ public partial class ReferenceWorkspace : UserControl
     internal Func<Task<byte[]?>>? ReadCapture { get; set; }
     private async void OpenMaterialMap()
     {
-        // FlushDraft runs outside the try, so its exceptions reach the caller.
-        FlushDraft();
+        // Pending edits are stored first; a failure there is shown in the status line.
+        try { FlushDraft(); }
+        catch (Exception ex) when (Expected(ex)) { ReferenceStatus.Text = ex.Message; return; }
         var bytes = ReadCapture is null ? null : await ReadCapture();
         if (bytes is not { Length: > 0 })
         { ReferenceStatus.Text = BuiltInPaints.StartCatalogBlocked; return; }
