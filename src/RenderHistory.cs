@@ -136,7 +136,7 @@ public static partial class RenderFormats
         new RenderFormat("view", "View", null, 0, 0),
         new RenderFormat("square", "1:1", "1:1", 1080, 1080),
         new RenderFormat("feed", "4:5", "4:5", 1080, 1350),
-        new RenderFormat("revit-classic", "4:3", "4:3", 1080, 1440),
+        new RenderFormat("revit-classic", "3:4", "3:4", 1080, 1440),
         new RenderFormat("story", "9:16", "9:16", 1080, 1920),
         new RenderFormat("landscape", "16:9", "16:9", 1920, 1080),
         new RenderFormat("pinterest", "2:3", "2:3", 1000, 1500),
