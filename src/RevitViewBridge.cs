@@ -91,6 +91,7 @@ public sealed partial class RevitViewBridge : IExternalEventHandler,
         var job = pending;
         pending = null;
         requested = null;
+        wideFactor = 1;
         job?.TrySetCanceled();
     }
 
@@ -128,7 +129,7 @@ public sealed partial class RevitViewBridge : IExternalEventHandler,
     }
     /// <summary>
     /// A wideFactor of 1 means no widening; CaptureWideAsync raises it for one request, and the
-    /// finally in Execute sets it back to 1.
+    /// finally in Execute or CancelPending sets it back to 1.
     /// </summary>
     private string finishView = "", finishKey = "", finishRoot = ""; private double wideFactor = 1;
 
@@ -700,8 +701,8 @@ public sealed partial class RevitViewBridge : IExternalEventHandler,
                 Room? room = null; try { room = instance.Room; } catch { }
                 if (room is null && instance.Location is LocationPoint point) { try { room = document.GetRoomAtPoint(point.Point); } catch { } }
                 var name = instance.Symbol?.FamilyName ?? instance.Name;
-                if (instance.Category?.Id == new ElementId(BuiltInCategory.OST_Planting)) name = "móvel embutido " + name;
-                if (instance.Category?.Id == new ElementId(BuiltInCategory.OST_Parking)) name = "volumetria " + name;
+                if (instance.Category?.Id == new ElementId(BuiltInCategory.OST_Casework)) name = "móvel embutido " + name;
+                if (instance.Category?.Id == new ElementId(BuiltInCategory.OST_GenericModel)) name = "volumetria " + name;
                 if (room is null) unassigned.Add(name);
                 else { if (!roomNames.TryGetValue(room.Id, out var names)) roomNames[room.Id] = names = new(); names.Add(name); }
             }
