@@ -150,7 +150,7 @@ internal static class SceneSpecificationNotes
             kept.Add(line);
         }
 
-        if (scene is "Externo" or "Interno")
+        if (scene is "exterior" or "interior")
         {
             if (kept.Any(line => line.StartsWith("Interno | ", StringComparison.Ordinal) || line.StartsWith("Externo | ", StringComparison.Ordinal))) kept.Add("");
         }

@@ -25,10 +25,10 @@ public class SpecificationTests
         Assert.Equal("", SceneSpecificationNotes.Value(lines, SpecArea.Interior, "Sky"));
         Assert.Equal("Padrão", SceneSpecificationNotes.ChoiceValue(["Interno | Piso: Mármore"], SpecArea.Interior, "Piso", "Padrão", ["Liso", "Madeira"]));
 
-        Assert.Equal(["Minha nota", "Interno | Piso: Madeira clara", SceneGenerator.GarageCarLine], SceneSpecificationNotes.Lines(SceneSpecificationNotes.ForScene(notes, RenderSceneOptions.IndoorScene)));
+        Assert.Equal(["Minha nota", "Interno | Piso: Madeira clara", "", SceneGenerator.GarageCarLine], SceneSpecificationNotes.Lines(SceneSpecificationNotes.ForScene(notes, RenderSceneOptions.IndoorScene)));
         var exterior = SceneSpecificationNotes.Lines(SceneSpecificationNotes.ForScene(notes, RenderSceneOptions.OutdoorScene));
-        Assert.Equal(["Minha nota", "Externo | Sky: Nublado"], exterior.Take(2));
-        Assert.StartsWith("ECTE", exterior[2]);
+        Assert.Equal(["Minha nota", "Externo | Sky: Nublado", ""], exterior.Take(3));
+        Assert.StartsWith("ECTE", exterior[3]);
     }
 }
 
