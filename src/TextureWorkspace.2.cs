@@ -88,7 +88,7 @@ namespace CyteVan
             var maps = new List<BitmapSource>();
             foreach (string url in urls)
             {
-                Uri uri = new(url);
+                Uri uri = new(new Uri(html), url);
                 ReadOnlySpan<string> hosts = ["", "", "?k3.id_prod=1", ""];
                 if (!hosts.Contains(uri.Host)) continue;
                 // Só a textura da coleção do produto conserva a proporção da peça; ambientes
@@ -96,7 +96,7 @@ namespace CyteVan
                 if (item.Manufacturer == ""
                     && !uri.AbsolutePath.Contains(Regex.Match(item.Code, "\\d+").Value)) continue;
                 using FileStream input = await FloorDownload.OpenAsync(CatalogHttp,
-                    new Uri(url + (item.Manufacturer == ""
+                    new Uri(uri.AbsoluteUri + (item.Manufacturer == ""
                         ? "?w=900" : string.Empty)), token);
                 // Decoded at most 768 pixels wide; kept within 6% of the piece ratio, turned 90° when
                 // it matches the inverse ratio, and dropped otherwise.
