@@ -88,7 +88,7 @@ public sealed class GeminiTests : IDisposable
         Assert.Contains("swipe post of 3 slides", Gemini.LastBody(GeminiAccess.TextModel));
     }
 
-    // Settings, model check: the key is checked before anything is sent, the model is looked up by name, and failures read the error body.
+    // Settings, model check: the key is checked before anything is sent, the model is looked up by name, and failures read the error body of the endpoint that answered.
     [Fact]
     public async Task ModelCheck_KeyRulesLookupAndErrorMessages()
     {
@@ -109,6 +109,9 @@ public sealed class GeminiTests : IDisposable
             Reply(404, "not json", "m"), "m", CancellationToken.None));
         Assert.Equal("Gemini HTTP 404: Model 'm' was not found. Check the exact Gemini model name.", missing.Message);
         Assert.True(GoogleStatus.Last["m"].Healthy);
+        var textModel = await Assert.ThrowsAsync<InvalidOperationException>(() => GeminiAccess.EnsureSuccessAsync(
+            Reply(400, """{"error":{"message":"Generation of images (modality: IMAGE) is not supported for model 't'"}}""", "t:generateContent"), "t", CancellationToken.None));
+        Assert.StartsWith("Gemini HTTP 400: 't' is a text model and cannot create images.", textModel.Message);
     }
 
     // Status pills: each pill finds its models' last answers under its label or hint, as the window looks them up; a 429 or 503 makes a pill unavailable, any other failure an outage.
