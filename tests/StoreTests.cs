@@ -50,6 +50,17 @@ public sealed class StoreTests : IDisposable
         Assert.Equal(new ProjectRenderWorkflow(), ProjectRenderWorkflow.Load(root));
     }
 
+    // Render request text: a capture's closest format asks for that format's own proportions, and a list block becomes one sentence.
+    [Fact]
+    public void RenderText_FormatRatioAndListProse()
+    {
+        var portrait = RenderFormats.ClosestToCapture(1080, 1440);
+        var sides = portrait.AspectRatio.Split(':').Select(double.Parse).ToArray();
+        Assert.Equal((double)portrait.Width / portrait.Height, sides[0] / sides[1], 3);
+        Assert.Contains(" " + portrait.AspectRatio + " aspect ratio", RenderFormats.Instructions(portrait));
+        Assert.Equal("Regras: piso, parede\n", PhotographicStyle.AsProse("Regras:\n- piso\n- parede\n"));
+    }
+
     // Render timing: the estimate starts at the default range, then follows the recorded durations (clamped to 600 s, the last nine kept, unreadable lines dropped).
     [Fact]
     public void Timing_EstimateFollowsRecordedDurations()
