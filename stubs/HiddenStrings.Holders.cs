@@ -1,6 +1,6 @@
 // Stand-ins for more of the add-in's hidden-string holders, which are not part of the source:
 // classes with scrambled names whose members, with scrambled short names such as Im() or BX(),
-// each return one hidden text (GeminiApiWindow.6.cs calls them through `using akx;`). Like
+// each return one hidden text (GeminiApiWindow.Startup.cs calls them through `using akx;`). Like
 // akx.bhk, each method returns a placeholder, its own name, in place of the hidden text; nothing
 // here decodes anything.
 namespace akx;
