@@ -38,7 +38,7 @@ public partial class GeminiApiWindow
         var capture = source;
         var mapKey = projectKey;
         // Each area's people choice, as its area editor stored it, becomes a prompt rule.
-        var rules = new awm { notes = SceneSpecificationNotes.Lines(directions), dlo = this, scene = scene.Scene };
+        var rules = new SpecRuleLines { notes = SceneSpecificationNotes.Lines(directions), window = this, scene = scene.Scene };
         rules.AddSpecLine(4, DiagnosticLocalization.Active.SpecPeopleCombo, rules.PeopleInstruction);
         var render = new CancellationTokenSource();
         cancellation = render;

@@ -19,10 +19,10 @@ namespace CyteVan
 {
     public partial class GeminiApiWindow : Window, IFloorPlanHost
     {
-        private sealed partial class awm
+        private sealed partial class SpecRuleLines
         {
             internal string[] notes;
-            internal GeminiApiWindow dlo;
+            internal GeminiApiWindow window;
             internal string scene;
             internal List<string> lines = new();
 
@@ -49,7 +49,7 @@ namespace CyteVan
                 string value(SpecArea area)
                     => instruction(SceneSpecificationNotes.ChoiceValue(notes, area, label,
                         index == 1 && area == SpecArea.Exterior
-                            ? GeminiApiWindow.SpecChoices[1][0] : dlo.selectedSpecs[index],
+                            ? GeminiApiWindow.SpecChoices[1][0] : window.selectedSpecs[index],
                         GeminiApiWindow.SpecChoices[index]), area);
 
                 string inside = value(SpecArea.Interior);
