@@ -307,7 +307,7 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
  // These lambdas read `this.root`, `this.projectKey` and `this.project` when they run, not the
  // constructor arguments, so later changes to these fields are seen.
  Textures.Configure(root, () => ApiKey.Password);
- Textures.ClearPromptFinishes = () => GeminiProjectStore.ReadPromptAppliedFinishes(this.root, this.projectKey, this.project); // Prompt é o conversor de texto — troca ⇒ esquece o que ele tinha aplicado, nos dois sentidos
+ Textures.ClearPromptFinishes = () => GeminiProjectStore.ClearPromptAppliedFinishes(this.root, this.projectKey, this.project); // Prompt é o conversor de texto — troca ⇒ esquece o que ele tinha aplicado, nos dois sentidos
  Textures.SyncAppliedFinishes = () => revitBridge is ITextureInspector ins ? ins.InspectAppliedFinishesAsync(this.projectKey) : Task.FromResult(""); // Revit é a fonte da verdade — o que o modelo tem de fato
  Textures.BusyChanged += GeminiBusy;
  References.SwitchProject(root, this.projectKey, project);

@@ -128,7 +128,7 @@ public static class GeminiProjectStore
     /// Clears the finishes the project's prompt file records (the paints picked from the catalogue),
     /// so the prompt forgets what it had applied; returns the status line telling what was done.
     /// </summary>
-    public static string ReadPromptAppliedFinishes(string root, string key, string project)
+    public static string ClearPromptAppliedFinishes(string root, string key, string project)
     {
         string path = PromptPath(root, key, project);
         if (!File.Exists(path)) return "Nenhum acabamento no prompt de " + project + ".";

@@ -154,9 +154,9 @@ public sealed class StoreTests : IDisposable
         string key = GeminiProjectStore.KeyFromModel("casa.rvt", "Casa", "id-1");
         string path = GeminiProjectStore.PromptPath(root, key, "Casa");
         File.WriteAllText(path, """[{"Brand":"Coral","Code":"1234"}]""");
-        string cleared = GeminiProjectStore.ReadPromptAppliedFinishes(root, key, "Casa");
+        string cleared = GeminiProjectStore.ClearPromptAppliedFinishes(root, key, "Casa");
         Assert.False(File.Exists(path));
         Assert.DoesNotContain("Coral", cleared);
-        Assert.NotEqual(cleared, GeminiProjectStore.ReadPromptAppliedFinishes(root, key, "Casa"));
+        Assert.NotEqual(cleared, GeminiProjectStore.ClearPromptAppliedFinishes(root, key, "Casa"));
     }
 }
