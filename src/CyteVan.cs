@@ -343,8 +343,8 @@ namespace CyteVan
             // A closed marker in the folder hides the session, so the caller treats it as if no
             // latest session existed.
             if (File.Exists(Path.Combine(folder, Constants.ClosedName))) return null;
-            string json2 = File.ReadAllText(Path.Combine(folder, Constants.SessionName));
-            GeminiSession session = JsonSerializer.Deserialize<GeminiSession>(json2, Json) ??
+            string sessionJson = File.ReadAllText(Path.Combine(folder, Constants.SessionName));
+            GeminiSession session = JsonSerializer.Deserialize<GeminiSession>(sessionJson, Json) ??
                 throw new IOException(LocalizationText.StoredGeminiSessionMissingIdText());
             // Guards against a pointer naming one folder while that folder's JSON claims another
             // id.

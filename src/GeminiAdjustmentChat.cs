@@ -153,14 +153,14 @@ internal static class GeminiAdjustmentChat
             JsonElement value = answer.RootElement;
             // A JSON null message or adjustment becomes an empty string. A missing field throws
             // from GetProperty before the checks below.
-            string text2 = value.GetProperty("message").GetString() ?? "";
+            string answerMessage = value.GetProperty("message").GetString() ?? "";
             string adjustment = value.GetProperty("adjustment").GetString() ?? "";
             // Duplicate numbers collapse with first-occurrence order kept, so [3, 1, 3] becomes
             // [3, 1]. A value that is not a 32-bit integer throws from GetInt32.
             int[] refs = value.GetProperty("references").EnumerateArray().Select(id => id.GetInt32()).Distinct().ToArray();
             // Although the schema requires a prompt, it is read leniently here: a missing or
             // non-string value becomes an empty string rather than an error.
-            var reply = new ChatReply(text2, adjustment, refs,
+            var reply = new ChatReply(answerMessage, adjustment, refs,
                 value.TryGetProperty("prompt", out JsonElement prompt) && prompt.ValueKind is JsonValueKind.String
                     ? prompt.GetString() ?? ""
                     : "");

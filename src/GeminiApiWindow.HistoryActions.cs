@@ -173,8 +173,8 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
             using var pngFrame = new MemoryStream(detail);
             var frame = System.Windows.Media.Imaging.BitmapFrame.Create(pngFrame, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
             var encoder = new PngBitmapEncoder(); encoder.Frames.Add(frame);
-            using var out1 = new MemoryStream(); encoder.Save(out1);
-            var png = out1.ToArray();
+            using var pngStream = new MemoryStream(); encoder.Save(pngStream);
+            var png = pngStream.ToArray();
             // An empty description gives "Close-up · sem descrição", and "janela" gives "Close-up
             // · janela".
             var prompt = "Close-up" + (description.Length > 0 ? " · " + description : " · sem descrição");

@@ -244,7 +244,7 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
  {
  // Uses `CaptureAndBindAsync` when the bridge offers it; otherwise it falls back to a plain view
  // capture.
- var linked = revitBridge is IViewPickerBridge vistaBrute ? await vistaBrute.CaptureAndBindAsync(root, key, option.Id) : await bridge.CaptureViewAsync(root, key, option.Id);
+ var linked = revitBridge is IViewPickerBridge viewBridge ? await viewBridge.CaptureAndBindAsync(root, key, option.Id) : await bridge.CaptureViewAsync(root, key, option.Id);
  return new RevitCaptureResult(linked.Image, key, name, linked.View, false);
  });
  }
@@ -347,17 +347,17 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
  try
  {
  Status.Text = baseMaterialEntryMode.FO();
- var historicoRooms = RenderHistoryStore.LatestPerName(this.root, this.projectKey); // Imagens históricas como sugestão automática, por vista atual — depois, fica só o que a própria vista marcou nesta nova sessão
+ var latestByView = RenderHistoryStore.LatestPerName(this.root, this.projectKey); // Imagens históricas como sugestão automática, por vista atual — depois, fica só o que a própria vista marcou nesta nova sessão
  var requests = new List<RenderedCaptureRequest>();
- // First pass: only views with a positive id, a past render in `historicoRooms`, and a non-null
+ // First pass: only views with a positive id, a past render in `latestByView`, and a non-null
  // result from `Ay`.
- for (int i = 0; i < rooms.Count; i++) if (rooms[i] is { ViewId: var id, View: var vista, Room: var comodo } && id > 0 && historicoRooms.TryGetValue(vista, out var antigo) && markupString.Ay(antigo, comodo, i, rooms) is { } roomId) requests.Add(new(id, vista, roomId, comodo));
+ for (int i = 0; i < rooms.Count; i++) if (rooms[i] is { ViewId: var id, View: var vista, Room: var comodo } && id > 0 && latestByView.TryGetValue(vista, out var antigo) && markupString.Ay(antigo, comodo, i, rooms) is { } roomId) requests.Add(new(id, vista, roomId, comodo));
  // With no requests, the bridge is not called and an empty result stands in.
  var captures = requests.Count > 0 ? await revitBridge.CaptureRendersAsync(this.root, this.projectKey, requests, false) : new(new List<RenderedCaptureRequest>(), new List<RenderedCaptureRequest>());
  foreach (var capture in captures.Rendered) primeira[capture.ViewName] = capture.Capture;
  requests.Clear();
  // Second pass: only rooms marked accurate and not already captured in the first pass.
- for (int i = 0; i < rooms.Count; i++) if (rooms[i] is { ViewId: var id, View: var vista, Room: var comodo, Accurate: true } && id > 0 && !primeira.ContainsKey(vista) && repItemsItems.If(this.projectKey, vista, LinkedViewMode.Rendered, taskInfo.background, historicoRooms) is { } cena && markupString.Ay(cena, comodo, i, rooms) is { } roomId) requests.Add(new(id, vista, roomId, comodo));
+ for (int i = 0; i < rooms.Count; i++) if (rooms[i] is { ViewId: var id, View: var vista, Room: var comodo, Accurate: true } && id > 0 && !primeira.ContainsKey(vista) && repItemsItems.If(this.projectKey, vista, LinkedViewMode.Rendered, taskInfo.background, latestByView) is { } cena && markupString.Ay(cena, comodo, i, rooms) is { } roomId) requests.Add(new(id, vista, roomId, comodo));
  captures = requests.Count > 0 ? await revitBridge.CaptureRendersAsync(this.root, this.projectKey, requests, false) : new(new List<RenderedCaptureRequest>(), new List<RenderedCaptureRequest>());
  foreach (var capture in captures.Rendered) later[capture.ViewName] = capture.Capture;
  // Logs the explicit failures, plus second-pass requests that got no rendered capture with the

@@ -202,10 +202,10 @@ internal sealed class MaterialMapWindow : Window
         work = MaterialMap.Decode(capture, 1000);
         workBitmap = MaterialMap.ToBitmap(work);
         photo.Source = workBitmap;
-        var root1 = new Grid { Margin = new Thickness(16) };
-        root1.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        root1.RowDefinitions.Add(new RowDefinition());
-        root1.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        var layout = new Grid { Margin = new Thickness(16) };
+        layout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        layout.RowDefinitions.Add(new RowDefinition());
+        layout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         var header = new DockPanel { Margin = new Thickness(0, 0, 0, 12), LastChildFill = false };
         header.Children.Add(new TextBlock
         {
@@ -235,7 +235,7 @@ internal sealed class MaterialMapWindow : Window
         DockPanel.SetDock(detect, Dock.Right);
         header.Children.Add(showMask);
         header.Children.Add(detect);
-        root1.Children.Add(header);
+        layout.Children.Add(header);
         var body = new Grid();
         body.ColumnDefinitions.Add(new ColumnDefinition());
         body.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(12) });
@@ -293,11 +293,11 @@ internal sealed class MaterialMapWindow : Window
         var scroll = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = new StackPanel { Children = { empty, list } } };
         right.Children.Add(scroll);
         body.Children.Add(panel);
-        root1.Children.Add(body);
+        layout.Children.Add(body);
         Grid.SetRow(status, 2);
         status.Margin = new Thickness(0, 10, 0, 0);
-        root1.Children.Add(status);
-        Content = root1;
+        layout.Children.Add(status);
+        Content = layout;
         // Each UI handler is wrapped in Safe, so a failure shows up in the status line instead of
         // escaping the event.
         colorMode.Checked += (_, _) => Safe(() => SetMode(Strings.KD()));

@@ -86,8 +86,8 @@ internal sealed record RenderSessionSettings(
                 return current;
             }
             using var document = JsonDocument.Parse(File.ReadAllText(manifestPath));
-            var root0 = document.RootElement;
-            if (!root0.TryGetProperty("previousSessionId", out var previousElement) ||
+            var manifest = document.RootElement;
+            if (!manifest.TryGetProperty("previousSessionId", out var previousElement) ||
                 previousElement.GetString() is not { } previousId)
             {
                 return current;
