@@ -123,7 +123,7 @@ namespace CyteVan
         {
             // The scale keeps the longer side at most 1600 px and never enlarges. A 4000×3000
             // image gives 0.4 and a 1600×1200 proxy, while a 1200×900 image stays at full size.
-            double scale = Math.Min(1, 1600 / (double)Math.Max(image.PixelWidth, image.PixelHeight));
+            double scale = Math.Min(1, FovProxySide / (double)Math.Max(image.PixelWidth, image.PixelHeight));
             var hq = new FormatConvertedBitmap(scale < .999
                 ? new TransformedBitmap(image, new System.Windows.Media.ScaleTransform(scale, scale)) : image,
                 PixelFormats.Pbgra32, null, 0);
@@ -220,7 +220,7 @@ namespace CyteVan
             Status.Text = HostApp.Text(JalneliaAmbienteBrWindow.WideCapturing);
             try
             {
-                var wide = await bridge.CaptureWideAsync(SelectedFormat, 2);
+                var wide = await bridge.CaptureWideAsync(SelectedFormat, FovWideRequest);
                 if (closed || requestedBase != fovBase) return;
                 // A returned factor not above 1 means the host could not produce a wider view.
                 if (wide.Factor <= 1.0001) { Status.Text = HostApp.Text(JalneliaAmbienteBrWindow.WideUnchanged); return; }

@@ -326,7 +326,7 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
         // The crop is first capped at MaskMaxPixels and then enlarged so its shorter side reaches
         // 512, but never past the pixel cap. For the 340×196 window, the scale is 512/196 ≈ 2.612,
         // giving 888×512 when the cap allows it.
-        if (Math.Min(window.Width, window.Height) * scale < 512) scale = Math.Min(512 / (double)Math.Min(window.Width, window.Height), Math.Sqrt(MaskMaxPixels / windowPixels));
+        if (Math.Min(window.Width, window.Height) * scale < MaskMinSide) scale = Math.Min(MaskMinSide / (double)Math.Min(window.Width, window.Height), Math.Sqrt(MaskMaxPixels / windowPixels));
         int maskWidth = Math.Max(1, (int)Math.Round(window.Width * scale)), maskHeight = Math.Max(1, (int)Math.Round(window.Height * scale));
         // No fabricated coarse picture. If the original selection cannot produce the service minimum, use the whole-frame helper.
         if (Math.Min(maskWidth, maskHeight) < MinMaskEdge) return null;

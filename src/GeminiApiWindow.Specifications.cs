@@ -168,7 +168,7 @@ public partial class GeminiApiWindow
             // The cache holds at most three images. For example, with C, B and A cached (newest
             // first), loading D leaves D, C, B and drops A.
             Decoded.AddFirst((key, image));
-            while (Decoded.Count > 3) Decoded.RemoveLast();
+            while (Decoded.Count > DecodedKeep) Decoded.RemoveLast();
         }
         return image;
     }

@@ -199,7 +199,7 @@ internal sealed class MaterialMapWindow : Window
         captureHash = MaterialMap.CaptureHash(capture);
         // Decode must run before ToBitmap and before any handler fires, because every pixel lookup
         // reads work.
-        work = MaterialMap.Decode(capture, 1000);
+        work = MaterialMap.Decode(capture, MaterialMap.WorkWidth);
         workBitmap = MaterialMap.ToBitmap(work);
         photo.Source = workBitmap;
         var layout = new Grid { Margin = new Thickness(16) };

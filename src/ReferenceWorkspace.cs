@@ -889,7 +889,7 @@ public partial class ReferenceWorkspace : UserControl
             throw new InvalidOperationException(BuiltInPaints.UnfinishedReference);
         var active = candidates.Where(item => item.Enabled).ToList();
         if (active.Count > 30
-            || active.Count(item => item.ImageFile is not null) > 10)
+            || active.Count(item => item.ImageFile is not null) > MaterialReferencePayload.MaxImages)
             throw new InvalidOperationException(BuiltInPaints.RequestLimit);
         var prepared = new List<PreparedMaterialReference>();
         var warnings = new List<string>();
