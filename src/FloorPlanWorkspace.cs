@@ -277,8 +277,7 @@ public sealed partial class FloorPlanWorkspace : UserControl
             // Only the Save tile takes the accent colours; every other tile uses the tile brushes.
             open.SetResourceReference(Control.BackgroundProperty, id == SectionSave ? "Accent" : "TileBackground");
             open.SetResourceReference(Control.ForegroundProperty, id == SectionSave ? "AccentForeground" : "TileForeground");
-            string target = id;
-            open.Click += (_, _) => ShowSection(target);
+            open.Click += (_, _) => ShowSection(id);
             homeGrid.Children.Add(open);
             // The tile is kept as Header so UpdateSteps can later relabel the issues tile with its
             // open count.

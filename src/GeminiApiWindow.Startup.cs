@@ -160,7 +160,7 @@ public partial class GeminiApiWindow : Window, IFloorPlanHost
  {
  // Copies the displayed version when there is one, otherwise the raw result; clipboard failures
  // arrive as `ExternalException`.
- if (result == null) return; try { Clipboard.SetImage((BitmapSource)LoadImage(displayResult ?? result)); Status.Text = bhk.aBd(); }
+ if (result == null) return; try { Clipboard.SetImage(LoadImage(displayResult ?? result)); Status.Text = bhk.aBd(); }
  catch (Exception ex) when (IsExpected(ex) || ex is ExternalException) { Status.Text = bhk.aBE() + ex.Message; }
  }
 

@@ -1328,7 +1328,7 @@ sealed class SketchWindow : Window
                 context.DrawImage(photo, new Rect(0, 0, photo.PixelWidth, photo.PixelHeight));
                 // Scales working coordinates up to full-size pixels, for example 4000/1600 = 2.5.
                 // Strokes and tags are then drawn in their own coordinates.
-                double ratio = (double)photo.PixelWidth / workWidth;
+                double ratio = photo.PixelWidth / workWidth;
                 context.PushTransform(new ScaleTransform(ratio, ratio));
                 ink.Strokes.Draw(context);
                 var dpi = VisualTreeHelper.GetDpi(this);

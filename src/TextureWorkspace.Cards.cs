@@ -48,7 +48,7 @@ namespace CyteVan
             string attr(string key) => attrs.GetProperty(key).GetString();
             System.Text.Json.JsonElement attr9 = attrs.GetProperty(akx.bhk.wC()).GetProperty(akx.bhk.Ni());
             // Stays null unless the element under these keys is a JSON object.
-            string durability = (string) null;
+            string durability = null;
             if (attr9.ValueKind == System.Text.Json.JsonValueKind.Object)
             {
               System.Text.Json.JsonElement values = attr9.GetProperty(akx.bhk.vP());
@@ -61,11 +61,11 @@ namespace CyteVan
             string code = attr(akx.bhk.vR());
             // A linear search of Library for the same code, done once per product, so that an
             // existing item's Style can be reused.
-            TextureWorkspace.CatalogItem same = System.Linq.Enumerable.FirstOrDefault<TextureWorkspace.CatalogItem>((System.Collections.Generic.IEnumerable<TextureWorkspace.CatalogItem>) TextureWorkspace.Library, x => x.Code == code);
+            TextureWorkspace.CatalogItem same = System.Linq.Enumerable.FirstOrDefault<TextureWorkspace.CatalogItem>(TextureWorkspace.Library, x => x.Code == code);
             // The format argument keeps only the text before the first '-', so "60-120" passes
             // "60" to FormatCm. The style argument is the matching Library item's Style when one
             // exists; otherwise it is derived from the name attribute.
-            TextureWorkspace.CatalogItem catalogItem = new TextureWorkspace.CatalogItem(akx.bhk.dE(), akx.bhk.cG(), TextureWorkspace.TitleCase(attr(akx.bhk.MW())), code, akx.bhk.wD() + System.Uri.EscapeDataString(attr(akx.bhk.wd())), (string) null, durability, TextureWorkspace.FormatCm(attr(akx.bhk.cH()).Split('-')[0]), TextureWorkspace.TitleCase(attr(akx.bhk.ch())), same?.Style ?? TextureWorkspace.CatalogStyle(attr(akx.bhk.MW())), akx.bhk.bD(), 0.0, 0.0);
+            TextureWorkspace.CatalogItem catalogItem = new TextureWorkspace.CatalogItem(akx.bhk.dE(), akx.bhk.cG(), TextureWorkspace.TitleCase(attr(akx.bhk.MW())), code, akx.bhk.wD() + System.Uri.EscapeDataString(attr(akx.bhk.wd())), null, durability, TextureWorkspace.FormatCm(attr(akx.bhk.cH()).Split('-')[0]), TextureWorkspace.TitleCase(attr(akx.bhk.ch())), same?.Style ?? TextureWorkspace.CatalogStyle(attr(akx.bhk.MW())), akx.bhk.bD(), 0.0, 0.0);
             // SortedDictionary.Add throws ArgumentException on a repeated id, so a duplicate entry
             // also fails the read.
             products.Add(entry.GetProperty(akx.bhk.HO()).GetInt32(), catalogItem);
@@ -79,7 +79,7 @@ namespace CyteVan
         throw new System.IO.IOException(akx.bhk.wE());
       // The result is ordered by Name and then Format, so the id order of the dictionary does not
       // carry into the result.
-      return System.Linq.Enumerable.ToArray<TextureWorkspace.CatalogItem>(System.Linq.Enumerable.ThenBy<TextureWorkspace.CatalogItem, string>(System.Linq.Enumerable.OrderBy<TextureWorkspace.CatalogItem, string>((System.Collections.Generic.IEnumerable<TextureWorkspace.CatalogItem>) products.Values, (System.Func<TextureWorkspace.CatalogItem, string>) (p => p.Name)), (System.Func<TextureWorkspace.CatalogItem, string>) (p => p.Format)));
+      return System.Linq.Enumerable.ToArray<TextureWorkspace.CatalogItem>(System.Linq.Enumerable.ThenBy<TextureWorkspace.CatalogItem, string>(System.Linq.Enumerable.OrderBy<TextureWorkspace.CatalogItem, string>(products.Values, p => p.Name), p => p.Format));
     }
 
     /// <summary>
@@ -92,7 +92,7 @@ namespace CyteVan
       cardResults = System.Array.Empty<TextureWorkspace.CatalogItem>();
       System.Windows.Controls.WrapPanel wrapPanel = this.Cards;
       if (wrapPanel != null)
-        ((System.Windows.Controls.Panel) wrapPanel).Children.Clear();
+        wrapPanel.Children.Clear();
       if (SwitchView != null)
         this.DisplayCatalog(false);
     }
@@ -104,23 +104,23 @@ namespace CyteVan
     void DisplayCatalog(bool show)
     {
       this.PersonalGallery.Visibility = System.Windows.Visibility.Collapsed;
-      ((System.Windows.UIElement) this.ResultsPanel).Visibility = show ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
-      ((System.Windows.UIElement) this.MosaicPanel).Visibility = show ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
+      this.ResultsPanel.Visibility = show ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+      this.MosaicPanel.Visibility = show ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
       // In the results view the title joins the selected manufacturer, a separator, the result
       // count and a suffix; for example, 12 results give the manufacturer name, the separator,
       // "12" and the suffix.
-      this.PanelTitle.Text = !show ? this.PreviewTitle : $"{((System.Windows.Controls.Primitives.Selector) this.ManufacturerFilter).SelectedItem}{akx.bhk.BZ()}{this.cardResults.Length}{akx.bhk.cP()}";
+      this.PanelTitle.Text = !show ? this.PreviewTitle : $"{this.ManufacturerFilter.SelectedItem}{akx.bhk.BZ()}{this.cardResults.Length}{akx.bhk.cP()}";
       UpdateTextureActions();
       // On tab index 2 the switch button is always shown with fixed content.
       if (this.ModeTabs.SelectedIndex == 2)
       {
-        ((System.Windows.Controls.ContentControl) this.SwitchView).Content = (object) akx.bhk.cp();
-        ((System.Windows.UIElement) this.SwitchView).Visibility = System.Windows.Visibility.Visible;
+        this.SwitchView.Content = akx.bhk.cp();
+        this.SwitchView.Visibility = System.Windows.Visibility.Visible;
       }
       else
       {
-        ((System.Windows.Controls.ContentControl) this.SwitchView).Content = (object) (show ? akx.bhk.cq() : akx.bhk.cQ());
-        ((System.Windows.UIElement) this.SwitchView).Visibility = this.IsOnlineCatalog && this.cardResults.Length != 0 && (!show || this.image != null) ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+        this.SwitchView.Content = show ? akx.bhk.cq() : akx.bhk.cQ();
+        this.SwitchView.Visibility = this.IsOnlineCatalog && this.cardResults.Length != 0 && (!show || this.image != null) ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
       }
     }
 
@@ -146,7 +146,7 @@ namespace CyteVan
       thumbJobs?.Cancel();
       thumbJobs = new System.Threading.CancellationTokenSource();
       displayedCards = 0;
-      ((System.Windows.Controls.Panel) this.Cards).Children.Clear();
+      this.Cards.Children.Clear();
       this.CardScroll.ScrollToTop();
       AppendCards();
     }
@@ -195,15 +195,14 @@ namespace CyteVan
         System.Windows.Controls.Grid grid = new System.Windows.Controls.Grid();
         // The fixed height and clipping keep UniformToFill thumbnails from growing the card.
         grid.Height = 132.0;
-        ((System.Windows.UIElement) grid).ClipToBounds = true;
-        System.Windows.FrameworkElement element1 = (System.Windows.FrameworkElement) grid;
-        element1.SetResourceReference(System.Windows.Controls.Panel.BackgroundProperty, (object) akx.bhk.cr());
-        missing.SetResourceReference(System.Windows.Controls.TextBlock.ForegroundProperty, (object) akx.bhk.cS());
-        ((System.Windows.Controls.Panel) grid).Children.Add((System.Windows.UIElement) missing);
-        ((System.Windows.Controls.Panel) grid).Children.Add((System.Windows.UIElement) thumb);
+        grid.ClipToBounds = true;
+        grid.SetResourceReference(System.Windows.Controls.Panel.BackgroundProperty, akx.bhk.cr());
+        missing.SetResourceReference(System.Windows.Controls.TextBlock.ForegroundProperty, akx.bhk.cS());
+        grid.Children.Add(missing);
+        grid.Children.Add(thumb);
         System.Windows.Controls.StackPanel body = new System.Windows.Controls.StackPanel();
-        ((System.Windows.Controls.Panel) body).Children.Add((System.Windows.UIElement) grid);
-        ((System.Windows.Controls.Panel) body).Children.Add((System.Windows.UIElement) new System.Windows.Controls.TextBlock()
+        body.Children.Add(grid);
+        body.Children.Add(new System.Windows.Controls.TextBlock()
         {
           Text = product.Name,
           FontWeight = System.Windows.FontWeights.SemiBold,
@@ -213,7 +212,7 @@ namespace CyteVan
         // Model and Details are read through Length directly, so they must be non-null; empty
         // values add no line.
         if (product.Model.Length > 0)
-          ((System.Windows.Controls.Panel) body).Children.Add((System.Windows.UIElement) new System.Windows.Controls.TextBlock()
+          body.Children.Add(new System.Windows.Controls.TextBlock()
           {
             Text = product.Model,
             TextWrapping = System.Windows.TextWrapping.Wrap,
@@ -221,7 +220,7 @@ namespace CyteVan
             Margin = new System.Windows.Thickness(4.0, 0.0, 4.0, 0.0)
           });
         if (product.Details.Length > 0)
-          ((System.Windows.Controls.Panel) body).Children.Add((System.Windows.UIElement) new System.Windows.Controls.TextBlock()
+          body.Children.Add(new System.Windows.Controls.TextBlock()
           {
             Text = product.Details,
             TextWrapping = System.Windows.TextWrapping.Wrap,
@@ -229,20 +228,20 @@ namespace CyteVan
             Margin = new System.Windows.Thickness(4.0, 2.0, 4.0, 4.0)
           });
         System.Windows.Controls.Button card = new System.Windows.Controls.Button();
-        card.Content = (object) body;
+        card.Content = body;
         card.Width = 216.0;
-        ((System.Windows.FrameworkElement) card).Margin = new System.Windows.Thickness(5.0);
-        ((System.Windows.Controls.Control) card).Padding = new System.Windows.Thickness(6.0);
-        ((System.Windows.Controls.Control) card).VerticalContentAlignment = System.Windows.VerticalAlignment.Top;
-        ((System.Windows.Controls.Control) card).HorizontalContentAlignment = System.Windows.HorizontalAlignment.Stretch;
-        ((System.Windows.Controls.Primitives.ButtonBase) card).Click += new System.Windows.RoutedEventHandler((object _, System.Windows.RoutedEventArgs __) =>
+        card.Margin = new System.Windows.Thickness(5.0);
+        card.Padding = new System.Windows.Thickness(6.0);
+        card.VerticalContentAlignment = System.Windows.VerticalAlignment.Top;
+        card.HorizontalContentAlignment = System.Windows.HorizontalAlignment.Stretch;
+        card.Click += (object _, System.Windows.RoutedEventArgs __) =>
         {
           // A click only selects the product and writes a message naming the download button; it
           // does not start a download.
-          ProductMatches.SelectedItem = (object) product;
+          ProductMatches.SelectedItem = product;
           this.Message.Text = product.Label + akx.bhk.vr() + this.DownloadProduct.Content?.ToString() + akx.bhk.vS();
-        });
-        ((System.Windows.Controls.Panel) this.Cards).Children.Add((System.Windows.UIElement) card);
+        };
+        this.Cards.Children.Add(card);
         // LoadThumb catches its own exceptions, so the discarded task does not surface errors.
         _ = this.LoadThumb(product, thumb, missing, token);
       }
@@ -269,7 +268,7 @@ namespace CyteVan
         await ThumbSlots.WaitAsync(token);
         try
         {
-          string source = string.IsNullOrEmpty(product.Thumb) ? (string.IsNullOrEmpty(product.Image) ? (string) null : product.Image) : product.Thumb;
+          string source = string.IsNullOrEmpty(product.Thumb) ? (string.IsNullOrEmpty(product.Image) ? null : product.Image) : product.Thumb;
           // Only products from one manufacturer get their address from a separate JSON request
           // built from the product code.
           if (source == null && product.Manufacturer == akx.bhk.DC())
@@ -334,12 +333,12 @@ namespace CyteVan
             // EndInit, so the stream can be disposed when the using block ends.
             bitmap.DecodePixelWidth = 300;
             bitmap.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
-            bitmap.StreamSource = (System.IO.Stream) stream;
+            bitmap.StreamSource = stream;
             bitmap.EndInit();
-            ((System.Windows.Freezable) bitmap).Freeze();
+            bitmap.Freeze();
             // The awaits resume on the calling context, so when the method is started from the UI
             // thread, as AppendCards does, these assignments run there.
-            preview.Source = (System.Windows.Media.ImageSource) bitmap;
+            preview.Source = bitmap;
             hint.Visibility = System.Windows.Visibility.Collapsed;
           }
         }
@@ -357,7 +356,7 @@ namespace CyteVan
         // HttpClient timeouts arrive as TaskCanceledException while this card's token is not
         // cancelled, so they reach this handler and get the network prefix in the tooltip.
         hint.Text = akx.bhk.WW();
-        hint.ToolTip = (object) (ex is System.Net.Http.HttpRequestException || ex is System.Threading.Tasks.TaskCanceledException ? akx.bhk.Ww() + ex.Message : ex.Message);
+        hint.ToolTip = ex is System.Net.Http.HttpRequestException || ex is System.Threading.Tasks.TaskCanceledException ? akx.bhk.Ww() + ex.Message : ex.Message;
       }
     }
 
@@ -368,7 +367,7 @@ namespace CyteVan
     static System.Collections.Generic.Dictionary<string, string> ReadDuratexThumbs()
     {
       using (System.IO.Stream manifestResourceStream = typeof (TextureWorkspace).Assembly.GetManifestResourceStream(akx.bhk.cs()))
-        return System.Text.Json.JsonSerializer.Deserialize<System.Collections.Generic.Dictionary<string, string>>(manifestResourceStream, (System.Text.Json.JsonSerializerOptions) null);
+        return System.Text.Json.JsonSerializer.Deserialize<System.Collections.Generic.Dictionary<string, string>>(manifestResourceStream);
     }
 
     TextureWorkspace.GroutColor CurrentGrout => this.currentGrout;
@@ -383,10 +382,10 @@ namespace CyteVan
       System.Windows.Controls.WrapPanel wrapPanel = this.GroutChips;
       if (wrapPanel == null)
         return;
-      foreach (System.Windows.UIElement child in ((System.Windows.Controls.Panel) wrapPanel).Children)
+      foreach (System.Windows.UIElement child in wrapPanel.Children)
       {
         if (child is System.Windows.Controls.Border chip)
-          chip.BorderBrush = !object.Equals(chip.Tag, (object) this.currentGrout) ? (System.Windows.Media.Brush) System.Windows.Media.Brushes.Transparent : (System.Windows.Media.Brush) new System.Windows.Media.SolidColorBrush(this.currentKind.Accent);
+          chip.BorderBrush = !object.Equals(chip.Tag, this.currentGrout) ? System.Windows.Media.Brushes.Transparent : new System.Windows.Media.SolidColorBrush(this.currentKind.Accent);
       }
       System.Windows.Controls.TextBlock groutLabel = this.GroutLabel;
       if (groutLabel == null)
@@ -443,18 +442,18 @@ namespace CyteVan
           };
           if (outline)
           {
-            path.Stroke = (System.Windows.Media.Brush) System.Windows.Media.Brushes.White;
+            path.Stroke = System.Windows.Media.Brushes.White;
             path.StrokeThickness = 1.3;
             path.StrokeLineJoin = System.Windows.Media.PenLineJoin.Round;
             // One kind's outlines are drawn at 55% opacity, and another kind strokes its outlines
             // in its accent colour instead of white.
             path.Opacity = kind.Id == akx.bhk.cU() ? 0.55 : 1.0;
             if (kind.Id == akx.bhk.cu())
-              path.Stroke = (System.Windows.Media.Brush) new System.Windows.Media.SolidColorBrush(kind.Accent);
+              path.Stroke = new System.Windows.Media.SolidColorBrush(kind.Accent);
           }
           else
-            path.Fill = (System.Windows.Media.Brush) new System.Windows.Media.SolidColorBrush(kind.Accent);
-          ((System.Windows.Controls.Panel) canvas).Children.Add((System.Windows.UIElement) path);
+            path.Fill = new System.Windows.Media.SolidColorBrush(kind.Accent);
+          canvas.Children.Add(path);
         }
         System.Windows.Controls.TextBlock textBlock = new System.Windows.Controls.TextBlock()
         {
@@ -465,70 +464,69 @@ namespace CyteVan
           Margin = new System.Windows.Thickness(0.0, 6.0, 0.0, 0.0),
           TextTrimming = System.Windows.TextTrimming.CharacterEllipsis
         };
-        textBlock.SetResourceReference(System.Windows.Controls.TextBlock.ForegroundProperty, (object) akx.bhk.cV());
+        textBlock.SetResourceReference(System.Windows.Controls.TextBlock.ForegroundProperty, akx.bhk.cV());
         System.Windows.Controls.StackPanel content1 = new System.Windows.Controls.StackPanel()
         {
           Margin = new System.Windows.Thickness(4.0, 10.0, 4.0, 8.0)
         };
-        ((System.Windows.Controls.Panel) content1).Children.Add((System.Windows.UIElement) new System.Windows.Controls.Viewbox()
+        content1.Children.Add(new System.Windows.Controls.Viewbox()
         {
-          Child = (System.Windows.UIElement) canvas,
+          Child = canvas,
           Width = 34.0,
           Height = 34.0
         });
-        ((System.Windows.Controls.Panel) content1).Children.Add((System.Windows.UIElement) textBlock);
+        content1.Children.Add(textBlock);
         // The Tag holds the kind; RefreshMakerCards casts each KindButtons child to Border and
         // reads this Tag back as a MaterialKind.
-        System.Windows.Controls.Border child = this.MakeCard((System.Windows.UIElement) content1, (System.Action) (() => this.SelectKind(kind)));
-        ((System.Windows.FrameworkElement) child).Tag = (object) kind;
-        ((System.Windows.FrameworkElement) child).ToolTip = (object) (kind.Category ?? akx.bhk.cv());
-        ((System.Windows.Controls.Panel) this.KindButtons).Children.Add((System.Windows.UIElement) child);
+        System.Windows.Controls.Border child = this.MakeCard(content1, () => this.SelectKind(kind));
+        child.Tag = kind;
+        child.ToolTip = kind.Category ?? akx.bhk.cv();
+        this.KindButtons.Children.Add(child);
       }
       foreach (bool landscape in new bool[2]{ true, false })
       {
         // Two chips, landscape then portrait; each sets Angle to the index AngleFor gives for the
         // current W and H.
-        System.Windows.Controls.Border content = this.MakeChip(landscape ? akx.bhk.cw() : akx.bhk.cW(), (System.Action) (() => this.Angle.SelectedIndex = this.AngleFor(landscape)));
-        ((System.Windows.FrameworkElement) content).Tag = (object) landscape;
-        ((System.Windows.FrameworkElement) content).HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
-        ((System.Windows.FrameworkElement) content).ToolTip = (object) (landscape ? akx.bhk.cx() : akx.bhk.cX());
-        ((System.Windows.Controls.Panel) this.AngleChips).Children.Add((System.Windows.UIElement) content);
+        System.Windows.Controls.Border content = this.MakeChip(landscape ? akx.bhk.cw() : akx.bhk.cW(), () => this.Angle.SelectedIndex = this.AngleFor(landscape));
+        content.Tag = landscape;
+        content.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
+        content.ToolTip = landscape ? akx.bhk.cx() : akx.bhk.cX();
+        this.AngleChips.Children.Add(content);
       }
       UpdateAngleChips();
       foreach (TextureWorkspace.GroutColor color in TextureWorkspace.GroutColors)
       {
-        TextureWorkspace.GroutColor choice = color;
         System.Windows.Controls.Border border = new System.Windows.Controls.Border()
         {
           Width = 22.0,
           Height = 22.0,
           CornerRadius = new System.Windows.CornerRadius(11.0),
-          Background = (System.Windows.Media.Brush) new System.Windows.Media.SolidColorBrush(color.Color),
+          Background = new System.Windows.Media.SolidColorBrush(color.Color),
           BorderThickness = new System.Windows.Thickness(1.0),
-          BorderBrush = (System.Windows.Media.Brush) new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb((byte) 119, (byte) 119, (byte) 119))
+          BorderBrush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb((byte) 119, (byte) 119, (byte) 119))
         };
         // An outer ring with a transparent 2-pixel border wraps each swatch; UpdateGroutChips
         // colours the ring of the selected one.
         System.Windows.Controls.Border chip = new System.Windows.Controls.Border();
-        ((System.Windows.Controls.Decorator) chip).Child = (System.Windows.UIElement) border;
+        chip.Child = border;
         chip.Padding = new System.Windows.Thickness(2.0);
-        ((System.Windows.FrameworkElement) chip).Margin = new System.Windows.Thickness(0.0, 0.0, 4.0, 4.0);
+        chip.Margin = new System.Windows.Thickness(0.0, 0.0, 4.0, 4.0);
         chip.CornerRadius = new System.Windows.CornerRadius(14.0);
         chip.BorderThickness = new System.Windows.Thickness(2.0);
-        chip.BorderBrush = (System.Windows.Media.Brush) System.Windows.Media.Brushes.Transparent;
-        ((System.Windows.FrameworkElement) chip).Cursor = System.Windows.Input.Cursors.Hand;
-        ((System.Windows.FrameworkElement) chip).ToolTip = (object) color.Name;
-        ((System.Windows.FrameworkElement) chip).Tag = (object) color;
-        ((System.Windows.UIElement) chip).MouseLeftButtonUp += new System.Windows.Input.MouseButtonEventHandler((object _, System.Windows.Input.MouseButtonEventArgs e) =>
+        chip.BorderBrush = System.Windows.Media.Brushes.Transparent;
+        chip.Cursor = System.Windows.Input.Cursors.Hand;
+        chip.ToolTip = color.Name;
+        chip.Tag = color;
+        chip.MouseLeftButtonUp += (object _, System.Windows.Input.MouseButtonEventArgs e) =>
         {
-          ((System.Windows.RoutedEventArgs) e).Handled = true;
+          e.Handled = true;
           // Marks the event handled, stores the choice, then refreshes the chip highlight and the
           // texture actions.
-          this.currentGrout = choice;
+          this.currentGrout = color;
           UpdateGroutChips();
           UpdateTextureActions();
-        });
-        ((System.Windows.Controls.Panel) this.GroutChips).Children.Add((System.Windows.UIElement) chip);
+        };
+        this.GroutChips.Children.Add(chip);
       }
       UpdateGroutChips();
     }
@@ -540,21 +538,20 @@ namespace CyteVan
     System.Windows.Controls.Border MakeCard(System.Windows.UIElement content, System.Action click)
     {
       System.Windows.Controls.Border border = new System.Windows.Controls.Border();
-      ((System.Windows.Controls.Decorator) border).Child = content;
+      border.Child = content;
       border.CornerRadius = new System.Windows.CornerRadius(10.0);
       border.BorderThickness = new System.Windows.Thickness(2.0);
-      ((System.Windows.FrameworkElement) border).Margin = new System.Windows.Thickness(3.0);
-      ((System.Windows.FrameworkElement) border).Cursor = System.Windows.Input.Cursors.Hand;
-      ((System.Windows.UIElement) border).Focusable = true;
-      System.Windows.FrameworkElement element = (System.Windows.FrameworkElement) border;
-      element.SetResourceReference(System.Windows.Controls.Border.BackgroundProperty, (object) akx.bhk.cr());
-      element.SetResourceReference(System.Windows.Controls.Border.BorderBrushProperty, (object) akx.bhk.cY());
-      ((System.Windows.UIElement) border).MouseLeftButtonUp += new System.Windows.Input.MouseButtonEventHandler((object _, System.Windows.Input.MouseButtonEventArgs e) =>
+      border.Margin = new System.Windows.Thickness(3.0);
+      border.Cursor = System.Windows.Input.Cursors.Hand;
+      border.Focusable = true;
+      border.SetResourceReference(System.Windows.Controls.Border.BackgroundProperty, akx.bhk.cr());
+      border.SetResourceReference(System.Windows.Controls.Border.BorderBrushProperty, akx.bhk.cY());
+      border.MouseLeftButtonUp += (object _, System.Windows.Input.MouseButtonEventArgs e) =>
       {
-        ((System.Windows.RoutedEventArgs) e).Handled = true;
+        e.Handled = true;
         click();
-      });
-      ((System.Windows.UIElement) border).KeyDown += new System.Windows.Input.KeyEventHandler((object _, System.Windows.Input.KeyEventArgs e) =>
+      };
+      border.KeyDown += (object _, System.Windows.Input.KeyEventArgs e) =>
       {
         bool activate;
         switch (e.Key)
@@ -570,9 +567,9 @@ namespace CyteVan
         }
         if (!activate)
           return;
-        ((System.Windows.RoutedEventArgs) e).Handled = true;
+        e.Handled = true;
         click();
-      });
+      };
       return border;
     }
 
@@ -585,13 +582,13 @@ namespace CyteVan
     {
       if (on)
       {
-        card.Background = (System.Windows.Media.Brush) new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb((byte) 56, accent.R, accent.G, accent.B));
-        card.BorderBrush = (System.Windows.Media.Brush) new System.Windows.Media.SolidColorBrush(accent);
+        card.Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb((byte) 56, accent.R, accent.G, accent.B));
+        card.BorderBrush = new System.Windows.Media.SolidColorBrush(accent);
       }
       else
       {
-        ((System.Windows.FrameworkElement) card).SetResourceReference(System.Windows.Controls.Border.BackgroundProperty, (object) akx.bhk.cr());
-        ((System.Windows.FrameworkElement) card).SetResourceReference(System.Windows.Controls.Border.BorderBrushProperty, (object) akx.bhk.cY());
+        card.SetResourceReference(System.Windows.Controls.Border.BackgroundProperty, akx.bhk.cr());
+        card.SetResourceReference(System.Windows.Controls.Border.BorderBrushProperty, akx.bhk.cY());
       }
     }
 
@@ -605,9 +602,8 @@ namespace CyteVan
       if (kind.Category != null)
       {
         string selectedItem = this.CategoryFilter.SelectedItem as string;
-        string category = kind.Category;
-        if (selectedItem != category && this.CategoryFilter.Items.Contains((object) kind.Category))
-          this.CategoryFilter.SelectedItem = (object) kind.Category;
+        if (selectedItem != kind.Category && this.CategoryFilter.Items.Contains(kind.Category))
+          this.CategoryFilter.SelectedItem = kind.Category;
       }
       RefreshMakerCards();
     }
@@ -626,14 +622,14 @@ namespace CyteVan
       {
         string category = this.CategoryFilter.SelectedItem as string;
         if (category != null && category != this.currentKind.Category)
-          this.currentKind = System.Linq.Enumerable.FirstOrDefault<TextureWorkspace.MaterialKind>((System.Collections.Generic.IEnumerable<TextureWorkspace.MaterialKind>) TextureWorkspace.Kinds, (System.Func<TextureWorkspace.MaterialKind, bool>) (k => k.Category == category)) ?? this.currentKind;
+          this.currentKind = System.Linq.Enumerable.FirstOrDefault<TextureWorkspace.MaterialKind>(TextureWorkspace.Kinds, k => k.Category == category) ?? this.currentKind;
       }
       // Every KindButtons child must be a Border tagged with a MaterialKind, or the cast throws.
-      foreach (System.Windows.Controls.Border card in ((System.Windows.Controls.Panel) this.KindButtons).Children)
-        TextureWorkspace.Highlight(card, object.Equals(card.Tag, (object) this.currentKind), ((TextureWorkspace.MaterialKind) card.Tag).Accent);
-      ((System.Windows.Controls.Panel) this.MakerCards).Children.Clear();
+      foreach (System.Windows.Controls.Border card in this.KindButtons.Children)
+        TextureWorkspace.Highlight(card, object.Equals(card.Tag, this.currentKind), ((TextureWorkspace.MaterialKind) card.Tag).Accent);
+      this.MakerCards.Children.Clear();
       bool flag = this.currentKind.Category == null;
-      ((System.Windows.UIElement) this.ProductTools).Visibility = flag ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
+      this.ProductTools.Visibility = flag ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
       this.MakerTitle.Text = flag ? akx.bhk.cZ() : akx.bhk.cy();
       if (flag)
       {
@@ -645,36 +641,33 @@ namespace CyteVan
             // One brand gets a fixed note. Each other brand shows its embedded colour count,
             // formatted with an akx.bhk format string and culture, and an IOException while
             // reading it yields the fallback note.
-            note = brand == akx.bhk.cz() ? akx.bhk.Db() : PaintCatalogClient.Embedded(brand).Colors.Count.ToString(akx.bhk.DA(), (System.IFormatProvider) new System.Globalization.CultureInfo(akx.bhk.Da())) + akx.bhk.DB();
+            note = brand == akx.bhk.cz() ? akx.bhk.Db() : PaintCatalogClient.Embedded(brand).Colors.Count.ToString(akx.bhk.DA(), new System.Globalization.CultureInfo(akx.bhk.Da())) + akx.bhk.DB();
           }
           catch (System.IO.IOException)
           {
             note = akx.bhk.bD();
           }
-          string name = brand;
-          ((System.Windows.Controls.Panel) this.MakerCards).Children.Add((System.Windows.UIElement) this.MakerCard(name, note, false, (System.Action) (() => this.OpenPaintCatalog(name))));
+          this.MakerCards.Children.Add(this.MakerCard(brand, note, false, () => this.OpenPaintCatalog(brand)));
         }
-        ((System.Windows.UIElement) this.JointPanel).Visibility = System.Windows.Visibility.Collapsed;
+        this.JointPanel.Visibility = System.Windows.Visibility.Collapsed;
         return;
       }
       string selected = this.ManufacturerFilter.SelectedItem as string;
-      foreach (string maker in System.Linq.Enumerable.OfType<string>((System.Collections.IEnumerable) this.ManufacturerFilter.Items))
+      foreach (string maker in System.Linq.Enumerable.OfType<string>(this.ManufacturerFilter.Items))
       {
         // Counts Library items for each maker with a linear scan, once per maker.
-        int count = System.Linq.Enumerable.Count<TextureWorkspace.CatalogItem>((System.Collections.Generic.IEnumerable<TextureWorkspace.CatalogItem>) TextureWorkspace.Library, (System.Func<TextureWorkspace.CatalogItem, bool>) (x => x.Manufacturer == maker));
-        string name = maker;
-        System.Windows.Controls.UIElementCollection children = ((System.Windows.Controls.Panel) this.MakerCards).Children;
-        string countText = count.ToString(akx.bhk.DA(), (System.IFormatProvider) new System.Globalization.CultureInfo(akx.bhk.Da()));
+        int count = System.Linq.Enumerable.Count<TextureWorkspace.CatalogItem>(TextureWorkspace.Library, x => x.Manufacturer == maker);
+        string countText = count.ToString(akx.bhk.DA(), new System.Globalization.CultureInfo(akx.bhk.Da()));
         // Two makers get an extra suffix after the count.
         string suffix = maker == akx.bhk.cG() || maker == akx.bhk.DC() ? akx.bhk.Dc() : akx.bhk.bD();
-        children.Add((System.Windows.UIElement) this.MakerCard(maker, countText + akx.bhk.cP() + suffix, maker == selected, (System.Action) (() =>
+        this.MakerCards.Children.Add(this.MakerCard(maker, countText + akx.bhk.cP() + suffix, maker == selected, () =>
         {
           // Sets the manufacturer only when it differs, then runs FindProduct directly, so
           // clicking the already selected maker still searches again.
-          if (this.ManufacturerFilter.SelectedItem as string != name)
-            this.ManufacturerFilter.SelectedItem = (object) name;
+          if (this.ManufacturerFilter.SelectedItem as string != maker)
+            this.ManufacturerFilter.SelectedItem = maker;
           FindProduct(this, new System.Windows.RoutedEventArgs());
-        })));
+        }));
       }
     }
   }

@@ -217,7 +217,7 @@ public partial class TextureWorkspace : UserControl
                 values.Insert(0, AllValues);
                 label.Text = fields[i].Label;
                 box.ItemsSource = values;
-                box.SelectedItem = previous != null && values.Contains(previous) ? previous : (object)AllValues;
+                box.SelectedItem = previous != null && values.Contains(previous) ? previous : AllValues;
                 // Passes only honours a box whose Tag is true, so a box holding a single value
                 // never filters, whatever is selected.
                 box.Tag = real;
