@@ -465,20 +465,20 @@ namespace CyteVan
           TextTrimming = System.Windows.TextTrimming.CharacterEllipsis
         };
         textBlock.SetResourceReference(System.Windows.Controls.TextBlock.ForegroundProperty, akx.bhk.cV());
-        System.Windows.Controls.StackPanel content1 = new System.Windows.Controls.StackPanel()
+        System.Windows.Controls.StackPanel cardContent = new System.Windows.Controls.StackPanel()
         {
           Margin = new System.Windows.Thickness(4.0, 10.0, 4.0, 8.0)
         };
-        content1.Children.Add(new System.Windows.Controls.Viewbox()
+        cardContent.Children.Add(new System.Windows.Controls.Viewbox()
         {
           Child = canvas,
           Width = 34.0,
           Height = 34.0
         });
-        content1.Children.Add(textBlock);
+        cardContent.Children.Add(textBlock);
         // The Tag holds the kind; RefreshMakerCards casts each KindButtons child to Border and
         // reads this Tag back as a MaterialKind.
-        System.Windows.Controls.Border child = this.MakeCard(content1, () => this.SelectKind(kind));
+        System.Windows.Controls.Border child = this.MakeCard(cardContent, () => this.SelectKind(kind));
         child.Tag = kind;
         child.ToolTip = kind.Category ?? akx.bhk.cv();
         this.KindButtons.Children.Add(child);
