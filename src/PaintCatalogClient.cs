@@ -182,9 +182,9 @@ public sealed class PaintCatalogClient(HttpClient client)
     {
         var unique = new Dictionary<string, PaintCatalogColor>(StringComparer.OrdinalIgnoreCase);
         // Each match is a lazy run of at most 1500 characters from an sL=[ marker to the nearest
-        // popLegado| text, capturing up to the next quote or backslash, with a 2 second regex
-        // timeout.
-        foreach (Match match in Regex.Matches(script, @"sL=\[.{0,1500}?popLegado\|([^""\\]+)", RegexOptions.CultureInvariant, TimeSpan.FromSeconds(2)))
+        // #popLegado| text, capturing that prefix and what follows up to the next quote or
+        // backslash, with a 2 second regex timeout.
+        foreach (Match match in Regex.Matches(script, @"sL=\[.{0,1500}?(#popLegado\|[^""\\]+)", RegexOptions.CultureInvariant, TimeSpan.FromSeconds(2)))
         {
             try
             {

@@ -21,7 +21,7 @@ public sealed class PaintTests : IDisposable
     {
         var script = new StringBuilder();
         for (int i = count; i > 0; i--)
-            script.Append($"sL=[{i}];x.popLegado|#popLegado|nome=Cor+{i:D3}&cod={i}&codRcg=F{i % 7}&cor=a{i:D5}\";");
+            script.Append($"sL=[{i}];x.href=\"#popLegado|nome=Cor+{i:D3}&cod={i}&codRcg=F{i % 7}&cor=a{i:D5}\";");
         using var http = new HttpClient();
         (await http.PutAsync(Server.BaseUrl + "js/colours.js", new StringContent(script + extra))).EnsureSuccessStatusCode();
     }
@@ -30,7 +30,7 @@ public sealed class PaintTests : IDisposable
     [Fact]
     public async Task PaintCatalog_LoadParsesCachesAndReusesTheCache()
     {
-        await Publish(100, "sL=[a];popLegado|#popLegado|nome=Cor+001&cod=1&codRcg=F1&cor=a00001\";sL=[b];popLegado|#popLegado|nome=Bad&cod=9&codRcg=F&cor=zz\";");
+        await Publish(100, "sL=[a];x=\"#popLegado|nome=Cor+001&cod=1&codRcg=F1&cor=a00001\";sL=[b];x=\"#popLegado|nome=Bad&cod=9&codRcg=F&cor=zz\";");
         var client = PaintCatalogClient.CreateDefault();
         var data = await client.LoadAsync(root, false, default);
         Assert.Equal(100, data.Colors.Count);
