@@ -215,7 +215,7 @@ namespace CyteVan
             // capture, the result is dropped.
             var requestedBase = fovBase;
             // capturePending makes OnFovChanged and ApplyFov refuse work until the finally clears
-            // it, even after an early return.
+            // it, even after an early return; a kept wide photo clears it before the refresh.
             fovLoading = true; capturePending = true;
             Status.Text = HostApp.Text(JalneliaAmbienteBrWindow.WideCapturing);
             try
@@ -230,6 +230,7 @@ namespace CyteVan
                 { Status.Text = HostApp.Text(JalneliaAmbienteBrWindow.WideOtherView); return; }
                 fovWide = wide; fovWideImage = wideImage; fovWideProxy = Proxy(wideImage);
                 Status.Text = JalneliaAmbienteBrWindow.WideReady;
+                capturePending = false;
                 OnFovChanged(FovSlider, new RoutedPropertyChangedEventArgs<double>(
                     FovSlider.Value, FovSlider.Value));
             }
