@@ -177,8 +177,8 @@ public partial class TextureWorkspace
             // Counts are case-insensitive, and a null field value is counted under the empty
             // string.
             var counts = items
-                .GroupBy(field.Field, StringComparer.OrdinalIgnoreCase)
-                .ToDictionary(g => g.Key ?? "", g => g.Count(), StringComparer.OrdinalIgnoreCase);
+                .GroupBy(i => field.Field(i) ?? "", StringComparer.OrdinalIgnoreCase)
+                .ToDictionary(g => g.Key, g => g.Count(), StringComparer.OrdinalIgnoreCase);
             List<string> all = values.Skip(1).ToList();
             bool expanded = expandedFilters.Contains(field.Label);
             // Trimming keeps the ChipLimit values with the most items. For example, with a limit
